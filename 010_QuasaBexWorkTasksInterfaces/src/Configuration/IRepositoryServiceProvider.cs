@@ -1,0 +1,15 @@
+using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using System;
+using System.Collections.Generic;
+
+namespace QuasaBex.WorkTasks.Interfaces.Configuration
+{
+    /// <summary>
+    /// Despite the Async suffix, this returns a plain sequence rather than a task and takes no
+    /// cancellation token.
+    /// </summary>
+    public interface IRepositoryServiceProvider : IDisposable
+    {
+        IEnumerable<RepositoryData> GetRepositoryListAsync(ConfigurationData configuration);
+    }
+}
