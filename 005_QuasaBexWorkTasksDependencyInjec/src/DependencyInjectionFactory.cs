@@ -92,7 +92,7 @@ namespace QuasaBex.WorkTasks.DependencyInjection
         {
            // The override matches a constructor parameter by its name, given in key. Other
            // parameters are still resolved from the container.
-           return Container.Resolve<T>(new ParameterOverrides { { key, value } });
+           return Container.Resolve<T>(new ParameterOverride(key, value));
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace QuasaBex.WorkTasks.DependencyInjection
         /// </returns>
         public T Resolve<T>(IDictionary<string, object> constructorParameters)
         {
-            var parameters = new ParameterOverrides();
+            var parameters = new List<ResolverOverride>();
 
             // A null dictionary adds no overrides, so the call behaves like Resolve<T>(). An empty
             // dictionary behaves the same way.
@@ -121,10 +121,10 @@ namespace QuasaBex.WorkTasks.DependencyInjection
                     // Each key must match a constructor parameter name of the type being built.
                     // Each pair overrides only that named parameter, and the container resolves
                     // the rest.
-                    parameters.Add(constructorParameter.Key, constructorParameter.Value);
+                    parameters.Add(new ParameterOverride(constructorParameter.Key, constructorParameter.Value));
                 }
             }
-            return Container.Resolve<T>(parameters);
+            return Container.Resolve<T>(parameters.ToArray());
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace QuasaBex.WorkTasks.DependencyInjection
             {
                 // The name lookup works as in Resolve(Type). In addition, the single override
                 // supplies value to the constructor parameter whose name equals key.
-                objResolved = Container.Resolve(typeToResolve, typeToResolve.ToString(), new ParameterOverrides { { key, value } });
+                objResolved = Container.Resolve(typeToResolve, typeToResolve.ToString(), new ParameterOverride(key, value));
             }
             return objResolved;
         }

@@ -10,7 +10,15 @@ namespace QuasaBex.WorkTasks.Framework
     public sealed class BindableMemberAttribute : Attribute
     {
         /// <summary>
-        /// Only records the binding type; nothing here reads it.
+        /// Marks a bindable property.
+        /// </summary>
+        public BindableMemberAttribute()
+            : this(BindingType.Property)
+        {
+        }
+
+        /// <summary>
+        /// Records the binding type, which the binding proxy hands to the page.
         /// </summary>
         public BindableMemberAttribute(BindingType bindingType)
         {

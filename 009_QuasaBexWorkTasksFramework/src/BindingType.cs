@@ -25,6 +25,66 @@ namespace QuasaBex.WorkTasks.Framework
         /// public static IFound&lt;IViewModelProvider&gt; FindForFoo(this IViewModelProvider vm)
         /// </para>
         /// </summary>
-        Method
+        Method,
+
+        /// <summary>
+        /// A value the page only reads.
+        /// </summary>
+        Get,
+
+        /// <summary>
+        /// A method the page invokes.
+        /// </summary>
+        Invoke,
+
+        /// <summary>
+        /// A command the page invokes.
+        /// </summary>
+        Command,
+
+        /// <summary>
+        /// A command bound to a page control.
+        /// </summary>
+        CommandBinding,
+
+        /// <summary>
+        /// A value the page reads, sets and invokes.
+        /// </summary>
+        AllOptions,
+
+        /// <summary>
+        /// A value bound to a page control.
+        /// </summary>
+        PropertyBinding,
+
+        /// <summary>
+        /// An action the page triggers.
+        /// </summary>
+        Action,
+
+        /// <summary>
+        /// A value the page only reads.
+        /// </summary>
+        Read,
+
+        /// <summary>
+        /// A value that flows from the view model to the page.
+        /// </summary>
+        OneWay,
+
+        /// <summary>
+        /// A value that flows both ways between the view model and the page.
+        /// </summary>
+        TwoWay,
+
+        /// <summary>
+        /// A value the page reads once.
+        /// </summary>
+        OneTime,
+
+        /// <summary>
+        /// A member that only handles a page event.
+        /// </summary>
+        HandlerOnly
     }
 }

@@ -141,7 +141,7 @@ namespace QuasaBex.WorkTasks.SQLite
         /// </summary>
         public async Task<bool> BackupDatabaseAsync()
         {
-            this.Log(LogLevel.Info, null, "Backing up the database.");
+            this.Log(LogLevel.Information, null, "Backing up the database.");
             return await Task.Factory.StartNew(() => this.RestoreOrBackupDatabase(true));
         }
 
@@ -150,7 +150,7 @@ namespace QuasaBex.WorkTasks.SQLite
         /// </summary>
         public async Task<bool> RestoreBackupAsync()
         {
-            this.Log(LogLevel.Info, null, "Restoring database from backup.");
+            this.Log(LogLevel.Information, null, "Restoring database from backup.");
             return await Task.Factory.StartNew(() => this.RestoreOrBackupDatabase(false));
         }
 
@@ -346,7 +346,7 @@ namespace QuasaBex.WorkTasks.SQLite
                 return false;
             }
 
-            this.Log(LogLevel.Info, null, "Database backup removed successfully.");
+            this.Log(LogLevel.Information, null, "Database backup removed successfully.");
             return true;
         }
 
@@ -392,7 +392,7 @@ namespace QuasaBex.WorkTasks.SQLite
                             break;
                         }
 
-                    case LogLevel.Info:
+                    case LogLevel.Information:
                         {
                             this.logger.LogInformation(messageFormat, args);
                             break;

@@ -287,7 +287,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         {
             // Only submissions in Draft status are returned, so sent or queued ones never show on
             // this page.
-            return await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Draft, CancellationToken.None);
+            return await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Drafted, CancellationToken.None);
         }
     }
 }

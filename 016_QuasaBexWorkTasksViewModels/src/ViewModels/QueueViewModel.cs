@@ -79,19 +79,19 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
         #region Bindable
 
-        [BindableMember(BindingType.OnWay)]
+        [BindableMember(BindingType.OneWay)]
         public bool InitializeComplete { get; set; }
 
-        [BindableMember(BindingType.OnWay)]
+        [BindableMember(BindingType.OneWay)]
         public string PickWorkItemMessage { get; set; }
 
-        [BindableMember(BindingType.OnWay)]
+        [BindableMember(BindingType.OneWay)]
         public string SelectedWorkItemId { get; set; }
 
-        [BindableMember(BindingType.OnWay)]
+        [BindableMember(BindingType.OneWay)]
         public bool OnHardwareBack { get; set; }
 
-        [BindableMember(BindingType.OnWay)]
+        [BindableMember(BindingType.OneWay)]
         public QueueItem[] QueueItems
         {
             get

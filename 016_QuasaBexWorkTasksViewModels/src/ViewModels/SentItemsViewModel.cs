@@ -290,7 +290,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         private async Task<IEnumerable<FormSubmissionData>> GetAllFormSubmissionDataAsync()
         {
             // Only submissions with Valid status are listed.
-            return await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Valid, CancellationToken.None);
+            return await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Submitted, CancellationToken.None);
         }
        
     }

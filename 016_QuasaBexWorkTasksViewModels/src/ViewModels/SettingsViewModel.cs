@@ -671,7 +671,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         [BindableMember(BindingType.Action)]
         public async void DeleteAllSentItems()
         {
-            var toDelete = await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Sent, CancellationToken.None);
+            var toDelete = await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Submitted, CancellationToken.None);
             // Only submissions with Sent status are removed; a null or empty result skips the
             // delete call.
             if (toDelete != null && toDelete.Any())

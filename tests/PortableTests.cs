@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Security.Cryptography;
+using QuasaBex.WorkTasks.DependencyInjection;
+using QuasaBex.WorkTasks.Framework;
+using QuasaBex.WorkTasks.Framework.Core;
+using QuasaBex.WorkTasks.Framework.Interfaces;
+using QuasaBex.WorkTasks.Localization;
+using QuasaBex.WorkTasks.SecurityProvider.Droid;
+using Xunit;
+
+namespace QuasaBex.WorkTasks.Tests
+{
+    public class PortableTests
+    {
+        [Fact]
+        public void CryptographyProviderRoundTripsWithTheFarmKeyAndTheCode()
+        {
+            var persistence = new MemoryPersistence();
+            var provider = new CryptographyProvider(persistence);
+            provider.WriteEncryptedFarmKey(provider.EncryptKey(string.Empty, "farm-key-1"));
+
+            var cipher = provider.EncryptData("Work item 42");
+            Assert.NotEqual("Work item 42", cipher);
+            Assert.Equal("Work item 42", new CryptographyProvider(persistence).DecryptData(cipher));
+            Assert.Equal("secret", provider.DecryptKey("code", provider.EncryptKey("code", "secret")));
+
+            // Another farm key cannot read what the first one wrote.
+            provider.WriteEncryptedFarmKey(provider.EncryptKey(string.Empty, "farm-key-2"));
+            Assert.ThrowsAny<CryptographicException>(() => provider.DecryptData(cipher));
+        }
+
+        [Fact]
+        public void StateManagerHandsTheChildResultToItsParentAndFinishes()
+        {
+            var navigator = new RecordingNavigator();
+            var persistence = new MemoryPersistence();
+            using (var factory = new DependencyInjectionFactory())
+            {
+                var stateManager = new StateManager(persistence, new List<Type> { typeof(ParentViewModel), typeof(ChildViewModel) }, factory);
+                var finished = false;
+                stateManager.Finish += (sender, args) => finished = true;
+
+                stateManager.Start(navigator, "PARENT");
+                var parent = (ParentViewModel)navigator.Current;
+                parent.Open("CHILD");
+                Assert.Equal(new[] { "PARENT", "CHILD" }, navigator.States);
+                Assert.NotNull(persistence.GetValue("StateCache"));
+
+                ((ChildViewModel)navigator.Current).Complete("picked");
+                Assert.Same(parent, navigator.Current);
+                Assert.Equal("OnChildDone:picked", parent.ChildResult);
+
+                parent.Complete(null);
+                Assert.True(finished);
+            }
+        }
+
+        [Fact]
+        public void LocalizedStringsComeFromTheResources()
+        {
+            Assert.Equal("Drafts", LocalizationManager.GetLocalizedString("AppSettings_Drafts"));
+            Assert.Equal(string.Empty, LocalizationManager.GetLocalizedString("No_Such_Label"));
+        }
+
+        private sealed class RecordingNavigator : IUINavigator
+        {
+            public List<string> States { get; } = new List<string>();
+
+            public IViewModel Current { get; private set; }
+
+            public void SetLocator(IViewModel locatorViewModel)
+            {
+            }
+
+            public void TransitionToState(IViewModel viewModel, string state)
+            {
+                this.Current = viewModel;
+                this.States.Add(state);
+            }
+
+            public void RaisePropertyChanged(IViewModel viewModel, string propertyName)
+            {
+            }
+        }
+
+        public abstract class SmallViewModel : IViewModel
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            public event EventHandler<StateChangeEventArgs> StateChanged;
+
+            public event EventHandler<StateCompleteEventArgs> StateCompleted;
+
+            public Guid Id { get; } = Guid.NewGuid();
+
+            public string ChildResult { get; private set; }
+
+            public void Open(string state) => this.StateChanged?.Invoke(this, new StateChangeEventArgs(state, "OnChildDone", null));
+
+            public void Complete(object result) => this.StateCompleted?.Invoke(this, new StateCompleteEventArgs(result));
+
+            public void LoadContext(StateContext context, bool loadFromCache, ApplicationStateInfo appInfo) => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Loaded"));
+
+            public void Reload()
+            {
+            }
+
+            public void ChildCompleted(string callbackKey, object result) => this.ChildResult = callbackKey + ":" + result;
+
+            public void Dispose()
+            {
+            }
+        }
+
+        [MapsToState("PARENT")]
+        public sealed class ParentViewModel : SmallViewModel
+        {
+        }
+
+        [MapsToState("CHILD")]
+        public sealed class ChildViewModel : SmallViewModel
+        {
+        }
+    }
+}
