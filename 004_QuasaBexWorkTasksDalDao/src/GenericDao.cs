@@ -124,6 +124,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                RollbackTransaction();
             }
         }
 
@@ -236,6 +237,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception ex)
             {
+                RollbackTransaction();
                 ex.ToString();
             }
         }
@@ -297,6 +299,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                RollbackTransaction();
             }
         }
 
@@ -377,6 +380,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception ex)
             {
+                RollbackTransaction();
                 ex.ToString();
             }
         }
@@ -446,6 +450,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                RollbackTransaction();
             }
 
         }
@@ -683,6 +688,19 @@ namespace QuasaBex.WorkTasks.Dal.Dao
 
         #region Private Methods
 
+        private void RollbackTransaction()
+        {
+            // Ends the transaction a failed batch began, so later writes do not join it and stay
+            // uncommitted. Rollback does nothing when no transaction is open.
+            try
+            {
+                backingConnection?.Rollback();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
         private static IEnumerable<PropertyInfo> GetPropertiesWithCustomAttribute<TAttribute>(T newEntity)
         {
             // Matches the exact attribute type only, so a subclass of the attribute does not mark
@@ -839,14 +857,15 @@ namespace QuasaBex.WorkTasks.Dal.Dao
 
         private static void UpdateCommandParameters(IDatabaseCommand command, T entity, Dictionary<string, KeyValuePair<PropertyInfo, MapsToColumnAttribute>> propertyInfoLookup)
         {
-            foreach (var key in command.Parameters.RawParameters.Keys)
+            foreach (var key in command.Parameters.RawParameters.Keys.ToList())
             {
                 // Parameter names are the column name with the '@' prefix, and lookup keys are
                 // column names, so trimming the prefix gives the key. This only works for commands
                 // whose parameters were created without the unique suffix. The primary key
                 // parameter is named after IdFieldName, which is also its key in the lookup.
                 var info = propertyInfoLookup[key.TrimStart('@')];
-                command.Parameters[key].Value = ConvertToDatabaseType(info.Key.GetValue(entity), info.Value.ColumnDbType, info.Key.PropertyType);
+                // The value is stored in the collection itself: the string indexer returns a copy.
+                command.Parameters.RawParameters[key] = ConvertToDatabaseType(info.Key.GetValue(entity), info.Value.ColumnDbType, info.Key.PropertyType);
             }
             //this is done after the values are updated, so that it doesnt have to recompile the prepared statement
             command.Prepare();
@@ -924,12 +943,12 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 object value = ConvertToDatabaseType(item.Key.GetValue(newEntity), att.ColumnDbType, item.Key.PropertyType);
                 string colName;
                 IDatabaseParameter parameter;
-                if (att.IsPrimaryKey)
+                if (att.IsPrimaryKey || att.ColumnName == newEntity.IdFieldName)
                 {
                     colName = newEntity.IdFieldName;
                     parameter = CreateParameter(colName, att.ColumnDbType, value);
-                    // Only the primary key produces the WHERE clause. If no mapped property is
-                    // marked as primary key, idClause stays empty and the statement has no WHERE.
+                    // The primary key, or the column named by IdFieldName, produces the WHERE
+                    // clause, so an update touches only the row with the entity's id.
                     idClause = string.Format(CultureInfo.InvariantCulture, " WHERE {0} = {1}", colName,
                         parameter.ParameterName);
                 }

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using QuasaBex.WorkTasks.Dal.Providers;
-using QuasaBex.WorkTasks.Dal.Providers.Security;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.SQLite;
-using QuasaBex.WorkTasks.Interfaces.Services;
 using System.Threading.Tasks;
 
 namespace QuasaBex.WorkTasks.Dal.Dao

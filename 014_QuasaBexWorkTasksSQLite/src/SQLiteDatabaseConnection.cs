@@ -120,6 +120,7 @@ namespace QuasaBex.WorkTasks.SQLite
         /// <returns>Task<System.Int32>.</returns>
         public async Task<int> ExecuteNonQueryAsync(string sql, IDatabaseParameter[] parameters, CancellationToken cancellationToken)
         {
+            bool isAlreadyInTransaction = true;
             try
             {
                 // Cancellation is checked before any transaction is opened, so a cancelled call
@@ -131,13 +132,13 @@ namespace QuasaBex.WorkTasks.SQLite
                 }
                 // An existing transaction is joined rather than nested; only a transaction started
                 // here is committed here, and the caller keeps ownership of an outer one.
-                bool isAlreadyInTransaction = this.underlyingConnection.IsInTransaction;
+                isAlreadyInTransaction = this.underlyingConnection.IsInTransaction;
                 if (!isAlreadyInTransaction)
                 {
                     this.underlyingConnection.BeginTransaction();
                 }
                 // If cancellation is seen after BeginTransaction, the transaction opened here is
-                // left open with no commit or rollback.
+                // rolled back in the catch below.
                 cancellationToken.ThrowIfCancellationRequested();
                 var command = new SQLiteCommand(this.underlyingConnection);
                 // With no parameters the first command is used as is; names are bound only for a
@@ -152,8 +153,8 @@ namespace QuasaBex.WorkTasks.SQLite
                 // does not move the work off that thread.
                 var retVal = command.ExecuteNonQuery();
                 await Task.CompletedTask.ConfigureAwait(false);
-                // A cancellation seen here comes after the statement has run, so the changes stay
-                // in an open transaction without a commit.
+                // A cancellation seen here comes after the statement has run; the changes are
+                // rolled back in the catch below when this call began the transaction.
                 cancellationToken.ThrowIfCancellationRequested();
                 // Commit only when this call began the transaction, so an enclosing transaction
                 // started by the caller stays open.
@@ -165,10 +166,17 @@ namespace QuasaBex.WorkTasks.SQLite
             }
             catch (SQLiteException)
             {
-                // Only SQLiteException is turned into WorkTasksException; other exceptions,
-                // including OperationCanceledException, pass through unchanged.
+                // A transaction begun here is rolled back, so later statements do not join it
+                // and stay uncommitted. Only SQLiteException is turned into WorkTasksException.
+                this.RollbackIfBegunHere(isAlreadyInTransaction);
                 this.logger.LogError("Error while executing non query.");
                 throw new WorkTasksException();
+            }
+            catch (OperationCanceledException)
+            {
+                // OperationCanceledException passes through unchanged.
+                this.RollbackIfBegunHere(isAlreadyInTransaction);
+                throw;
             }
         }
 
@@ -211,11 +219,11 @@ namespace QuasaBex.WorkTasks.SQLite
             }
             catch (SQLiteException sqlException)
             {
-                // Errors are logged and swallowed, so callers receive null rather than an empty
-                // list on failure.
+                // Errors are logged and swallowed, so callers receive an empty list on failure,
+                // as the DAOs that start from an empty list expect.
                 this.logger.LogError(sqlException, "Error while executing result set query.");
             }
-            return null;
+            return new List<T>();
         }
 
         /// <summary>
@@ -453,6 +461,31 @@ namespace QuasaBex.WorkTasks.SQLite
         public void Rollback()
         {
             this.underlyingConnection.Rollback();
+        }
+
+        /// <summary>
+        /// Tells whether a table of the given name exists; the name is passed as a parameter.
+        /// </summary>
+        /// <param name="tableName">Name of the table.</param>
+        /// <param name="cancellationToken">The cancellation token.</param>
+        /// <returns><c>true</c> if the table exists; otherwise, <c>false</c>.</returns>
+        public async Task<bool> TableExistsAsync(string tableName, CancellationToken cancellationToken)
+        {
+            var parameters = new IDatabaseParameter[] { this.CreateParameter("@TableName", DbType.String, tableName) };
+            long count = await this.ExecuteScalarAsync<long>("SELECT COUNT(1) FROM sqlite_master WHERE type = 'table' AND name = @TableName", parameters, cancellationToken);
+            return count > 0;
+        }
+
+        /// <summary>
+        /// Rolls back the open transaction when the failed call began it.
+        /// </summary>
+        /// <param name="isAlreadyInTransaction">Whether a transaction was open before the call.</param>
+        private void RollbackIfBegunHere(bool isAlreadyInTransaction)
+        {
+            if (!isAlreadyInTransaction && this.underlyingConnection.IsInTransaction)
+            {
+                this.underlyingConnection.Rollback();
+            }
         }
 
         /// <summary>
