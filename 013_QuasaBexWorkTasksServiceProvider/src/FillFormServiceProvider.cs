@@ -494,7 +494,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                     return filesResource.FileCollection.Select (file => new FormsCustomFileData {
                         Name = file.Key,
                         Data = file.Value,
-                        ResourceType = ResourceType.javascript.ToString ()
+                        ResourceType = ResourceType.JavaScript.ToString ()
                     }).ToList ();
                 } else {
                     if (response.StatusCode == HttpStatusCode.Unauthorized) {
@@ -568,7 +568,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                     return new FormsCustomFileData {
                         Name = "jquery.min.js",
                         Data = content,
-                        ResourceType = ResourceType.javascript.ToString ()
+                        ResourceType = ResourceType.JavaScript.ToString ()
                     };
                 } else {
                     if (response.StatusCode == HttpStatusCode.Unauthorized) {
@@ -625,7 +625,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                     return customFilesResource.FileCollection.Select (file => new FormsCustomFileData {
                         Name = file.Key,
                         Data = file.Value,
-                        ResourceType = ResourceType.style.ToString ()
+                        ResourceType = ResourceType.StyleSheet.ToString ()
                     }).ToList ();
                 } else {
                     if (response.StatusCode == HttpStatusCode.Unauthorized) {

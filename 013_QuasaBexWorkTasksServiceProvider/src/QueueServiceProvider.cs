@@ -192,6 +192,8 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                             throw new WorkTasksException(statusCode);
                         }
                     }
+
+                    throw new WorkTasksException(130, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -275,6 +277,8 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                             throw new WorkTasksException(statusCode);
                         }
                     }
+
+                    throw new WorkTasksException(130, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -355,6 +359,8 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                             throw new WorkTasksException(statusCode);
                         }
                     }
+
+                    throw new WorkTasksException(130, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -435,6 +441,8 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                             throw new WorkTasksException(statusCode);
                         }
                     }
+
+                    throw new WorkTasksException(130, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -515,6 +523,8 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                             throw new WorkTasksException(statusCode);
                         }
                     }
+
+                    throw new WorkTasksException(130, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -597,6 +607,8 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                             throw new WorkTasksException(statusCode);
                         }
                     }
+
+                    throw new WorkTasksException(130, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {

@@ -23,13 +23,11 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             ServiceBusTokenRequestData serviceBusTokenRequestData,
             CancellationToken cancellationToken)
         {
-            // The post runs outside the try block, so an exception thrown by ExecutePost itself is
-            // not wrapped here.
-            HttpResponseMessage response =
-                await WebApiCommunication.ExecutePost(new Uri(serviceUrl + "/api/servicebustoken" ), serviceBusTokenRequestData, null, cancellationToken, 60);
-
             try
             {
+                HttpResponseMessage response =
+                    await WebApiCommunication.ExecutePost(new Uri(serviceUrl + "/api/servicebustoken" ), serviceBusTokenRequestData, null, cancellationToken, 60);
+
                 if (response.IsSuccessStatusCode)
                 {
                     string responseString = await WebApiCommunication.GetResponseBody(response);

@@ -302,6 +302,8 @@ namespace QuasaBex.WorkTasks.ServiceProvider
 					{
 						throw new WorkTasksException(code);
 					}
+
+					throw new WorkTasksException(ErrorCodeEnum.CommunicationError, response);
 				}
 				else if (response.StatusCode == HttpStatusCode.Forbidden)
 				{

@@ -92,7 +92,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
             }
             else
             {
-                this.log = logProvider.GetLogger("WorkItemSyncHandler");
+                this.log = logProvider.GetLogger("QueueSyncHandler");
             }
         }
 

@@ -59,4 +59,4 @@ app.MapFallback("{**path}", (Delegate)api.HandleAsync);
 app.Lifetime.ApplicationStarted.Register(() =>
     Console.WriteLine($"Work Tasks stand-in server ready on {string.Join(", ", app.Urls)} (data: {Path.GetFullPath(dataPath)}, identity: /identity)"));
 
-app.Run();
+ServerHost.Run(app);
