@@ -253,7 +253,8 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             }
 
             // Load OpenId configuration
-            var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(identityServer + "/.well-known/openid-configuration", new OpenIdConnectConfigurationRetriever());
+            // HTTPS is required unless the configured identity server itself is plain HTTP.
+            var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(identityServer + "/.well-known/openid-configuration", new OpenIdConnectConfigurationRetriever(), new HttpDocumentRetriever { RequireHttps = identityServer.StartsWith("https", StringComparison.OrdinalIgnoreCase) });
             // A new manager on each call means the discovery document and keys are fetched on
             // every validation. A fetch failure is not caught here and reaches the caller.
             var config = await configurationManager.GetConfigurationAsync().ConfigureAwait(false);
