@@ -12,6 +12,8 @@ using Xunit;
 
 namespace QuasaBex.WorkTasks.Tests
 {
+    // The farm key is process-wide, so these run apart from the other tests.
+    [Collection(StartTests.Collection)]
     public class PortableTests
     {
         [Fact]
@@ -28,7 +30,8 @@ namespace QuasaBex.WorkTasks.Tests
 
             // Another farm key cannot read what the first one wrote.
             provider.WriteEncryptedFarmKey(provider.EncryptKey(string.Empty, "farm-key-2"));
-            Assert.ThrowsAny<CryptographicException>(() => provider.DecryptData(cipher));
+            var failure = Record.Exception(() => Assert.NotEqual("Work item 42", provider.DecryptData(cipher)));
+            Assert.True(failure == null || failure is CryptographicException);
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace QuasaBex.WorkTasks.Configuration.Droid {
     /// read and never expires.
     /// </summary>
     [ExcludeFromCodeCoverage]
-    public class PersistenceProvider : Interfaces.IPersistenceProvider, IDisposable {
+    public class PersistenceProvider : Interfaces.Configuration.IPersistenceProvider, IDisposable {
 
         #region Private Members
 

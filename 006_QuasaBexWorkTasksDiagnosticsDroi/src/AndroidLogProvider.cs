@@ -191,9 +191,10 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
                         this.cancellationTokenSource.Dispose();
                     }
 
-                    if (this.rollingTask != null)
+                    if (this.rollingTask != null && this.rollingTask.IsCompleted)
                     {
-                        // Task.Dispose throws if the task has not completed.
+                        // Task.Dispose throws if the task has not completed; a pass still running
+                        // ends by itself after the cancel.
                         this.rollingTask.Dispose();
                         this.rollingTask = null;
                     }

@@ -7,7 +7,7 @@ namespace QuasaBex.WorkTasks.ViewModels
     /// <summary>
     /// The utility.
     /// </summary>
-    public static class Utility
+    public static partial class Utility
     {
         /// <summary>
         /// Creates the demo fill form list.

@@ -272,6 +272,7 @@ namespace QuasaBex.WorkTasks.BindingDataTypes
         }
         
         [Export("getNullablePropertyValue")]
+        [JavascriptInterface]
         public string GetNullablePropertyValue(string propName)
         {
             if (bindableProperties != null)

@@ -49,7 +49,7 @@ namespace QuasaBex.WorkTasks.Droid
         /// On device configuration change
         /// </summary>
         /// <param name="newConfig"> new Configuration</param>
-        public override void OnConfigurationChanged(Configuration newConfig)
+        public override void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)
         {
             // The activity declares it handles these configuration changes itself, so it is not
             // recreated and the layout must be re-inflated here to pick up resources for the new

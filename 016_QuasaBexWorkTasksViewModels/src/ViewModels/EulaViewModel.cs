@@ -1,6 +1,8 @@
 using System;
 using QuasaBex.WorkTasks.Framework;
+using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
+using QuasaBex.WorkTasks.Interfaces.Security;
 
 namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 {
@@ -24,7 +26,9 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         /// Initializes a new instance of the <see cref="EulaViewModel"/> class.
         /// </summary>
         /// <param name="persistenceProvider">Persistence provider that would be used to add EULA agree flag into the settings</param>
-        public EulaViewModel(IPersistenceProvider persistenceProvider)
+        /// <param name="securityService">The security service, for the inherited bindables.</param>
+        /// <param name="cacheProvider">The cache provider, for the inherited bindables.</param>
+        public EulaViewModel(IPersistenceProvider persistenceProvider, ISecurityService securityService, ICacheProvider cacheProvider) : base(securityService, null, cacheProvider, null)
         {
             if (persistenceProvider == null)
             {

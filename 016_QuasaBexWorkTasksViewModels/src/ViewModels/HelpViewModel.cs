@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Globalization;
 using QuasaBex.WorkTasks.Framework;
+using QuasaBex.WorkTasks.Framework.Interfaces;
+using QuasaBex.WorkTasks.Interfaces.Security;
 
 namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 {
@@ -19,6 +21,15 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         /// Holds the previously visited help pages
         /// </summary>
         private Stack<string> stack = new Stack<string>();
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="HelpViewModel"/> class.
+        /// </summary>
+        /// <param name="securityService">The security service, for the inherited bindables.</param>
+        /// <param name="cacheProvider">The cache provider, for the inherited bindables.</param>
+        public HelpViewModel(ISecurityService securityService, ICacheProvider cacheProvider) : base(securityService, null, cacheProvider, null)
+        {
+        }
 
         /// <summary>
         /// Gets the relative path of the help templates.

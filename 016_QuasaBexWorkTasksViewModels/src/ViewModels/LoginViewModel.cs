@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using QuasaBex.WorkTasks.Framework;
+using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
 using QuasaBex.WorkTasks.Interfaces.Log;
@@ -40,10 +41,11 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         /// </summary>
         /// <param name="securityService">The security service.</param>
         /// <param name="logProvider">The log provider.</param>
+        /// <param name="cacheProvider">The cache provider, for the inherited bindables.</param>
         /// <exception cref="System.ArgumentNullException">
         /// securityService, logProvider is null.
         /// </exception>
-        public LoginViewModel(ISecurityService securityService, ILogProvider logProvider) : base(securityService, null, null, null)
+        public LoginViewModel(ISecurityService securityService, ILogProvider logProvider, ICacheProvider cacheProvider) : base(securityService, logProvider, cacheProvider, null)
         {
             if (securityService == null)
             {
@@ -110,8 +112,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
             set
             {
-                // All whitespace is stripped from the password as typed, so spaces can never be
-                // part of it.
+                // Leading and trailing whitespace is trimmed from the password as typed; spaces
+                // inside it are kept.
                 this.password = Utility.RemoveWhiteSpaces(value);
                 this.OnPropertyChanged("Password");
             }

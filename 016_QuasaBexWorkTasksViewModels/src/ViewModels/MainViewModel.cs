@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using QuasaBex.WorkTasks.Framework;
+using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
+using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.SQLite;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
@@ -24,10 +26,11 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 		#endregion
 		#region Constructor Region
 		/// <summary>
-		/// All four dependencies are required. The DAO for custom form files is created once here
-		/// and reused by every Load call.
+		/// The first four dependencies are required; the security service, log and cache also go
+		/// to the base for the inherited bindables. The DAO for custom form files is created once
+		/// here and reused by every Load call.
 		/// </summary>
-		public MainViewModel(IPersistenceProvider persistenceProvider, IDeviceInfoProvider deviceInfoProvider, ISecurityService securityService, IDaoFactory daoFactory)
+		public MainViewModel(IPersistenceProvider persistenceProvider, IDeviceInfoProvider deviceInfoProvider, ISecurityService securityService, IDaoFactory daoFactory, ILogProvider logProvider, ICacheProvider cacheProvider) : base(securityService, logProvider, cacheProvider, null)
 		{
 			if (persistenceProvider == null)
 			{

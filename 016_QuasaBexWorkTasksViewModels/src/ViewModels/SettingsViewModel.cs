@@ -9,12 +9,14 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
     using Plugin.Battery;
     using QuasaBex.WorkTasks.Dal.Dao;
     using QuasaBex.WorkTasks.Framework;
+    using QuasaBex.WorkTasks.Framework.Interfaces;
     using QuasaBex.WorkTasks.Interfaces;
     using QuasaBex.WorkTasks.Interfaces.Configuration;
     using QuasaBex.WorkTasks.Interfaces.DataObjects;
     using QuasaBex.WorkTasks.Interfaces.Log;
     using QuasaBex.WorkTasks.Interfaces.Security;
     using QuasaBex.WorkTasks.Interfaces.SQLite;
+    using QuasaBex.WorkTasks.Interfaces.Sync;
     using QuasaBex.WorkTasks.Localization;
 
     /// <summary>
@@ -47,8 +49,10 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             ISecurityService securityService,
             ILogProvider logProvider,
             IDeviceInfoProvider deviceInfoProvider,
-            IDaoFactory daoFactory)
-            : base(securityService, logProvider, null, null)
+            IDaoFactory daoFactory,
+            ICacheProvider cacheProvider,
+            IOutboxSyncHandler outboxSyncHandler)
+            : base(securityService, logProvider, cacheProvider, outboxSyncHandler)
         {
             if (persistenceProvider == null)
             {

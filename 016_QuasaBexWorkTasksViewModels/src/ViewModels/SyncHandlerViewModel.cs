@@ -1,6 +1,7 @@
 using Plugin.Battery;
 using Plugin.Battery.Abstractions;
 using QuasaBex.WorkTasks.Framework;
+using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
 using QuasaBex.WorkTasks.Interfaces.Log;
@@ -24,7 +25,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             IFillFormSyncHandler fillFormSyncHandler,
             IWorkItemSyncHandler workItemSyncHandler,
             IQueueSyncHandler queueSyncHandler,
-            ILogProvider logProvider)
+            ILogProvider logProvider,
+            ICacheProvider cacheProvider) : base(securityService, logProvider, cacheProvider, null)
         {
             if (securityService == null)
                 throw new ArgumentNullException("securityService", "ISecurityService cannot be null.");
@@ -243,9 +245,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             IEnumerable<WorkItemData> workItems = new List<WorkItemData>();
             if (securityService.ActiveSession.UserCanViewWorkItems)
             {
-                // If the handler's result is not a List, the "as" cast yields null, and the later
-                // query in SyncFillForms would then throw.
-                workItems = await workItemSyncHandler.SyncWorkItems(cancellationToken) as List<WorkItemData>;
+                workItems = await workItemSyncHandler.SyncWorkItems(cancellationToken);
             }
             SyncPercentage = "5";
             OnPropertyChanged("SyncPercentage");

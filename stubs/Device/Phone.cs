@@ -1,0 +1,248 @@
+// Stand-in for the phone: the installed app's data folder, its launcher, the other apps on the phone
+// (browser, scanner, camera, file picker), the permission dialog, the NFC reader, push delivery and
+// the back key; it prints what the app does and runs the typed commands.
+namespace QuasaBex.WorkTasks.Stubs.Device
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+    using Android.App;
+    using Android.Content;
+    using Android.Nfc;
+    using IParcelable = Android.OS.IParcelable;
+    using Firebase.Messaging;
+    using QuasaBex.WorkTasks.BindingDataTypes;
+
+    /// <summary>
+    /// The phone running the app.
+    /// </summary>
+    internal sealed class Phone
+    {
+        /// <summary>The scanner app's action and result extra (a barcode scanner is installed on this phone).</summary>
+        private const string ScanAction = "com.google.zxing.client.android.SCAN";
+        private const string ScanResultExtra = "SCAN_RESULT";
+
+        /// <summary>How long the app must be quiet before the next typed line runs, and the longest wait.</summary>
+        private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(500);
+        private static readonly TimeSpan LongestWait = TimeSpan.FromSeconds(60);
+
+        private static readonly string Help = string.Join(Environment.NewLine, new[]
+        {
+            "state                   the state the page shows",
+            "list                    bindables of the current view model, with values",
+            "get NAME                value of a bindable",
+            "set NAME VALUE          set a bindable (true/false, number, text)",
+            "invoke NAME [ARG]       call a bindable method",
+            "items NAME              items of a list bindable",
+            "back                    the back key",
+            "nfc TEXT                hold an NFC tag with this text to the phone",
+            "scan [TEXT]             the scanner/camera app returns TEXT (no TEXT: cancelled)",
+            "permission grant|deny   allow or deny the app's permissions (and the next dialogs)",
+            "push MESSAGE            a push notification arrives",
+            "quit                    close the app",
+        });
+
+        private readonly object consoleLock = new object();
+        private readonly ManualResetEventSlim closed = new ManualResetEventSlim();
+        private readonly Stopwatch clock = Stopwatch.StartNew();
+        private readonly Manifest manifest;
+        private readonly Page page;
+        private long lastEvent;
+
+        public Phone(string dataFolder)
+        {
+            Directory.CreateDirectory(dataFolder);
+            Application.DataDirectory = dataFolder;
+            this.manifest = new Manifest(Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml"), typeof(QuasaBex.WorkTasks.Droid.App).Assembly);
+            this.page = new Page(this.Print);
+        }
+
+        public bool Closed => this.closed.IsSet;
+
+        /// <summary>Starts the launcher activity and waits until the page shows its first state.</summary>
+        public bool Start()
+        {
+            ActivityHost.ScriptEvaluated += (view, script, callback) =>
+            {
+                this.Print("[page] " + script);
+                this.page.OnScript(script);
+            };
+            ActivityHost.PageLoaded += (view, url, loaded) =>
+            {
+                this.Print(loaded ? "[page] loaded " + url : "[page] could not load " + url);
+                this.page.OnLoaded(view, url, loaded);
+            };
+            ActivityHost.ExternalActivityStarted += intent => this.Print("[phone] another app opens " + intent);
+            ActivityHost.ActivityForResultStarted += (intent, requestCode) => this.Print("[phone] " + intent + " waits for its result (type: scan [TEXT])");
+            ActivityHost.PermissionsRequested += permissions => this.Print("[phone] permission dialog: " + string.Join(", ", permissions) + " answered " + (ActivityHost.PermissionRequestAnswer ? "Allow" : "Deny"));
+            ActivityHost.UnhandledException += exception => this.Print("[phone] the app crashed: " + exception.Message);
+            ActivityHost.AllActivitiesFinished += () =>
+            {
+                this.Print("[phone] the app closed");
+                this.closed.Set();
+            };
+
+            ActivityHost.ResolvableActions.Add(ScanAction);
+            ActivityHost.PermissionRequestAnswer = true;
+            this.Print("[phone] data folder " + Application.DataDirectory);
+            this.Print("[phone] starting " + this.manifest.Package + "/" + this.manifest.LauncherActivity.FullName);
+            ActivityHost.Start();
+            ActivityHost.Launch(this.manifest.LauncherActivity);
+
+            WaitHandle.WaitAny(new[] { this.page.Bound.WaitHandle, this.closed.WaitHandle }, TimeSpan.FromMinutes(2));
+            this.Settle();
+            if (this.page.Bound.IsSet)
+            {
+                this.Print("[phone] ready; type help for the commands");
+            }
+
+            return !this.Closed;
+        }
+
+        /// <summary>Runs a typed line; false to stop.</summary>
+        public bool Run(string line)
+        {
+            if (line.Length == 0)
+            {
+                return true;
+            }
+
+            string[] words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string rest = words.Length > 1 ? words[1] : string.Empty;
+            try
+            {
+                switch (words[0])
+                {
+                    case "help":
+                        this.Print(Help);
+                        break;
+                    case "state":
+                        this.Print(this.page.State ?? "(none)");
+                        break;
+                    case "list":
+                        this.Print(this.page.Send(() => string.Join(Environment.NewLine, Page.Bindables(this.ViewModel()).Select(b => Page.IsMethod(b) ? b.Name + "()" : b.Name + " = " + this.ReadSafely(b)))));
+                        break;
+                    case "get":
+                    case "items":
+                        this.Print(this.page.Send(() => Page.Read(this.ViewModel(), this.Bindable(rest))));
+                        break;
+                    case "set":
+                        string[] nameValue = rest.Split(' ', 2);
+                        this.page.Send(() =>
+                        {
+                            Page.Write(this.ViewModel(), this.Bindable(nameValue[0]), nameValue.Length > 1 ? nameValue[1] : string.Empty);
+                            return 0;
+                        });
+                        break;
+                    case "invoke":
+                        string[] nameArgument = rest.Split(' ', 2);
+                        string result = this.page.Send(() => nameArgument.Length > 1 ? this.ViewModel().InvokeMethod(nameArgument[0], nameArgument[1]) : this.ViewModel().InvokeMethod(nameArgument[0]));
+                        if (result != null)
+                        {
+                            this.Print(result);
+                        }
+
+                        break;
+                    case "back":
+                        ActivityHost.PressBack();
+                        break;
+                    case "nfc":
+                        var tag = new NdefMessage(new[] { NdefRecord.CreateTextRecord("en", rest) });
+                        ActivityHost.DeliverNewIntent(new Intent(NfcAdapter.ActionNdefDiscovered).SetType("text/plain").PutExtra(NfcAdapter.ExtraNdefMessages, new IParcelable[] { tag }));
+                        break;
+                    case "scan":
+                        ActivityHost.DeliverActivityResult(rest.Length > 0 ? Result.Ok : Result.Canceled, rest.Length > 0 ? new Intent().PutExtra(ScanResultExtra, rest) : null);
+                        break;
+                    case "permission":
+                        bool allow = rest == "grant" ? true : rest == "deny" ? false : throw new ArgumentException("permission grant|deny");
+                        ActivityHost.PermissionRequestAnswer = allow;
+                        foreach (string permission in this.manifest.Permissions)
+                        {
+                            ActivityHost.SetPermission(permission, allow);
+                        }
+
+                        break;
+                    case "push":
+                        ActivityHost.DeliverPushMessage(this.manifest.MessagingService, new RemoteMessage(new Dictionary<string, string> { ["message"] = rest }, rest)).Wait();
+                        break;
+                    case "quit":
+                        return false;
+                    default:
+                        this.Print("unknown command; type help");
+                        return true;
+                }
+            }
+            catch (Exception ex) when (ex is PageException || ex is ArgumentException || ex is FormatException || ex is InvalidOperationException)
+            {
+                this.Print("error: " + ex.Message);
+            }
+
+            this.Touch();
+            this.Settle();
+            return true;
+        }
+
+        /// <summary>Closes the app (finishing its activities) and stops the UI thread.</summary>
+        public void Quit()
+        {
+            if (!this.Closed)
+            {
+                ActivityHost.Invoke(() => ActivityHost.CurrentActivity?.Finish());
+                this.closed.Wait(TimeSpan.FromSeconds(10));
+            }
+
+            ActivityHost.Stop();
+        }
+
+        private BindingProxy ViewModel() => this.page.ViewModel ?? throw new InvalidOperationException("the page shows no view model");
+
+        private (string Name, int MemberType, bool Nullable, int DataType) Bindable(string name)
+        {
+            var found = Page.Bindables(this.ViewModel()).Where(b => b.Name == name).ToList();
+            return found.Count > 0 ? found[0] : throw new ArgumentException("no bindable " + name + " on " + this.page.State);
+        }
+
+        private string ReadSafely((string Name, int MemberType, bool Nullable, int DataType) bindable)
+        {
+            try
+            {
+                return Page.Read(this.ViewModel(), bindable);
+            }
+            catch (Exception ex)
+            {
+                return "(" + ex.GetType().Name + ")";
+            }
+        }
+
+        /// <summary>Waits until the UI thread and the page have done their work and the app was quiet for a moment.</summary>
+        private void Settle()
+        {
+            var waited = Stopwatch.StartNew();
+            while (!this.Closed && waited.Elapsed < LongestWait)
+            {
+                ActivityHost.Invoke(() => { });
+                this.page.Send(() => 0);
+                if (this.clock.ElapsedTicks - Interlocked.Read(ref this.lastEvent) > Quiet.TotalSeconds * Stopwatch.Frequency)
+                {
+                    return;
+                }
+
+                Thread.Sleep(50);
+            }
+        }
+
+        private void Touch() => Interlocked.Exchange(ref this.lastEvent, this.clock.ElapsedTicks);
+
+        private void Print(string text)
+        {
+            this.Touch();
+            lock (this.consoleLock)
+            {
+                Console.WriteLine(text);
+            }
+        }
+    }
+}

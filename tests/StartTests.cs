@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Webkit;
+using QuasaBex.WorkTasks.Droid;
+using Xunit;
+
+namespace QuasaBex.WorkTasks.Tests
+{
+    /// <summary>
+    /// The start of the app on the Android stand-in: splash, initialization, main activity, page and
+    /// MainController. The stand-in's activity host and data folder are process-wide, so these run alone.
+    /// </summary>
+    [Collection(StartTests.Collection)]
+    public sealed class StartTests : IDisposable
+    {
+        public const string Collection = "Activity host";
+
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "wt-start-" + Guid.NewGuid().ToString("N"));
+
+        public StartTests()
+        {
+            Application.DataDirectory = this.folder;
+        }
+
+        public void Dispose()
+        {
+            App.Current.Uninitialize();
+            Directory.Delete(this.folder, true);
+        }
+
+        [Fact]
+        public async Task SplashStartsMainActivityWithThePageAndMainController()
+        {
+            var loaded = new TaskCompletionSource<(WebView View, string Url, bool Loaded)>();
+            var scripts = new BlockingCollection<string>();
+            var closed = new TaskCompletionSource<bool>();
+            Action<WebView, string, bool> onLoaded = (view, url, ok) => loaded.TrySetResult((view, url, ok));
+            Action<WebView, string, IValueCallback> onScript = (view, script, callback) => scripts.Add(script);
+            Action onClosed = () => closed.TrySetResult(true);
+            ActivityHost.PageLoaded += onLoaded;
+            ActivityHost.ScriptEvaluated += onScript;
+            ActivityHost.AllActivitiesFinished += onClosed;
+            try
+            {
+                ActivityHost.Launch(typeof(SplashActivity));
+
+                (WebView page, string url, bool ok) = await loaded.Task.WaitAsync(TimeSpan.FromSeconds(60));
+                Assert.True(ok);
+                Assert.Equal("file:///android_asset/app.html", url);
+                Assert.IsType<MainActivity>(ActivityHost.CurrentActivity);
+                Assert.True(App.Current.Initialized);
+                Assert.False(App.Current.ActivityResetRequired);
+                var controller = Assert.IsType<Navigator>(page.JavascriptInterfaces["MainController"]);
+                Assert.Same(Navigator.DefaultInstance, controller);
+
+                // What app.html does once loaded: the state machine starts at MAIN and the page binds to its view model.
+                controller.Ready();
+                Assert.True(scripts.TryTake(out string script, TimeSpan.FromSeconds(30)), "the page was told no state");
+                Assert.Equal("window.onStateChanged('MAIN')", script);
+                Assert.Equal(App.Current.StateManager.CurrentState.ViewModel.Id.ToString(), controller.GetCurrentViewModel().GetPeerIdentifier());
+            }
+            finally
+            {
+                ActivityHost.Invoke(() => ActivityHost.CurrentActivity?.Finish());
+                await closed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                ActivityHost.PageLoaded -= onLoaded;
+                ActivityHost.ScriptEvaluated -= onScript;
+                ActivityHost.AllActivitiesFinished -= onClosed;
+            }
+
+            Assert.False(App.Current.Initialized);
+            Assert.Null(Navigator.DefaultInstance);
+        }
+
+        [Fact]
+        public async Task UninitializeAfterACancelledStartLeavesTheAppReadyToStartAgain()
+        {
+            App app = App.Current;
+            using (var cancel = new CancellationTokenSource())
+            {
+                cancel.Cancel();
+                Assert.False(await app.InitializeAsync(string.Empty, cancel.Token));
+            }
+
+            app.Uninitialize();
+            Assert.False(app.Initialized);
+            Assert.Null(app.StateManager);
+            Assert.Null(app.SecurityService);
+
+            Assert.True(await app.InitializeAsync(string.Empty, CancellationToken.None));
+            Assert.NotNull(app.StateManager);
+            Assert.NotNull(app.RFIDReader);
+            app.Uninitialize();
+            app.Uninitialize();
+            Assert.False(app.Initialized);
+        }
+    }
+
+    /// <summary>
+    /// Tests on the activity host run after all others, one at a time.
+    /// </summary>
+    [CollectionDefinition(StartTests.Collection, DisableParallelization = true)]
+    public sealed class ActivityHostCollection
+    {
+    }
+}
