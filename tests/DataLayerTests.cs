@@ -214,8 +214,9 @@ namespace QuasaBex.WorkTasks.Tests
             var queueDao = this.factory.CreateDao<QueueData>();
             await queueDao.InsertAsync(new[] { new QueueData { Id = Guid.NewGuid(), Name = "Support" }, new QueueData { Id = Guid.NewGuid(), Name = "Sales" } }, None);
             await queueDao.DeleteAllAsync(None);
-            await queueDao.InsertAsync(new[] { new QueueData { Id = Guid.NewGuid(), Name = "Field" } }, None);
-            Assert.Equal(1, await this.provider.GetDatabaseConnection().RecordCountAsync("WT_Queue", "Name = @Name", new[] { this.provider.GetDatabaseConnection().CreateParameter("@Name", DbType.String, "Field") }, None));
+            await queueDao.InsertAsync(new[] { new QueueData { Id = Guid.NewGuid(), Name = "Field", Users = new[] { new UserData { Name = "alice" } } } }, None);
+            var storedQueue = (await queueDao.GetAllAsync(None)).Single();
+            Assert.Equal(("Field", "alice"), (storedQueue.Name, storedQueue.Users.Single().Name));
 
             var workflowDao = this.factory.CreateDao<FormInvokeWorkflowData>();
             var when = new DateTime(2024, 2, 3, 4, 5, 6, DateTimeKind.Utc);

@@ -131,7 +131,6 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal(1, signedIn);
             Assert.False(string.IsNullOrEmpty(service.AuthorizationCode));
 
-            service.ClientSecret = "worktasks-mobile-secret";
             await service.LogOn(configuration, None);
             Assert.True(service.IsUserSessionActive() && service.IsMelnovoConnect);
             Assert.Equal("alice", service.ActiveSession.UserName);

@@ -197,7 +197,6 @@ namespace QuasaBex.WorkTasks.Tests
             var configuration = this.Configuration();
             configuration.IdentityServerUrl = this.server.BaseUrl + "/identity";
             configuration.ClientId = "worktasks-mobile";
-            configuration.ClientSecret = "worktasks-mobile-secret";
             configuration.ApplicationRedirectionPath = "https://www.worktasksprodummy.com/";
             configuration.AuthorizationCode = await this.SignInAsync(configuration, "alice", "alice123");
             var identity = new DefaultIdentityManagerServiceProvider();

@@ -110,7 +110,6 @@ namespace QuasaBex.WorkTasks.Tests
             App.Current.SecurityService.TemporarySingleSignInUrl = redirect;
             Assert.Equal(Uri.UnescapeDataString(redirect.Substring(redirect.IndexOf('=') + 1)), configuration.AuthorizationCode);
             // The data file's client is confidential; nothing in the app sets its secret yet.
-            App.Current.SecurityService.ClientSecret = "worktasks-mobile-secret";
             configuration.LogOn();
             await this.screens.At<SyncHandlerViewModel>("SYNCHANDLER");
             Assert.Equal("alice", App.Current.SecurityService.ActiveSession.UserName);

@@ -456,6 +456,7 @@ namespace QuasaBex.WorkTasks.Droid
         protected override void OnResume()
         {
             base.OnResume();
+            App.Current.SecurityService.IsResume();
 
             this.RequestCameraAndStoragePermission();
             Xamarin.Essentials.Platform.OnResume();

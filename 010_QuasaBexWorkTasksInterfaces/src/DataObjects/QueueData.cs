@@ -87,6 +87,7 @@ namespace QuasaBex.WorkTasks.Interfaces.DataObjects
         ///     Indicates the users inside the queue.
         /// </summary>
         [JsonProperty(PropertyName = "users")]
+        [global::SQLite.Ignore]
         public IEnumerable<UserData> Users { get; set; }
 
         /// <summary>
@@ -94,6 +95,7 @@ namespace QuasaBex.WorkTasks.Interfaces.DataObjects
         /// string, and either reads back as null, so an empty list does not survive the round trip.
         /// </summary>
         [MapsToColumn("Users", DbType.String)]
+        [global::SQLite.Column("Users")]
         public string UserDataList
         {
             get
