@@ -42,7 +42,7 @@ namespace QuasaBex.WorkTasks.Tests
         [Fact]
         public async Task ServerAnswersPingAndRepositoryListWhileAClosedPortDoesNotAndASilentOneTimesOut()
         {
-            var connectivity = new ConnectivityInfoProvider(this.cryptography, new SilentLog());
+            var connectivity = new ConnectivityInfoProvider(this.cryptography, new SecurityTestEnvironment.QuietLog());
             Assert.True(await connectivity.GetConnectivityStatusToServer(this.Configuration(), CancellationToken.None));
             Assert.False(await connectivity.GetConnectivityStatusToServer(this.Configuration(ClosedPortUrl()), CancellationToken.None));
 
@@ -266,46 +266,6 @@ namespace QuasaBex.WorkTasks.Tests
                 var response = await browser.GetAsync(configuration.IdentityServerUrl + "/authorize?" + query);
                 Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
                 return Uri.UnescapeDataString(response.Headers.Location.Query.Split("code=")[1].Split('&')[0]);
-            }
-        }
-
-        /// <summary>
-        /// A log that keeps nothing.
-        /// </summary>
-        private sealed class SilentLog : ILogProvider, ILog
-        {
-            public ILog GetLogger(string logSource) => this;
-
-            public ILog GetLogger() => this;
-
-            public void ResetLogLevel()
-            {
-            }
-
-            public Task<bool> PurgeOldLogs(int maximumNumberOfLogs) => Task.FromResult(true);
-
-            public void LogError(Exception ex, string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogError(string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogWarning(Exception ex, string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogInformation(string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogSyncTime(string messageFormat, params object[] args)
-            {
-            }
-
-            public void Dispose()
-            {
             }
         }
     }

@@ -103,8 +103,10 @@ namespace QuasaBex.WorkTasks.Tests
             await workItems.InsertWorkItemSubmissionData(new WorkItemSubmissionData { WorkItemId = Announcement, WorkflowName = "Announcements", ButtonClicked = "Dismiss", Comments = "Read", UpdatedDateTime = DateTime.UtcNow });
             await workItems.InsertWorkItemSubmissionData(new WorkItemSubmissionData { WorkItemId = BobsTravelRequest, WorkflowName = "TravelRequest", ButtonClicked = "Approved", UpdatedDateTime = DateTime.UtcNow });
             await forms.InsertFormSubmissionData(new FormSubmissionData { FormId = LeaveRequestForm, Title = "Leave request", Version = "1", InstanceXml = "<Leave><Days>2</Days></Leave>", IsSubmitted = SubmissionStatus.NotSubmitted, UpdatedDateTime = DateTime.UtcNow });
+            // The server answers a started workflow with a text, which is no refusal.
+            await this.environment.Daos.CreateDao<FormInvokeWorkflowData>().InsertAsync(new FormInvokeWorkflowData { FormId = ExpenseClaimForm, FormName = "Expense claim", UpdatedDateTime = DateTime.UtcNow }, None);
             service.InitializeApplicationCache();
-            Assert.Equal("3", this.environment.Cache.Get<string, string>(CacheKeys.OutboxCount));
+            Assert.Equal("4", this.environment.Cache.Get<string, string>(CacheKeys.OutboxCount));
 
             // Back online: the connectivity check finds the server and the outbox is sent.
             Assert.True(await service.IsConnectedToServer());
@@ -115,6 +117,7 @@ namespace QuasaBex.WorkTasks.Tests
             var left = (await this.environment.Daos.CreateDao<WorkItemSubmissionData>().GetAllAsync(None)).Single();
             Assert.Equal(BobsTravelRequest, left.WorkItemId);
             Assert.True(left.ItemInConflict);
+            Assert.Empty(await this.environment.Daos.CreateDao<FormInvokeWorkflowData>().GetAllAsync(None));
             var sent = await ((FormSubmissionDao)this.environment.Daos.CreateDao<FormSubmissionData>()).GetAllAsyncWithSubmissionStatus(SubmissionStatus.Submitted, None);
             Assert.Equal("<Leave><Days>2</Days></Leave>", sent.Single().InstanceXml);
 

@@ -89,6 +89,26 @@ namespace QuasaBex.WorkTasks.Tests
         }
 
         [Fact]
+        public async Task LogOffEndsTheSessionAndTheNextStartOpensTheLogOnPage()
+        {
+            (await this.SignInAsync()).LogOff("0");
+            await this.screens.At<LoginViewModel>("LOGIN");
+
+            // The app starts again: the EULA and the registration stay, only the session ended.
+            App.Current.Uninitialize();
+            Assert.True(await App.Current.InitializeAsync(string.Empty, CancellationToken.None));
+            App.Current.StateManager.ResetApplicationCache();
+            var restarted = new Screens();
+            App.Current.StateManager.Start(restarted, "MAIN");
+            (await restarted.At<MainViewModel>("MAIN")).Initialize();
+            var login = await restarted.At<LoginViewModel>("LOGIN");
+            Assert.Equal("alice", login.UserName);
+            login.Password = "alice123";
+            login.LogOn();
+            await restarted.At<SyncHandlerViewModel>("SYNCHANDLER");
+        }
+
+        [Fact]
         public async Task SingleSignOnCodeFromTheRedirectRegistersTheDevice()
         {
             var configuration = await this.StartAtConfigurationAsync();
@@ -109,7 +129,6 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.StartsWith("https://www.worktasksprodummy.com/?code=", redirect, StringComparison.Ordinal);
             App.Current.SecurityService.TemporarySingleSignInUrl = redirect;
             Assert.Equal(Uri.UnescapeDataString(redirect.Substring(redirect.IndexOf('=') + 1)), configuration.AuthorizationCode);
-            // The data file's client is confidential; nothing in the app sets its secret yet.
             configuration.LogOn();
             await this.screens.At<SyncHandlerViewModel>("SYNCHANDLER");
             Assert.Equal("alice", App.Current.SecurityService.ActiveSession.UserName);
@@ -126,6 +145,9 @@ namespace QuasaBex.WorkTasks.Tests
             inbox.Initialize();
             Assert.True(inbox.IsDemoMode);
             Assert.Equal(5, inbox.WorkItems.Length);
+            bool flagged = inbox.WorkItems[0].IsFlagged;
+            inbox.UpdateWorkItemFlag(inbox.WorkItems[0].Id.ToString());
+            await Until(() => inbox.UpdateFlagSuccess && inbox.WorkItems[0].IsFlagged != flagged);
 
             inbox.ShowFillFormList();
             var forms = await this.screens.At<FillFormViewModel>("FILLFORM");
@@ -158,11 +180,15 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal(1, form.OutboxCount);
             Assert.DoesNotContain("<claim>2</claim>", await this.ServerLogAsync());
 
+            // The next form from the same screen is a submission of its own.
+            form.SubmitForm("<claim>3</claim>");
+            await Until(() => form.OutboxCount == 2);
+
             form.ShowOutbox();
             var outbox = await this.screens.At<OutboxViewModel>("OUTBOX");
             outbox.Initialize();
             await Until(() => outbox.PendingFormSubmissions != null);
-            Assert.Equal("Expense claim", Assert.Single(outbox.PendingFormSubmissions).Title);
+            Assert.Equal(new[] { "Expense claim", "Expense claim" }, outbox.PendingFormSubmissions.Select(item => item.Title));
         }
 
         [Fact]
@@ -208,6 +234,29 @@ namespace QuasaBex.WorkTasks.Tests
         }
 
         [Fact]
+        public async Task OlderInboxItemsArePagedInAndStayWhenTheInboxOpensAgain()
+        {
+            var landing = await this.SignInAsync();
+            landing.ShowApplicationSettings();
+            var settings = await this.screens.At<SettingsViewModel>("SETTINGS");
+            settings.WorkItemsToSync = "1";
+            settings.Done();
+            (await this.screens.At<DashboardFormViewModel>("DASHBOARDFORM")).ShowWorkItemList();
+            var inbox = await this.screens.At<WorkItemViewModel>("WORKITEM");
+            inbox.Initialize();
+            inbox.LoadWorkItems();
+            await Until(() => inbox.WorkItems.Length == 1 && inbox.LoadMoreWorkItemsEnabled);
+            inbox.LoadOlderWorkItems();
+            await Until(() => inbox.WorkItems.Length == 2);
+
+            inbox.ShowFillFormList();
+            (await this.screens.At<FillFormViewModel>("FILLFORM")).ShowWorkItemList();
+            inbox = await this.screens.At<WorkItemViewModel>("WORKITEM");
+            inbox.Initialize();
+            Assert.Equal(2, inbox.WorkItems.Length);
+        }
+
+        [Fact]
         public async Task WorkItemFormLeavesTheInboxOnceSubmittedAndANavigationLinkOpensItsForm()
         {
             var landing = await this.SignInAsync();
@@ -239,6 +288,15 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal("alice", configuration.UserName);
             configuration.Done();
             await this.screens.At<WorkItemViewModel>("WORKITEM");
+
+            // A link on the landing form opens the link's form, which goes back to the landing form.
+            (await this.screens.At<WorkItemViewModel>("WORKITEM")).ShowDashboardForm();
+            form = await this.OpenFormAsync();
+            form.ShowFormLinkDetailView(ExpenseClaimLink.ToString());
+            form = await this.OpenFormAsync();
+            Assert.Equal(ExpenseClaimForm, form.FormDetail.Id);
+            form.Done();
+            Assert.Equal("Leave request", (await this.OpenFormAsync()).FormDetail.Title);
         }
 
         [Fact]
@@ -278,6 +336,42 @@ namespace QuasaBex.WorkTasks.Tests
                 ActivityHost.SetPermission(Manifest.Permission.AccessFineLocation, true);
                 ActivityHost.SetPermission(Manifest.Permission.AccessCoarseLocation, true);
             }
+        }
+
+        [Fact]
+        public async Task WorkItemAttachmentIsSavedToDownloadsAndOpenedOrShowsTheAttachmentError()
+        {
+            var landing = await this.SignInAsync();
+            landing.ShowWorkItemList();
+            var inbox = await this.screens.At<WorkItemViewModel>("WORKITEM");
+            inbox.Initialize();
+            inbox.ShowFormDetailView(ExpenseClaimItem.ToString());
+            var form = await this.OpenFormAsync();
+
+            // The page asks for the attachment (from the server: offline attachments are off), then opens data:attachment.
+            form.ViewAttachment("{\"FileName\":\"quote-Q-2024-118.txt\"}");
+            await Until(() => App.Current.SecurityService.AttachmentFileData != null);
+            var opened = new TaskCompletionSource<Android.Content.Intent>();
+            Action<Android.Content.Intent> onOpened = intent => opened.TrySetResult(intent);
+            ActivityHost.ExternalActivityStarted += onOpened;
+            try
+            {
+                using (var view = new Android.Webkit.WebView(Application.Context))
+                {
+                    view.SetWebViewClient(new ExtendedWebViewClient(null));
+                    ActivityHost.Invoke(() => view.Navigate("data:attachment"));
+                    string file = (await opened.Task.WaitAsync(TimeSpan.FromSeconds(30))).Data.ToString();
+                    Assert.EndsWith("/files/Download/quote-Q-2024-118.txt", file, StringComparison.Ordinal);
+                    Assert.StartsWith("Quote Q-2024-118", File.ReadAllText(new Uri(file).LocalPath));
+                }
+            }
+            finally
+            {
+                ActivityHost.ExternalActivityStarted -= onOpened;
+            }
+
+            form.ViewAttachment("{\"FileName\":\"missing.txt\"}");
+            await Until(() => form.ShowAttachmentErrorMessage);
         }
 
         #region Helpers

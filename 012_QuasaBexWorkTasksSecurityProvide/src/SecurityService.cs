@@ -578,7 +578,7 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
         }
 
         /// <summary>
-        /// Signs the user off at the server and ends the session on this device: the session keys
+        /// Signs the user off at the server and ends the session on this device: the session tokens
         /// are removed, the cache is emptied, the auto log-off timer stops and
         /// <see cref="ClearCache"/> is raised. The session object keeps the server, repository and
         /// provider so the user can sign in again. In demo mode there is no server session; the
@@ -611,7 +611,13 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
 
             if (isLoggedOff)
             {
-                this.persistenceProvider.RemoveAll();
+                // Only the session's tokens go: the EULA, server and device subscription stay, so a
+                // restart opens LOGIN (MainViewModel.CheckUserSession).
+                foreach (string key in new[] { SharedPreferencesKeys.SessionToken, SharedPreferencesKeys.AccessToken, SharedPreferencesKeys.RefreshToken })
+                {
+                    this.persistenceProvider.RemoveValue(key);
+                }
+
                 UserSession session = this.activeSession;
                 if (session != null)
                 {

@@ -343,7 +343,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
         /// <summary>
         /// Sends the attachments and the workflow calls of the outbox, the first step of the outbox
         /// sync. A sent attachment is marked as submitted; a sent workflow call leaves the outbox.
-        /// A workflow call the server answers with a message stays in the outbox in conflict.
+        /// A workflow call the server refuses stays in the outbox in conflict.
         /// Other errors stop the sending.
         /// </summary>
         /// <returns>A Task.</returns>
@@ -367,7 +367,17 @@ namespace QuasaBex.WorkTasks.SyncHandler
                 IList<FormInvokeWorkflowData> pendingWorkflowCalls = await this.formInvokeWorkflowDao.GetAllAsync(CancellationToken.None);
                 foreach (FormInvokeWorkflowData workflowCall in pendingWorkflowCalls.Where(item => !item.ItemInConflict))
                 {
-                    string reply = await this.fillFormServiceProvider.SubmitFormInvokeWorkflowData(configurationData, workflowCall, CancellationToken.None);
+                    string reply = null;
+                    try
+                    {
+                        // The server's text for a started workflow comes back; a refusal is thrown with its code.
+                        await this.fillFormServiceProvider.SubmitFormInvokeWorkflowData(configurationData, workflowCall, CancellationToken.None);
+                    }
+                    catch (WorkTasksException exception) when (exception.ErrorCode != (int)ErrorCode.NotConnected && exception.ErrorCode != (int)ErrorCode.UnknownErrorOccured)
+                    {
+                        reply = exception.Message;
+                    }
+
                     if (string.IsNullOrEmpty(reply))
                     {
                         await this.formInvokeWorkflowDao.DeleteByIdAsync(workflowCall.Id, CancellationToken.None);

@@ -35,13 +35,16 @@ namespace QuasaBex.WorkTasks.Stubs.Device
             "list                    bindables of the current view model, with values",
             "get NAME                value of a bindable",
             "set NAME VALUE          set a bindable (true/false, number, text)",
-            "invoke NAME [ARG]       call a bindable method",
+            "invoke NAME [ARG]       call a bindable method (ARG \"\": the empty text)",
             "items NAME              items of a list bindable",
             "back                    the back key",
             "nfc TEXT                hold an NFC tag with this text to the phone",
             "scan [TEXT]             the scanner/camera app returns TEXT (no TEXT: cancelled)",
             "permission grant|deny   allow or deny the app's permissions (and the next dialogs)",
             "push MESSAGE            a push notification arrives",
+            "open URL                the page navigates to URL (the app's web view client decides first)",
+            "file [TYPE] [capture]   tap the page's <input type=file> (accept TYPE, capture: camera only)",
+            "pick [PATH...]          the file picker returns these files (none: cancelled; camera: scan TEXT)",
             "quit                    close the app",
         });
 
@@ -76,7 +79,7 @@ namespace QuasaBex.WorkTasks.Stubs.Device
                 this.page.OnLoaded(view, url, loaded);
             };
             ActivityHost.ExternalActivityStarted += intent => this.Print("[phone] another app opens " + intent);
-            ActivityHost.ActivityForResultStarted += (intent, requestCode) => this.Print("[phone] " + intent + " waits for its result (type: scan [TEXT])");
+            ActivityHost.ActivityForResultStarted += (intent, requestCode) => this.Print("[phone] " + intent + " waits for its result (type: scan [TEXT] or pick [PATH...])");
             ActivityHost.PermissionsRequested += permissions => this.Print("[phone] permission dialog: " + string.Join(", ", permissions) + " answered " + (ActivityHost.PermissionRequestAnswer ? "Allow" : "Deny"));
             ActivityHost.UnhandledException += exception => this.Print("[phone] the app crashed: " + exception.Message);
             ActivityHost.AllActivitiesFinished += () =>
@@ -139,7 +142,7 @@ namespace QuasaBex.WorkTasks.Stubs.Device
                         break;
                     case "invoke":
                         string[] nameArgument = rest.Split(' ', 2);
-                        string result = this.page.Send(() => nameArgument.Length > 1 ? this.ViewModel().InvokeMethod(nameArgument[0], nameArgument[1]) : this.ViewModel().InvokeMethod(nameArgument[0]));
+                        string result = this.page.Send(() => nameArgument.Length > 1 ? this.ViewModel().InvokeMethod(nameArgument[0], nameArgument[1] == "\"\"" ? string.Empty : nameArgument[1]) : this.ViewModel().InvokeMethod(nameArgument[0]));
                         if (result != null)
                         {
                             this.Print(result);
@@ -167,6 +170,27 @@ namespace QuasaBex.WorkTasks.Stubs.Device
                         break;
                     case "push":
                         ActivityHost.DeliverPushMessage(this.manifest.MessagingService, new RemoteMessage(new Dictionary<string, string> { ["message"] = rest }, rest)).Wait();
+                        break;
+                    case "open":
+                        Android.Webkit.WebView view = ActivityHost.CurrentWebView ?? throw new InvalidOperationException("no page is shown");
+                        ActivityHost.Invoke(() => view.Navigate(rest));
+                        break;
+                    case "file":
+                        string[] input = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        Android.Webkit.WebView page = ActivityHost.CurrentWebView ?? throw new InvalidOperationException("no page is shown");
+                        var chooser = new Android.Webkit.WebChromeClient.FileChooserParams(input.Where(word => word != "capture").ToArray(), input.Contains("capture"));
+                        ActivityHost.Invoke(() => this.Print("[page] file input " + (page.WebChromeClient != null && page.WebChromeClient.OnShowFileChooser(page, new FileInput(this.Print), chooser) ? "waits for files" : "refused")));
+                        break;
+                    case "pick":
+                        Android.Net.Uri[] files = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(file => Android.Net.Uri.Parse("file://" + Path.GetFullPath(file))).ToArray();
+                        Intent picked = files.Length == 0 ? null : new Intent().SetData(files[0]);
+                        if (files.Length > 1)
+                        {
+                            picked.ClipData = new ClipData("files", null, new ClipData.Item(files[0]));
+                            files.Skip(1).ToList().ForEach(file => picked.ClipData.AddItem(new ClipData.Item(file)));
+                        }
+
+                        ActivityHost.DeliverActivityResult(files.Length > 0 ? Result.Ok : Result.Canceled, picked);
                         break;
                     case "quit":
                         return false;
@@ -243,6 +267,16 @@ namespace QuasaBex.WorkTasks.Stubs.Device
             {
                 Console.WriteLine(text);
             }
+        }
+
+        /// <summary>The page's file input: prints the files the app hands back to it.</summary>
+        private sealed class FileInput : Java.Lang.Object, Android.Webkit.IValueCallback
+        {
+            private readonly Action<string> print;
+
+            public FileInput(Action<string> print) => this.print = print;
+
+            public void OnReceiveValue(Java.Lang.Object value) => this.print("[page] file input gets " + (value is Android.Runtime.JavaArray files ? string.Join(", ", files.Items.Select(file => file.ToString())) : "nothing"));
         }
     }
 }

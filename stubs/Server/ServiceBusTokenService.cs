@@ -51,21 +51,21 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 return Results.Text("The body is not JSON.", "text/plain", statusCode: 400);
             }
 
-            var metadata = Property(request, "tokenMetadata");
-            var refreshToken = Text(metadata, "refreshToken");
+            var metadata = TaskApi.Property(request, "tokenMetadata");
+            var refreshToken = TaskApi.Text(metadata, "refreshToken");
             lock (this.state.Sync)
             {
                 if (refreshToken == null || !this.grants.TryGetValue(refreshToken, out var grant)
-                    || Text(metadata, "clientId") != grant.ClientId || Text(metadata, "clientSecret") != grant.ClientSecret)
+                    || TaskApi.Text(metadata, "clientId") != grant.ClientId || TaskApi.Text(metadata, "clientSecret") != grant.ClientSecret)
                 {
                     Console.WriteLine("[servicebus] renewal refused: unknown refresh token or client");
                     return Results.Text("Unknown refresh token or client.", "text/plain", statusCode: 401);
                 }
 
                 var bus = this.state.FindRepository(grant.Repository).ServiceBus;
-                var keyName = Text(request, "keyName") ?? bus.KeyName;
-                var keyValue = Text(request, "keyValue") ?? bus.IssuerKey;
-                var accessToken = CreateSignature(Text(request, "serviceBusName") ?? bus.ServiceBusName, Text(request, "listenerName") ?? bus.Listener, keyName, keyValue, bus.TokenLifetime);
+                var keyName = TaskApi.Text(request, "keyName") ?? bus.KeyName;
+                var keyValue = TaskApi.Text(request, "keyValue") ?? bus.IssuerKey;
+                var accessToken = CreateSignature(TaskApi.Text(request, "serviceBusName") ?? bus.ServiceBusName, TaskApi.Text(request, "listenerName") ?? bus.Listener, keyName, keyValue, bus.TokenLifetime);
 
                 // The refresh token is used up and replaced by a new one.
                 this.grants.Remove(refreshToken);
@@ -96,28 +96,6 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 ["accessToken"] = accessToken,
                 ["refreshToken"] = refreshToken,
             };
-        }
-
-        private static JsonElement Property(JsonElement element, string name)
-        {
-            if (element.ValueKind == JsonValueKind.Object)
-            {
-                foreach (var property in element.EnumerateObject())
-                {
-                    if (string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return property.Value;
-                    }
-                }
-            }
-
-            return default;
-        }
-
-        private static string Text(JsonElement element, string name)
-        {
-            var value = Property(element, name);
-            return value.ValueKind == JsonValueKind.String ? value.GetString() : null;
         }
 
         private class Grant

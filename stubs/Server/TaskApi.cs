@@ -906,7 +906,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
         }
 
         /// <summary>A property of a JSON object, its name matched in any case (as the app's JSON library does).</summary>
-        private static JsonElement Property(JsonElement element, string name)
+        internal static JsonElement Property(JsonElement element, string name)
         {
             if (element.ValueKind == JsonValueKind.Object)
             {
@@ -922,7 +922,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             return default;
         }
 
-        private static string Text(JsonElement element, string name)
+        internal static string Text(JsonElement element, string name)
         {
             var value = Property(element, name);
             return value.ValueKind switch

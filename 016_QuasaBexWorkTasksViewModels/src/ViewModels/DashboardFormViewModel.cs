@@ -41,6 +41,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
         private readonly IFillFormSyncHandler fillFormSyncHandler;
 
+        private readonly IWorkItemServiceProvider workItemServiceProvider;
+
         private readonly IRFIDReader rfidReader;
 
         private readonly IQRCodeScanner qrCodeScanner;
@@ -85,8 +87,9 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         /// <param name="rfidReader">The RFID reader.</param>
         /// <param name="qrCodeScanner">The QR code scanner.</param>
         /// <param name="geolocation">The geolocation reader.</param>
+        /// <param name="workItemServiceProvider">The work item service provider, which fetches attachments.</param>
         /// <exception cref="System.ArgumentNullException">Thrown when any parameter is null.</exception>
-        public DashboardFormViewModel(IDaoFactory daoFactory, ISecurityService securityService, ICacheProvider cacheProvider, ILogProvider logProvider, IOutboxSyncHandler outboxSyncHandler, IFillFormServiceProvider fillFormServiceProvider, IFillFormSyncHandler fillFormSyncHandler, IRFIDReader rfidReader, IQRCodeScanner qrCodeScanner, IGeolocation geolocation)
+        public DashboardFormViewModel(IDaoFactory daoFactory, ISecurityService securityService, ICacheProvider cacheProvider, ILogProvider logProvider, IOutboxSyncHandler outboxSyncHandler, IFillFormServiceProvider fillFormServiceProvider, IFillFormSyncHandler fillFormSyncHandler, IRFIDReader rfidReader, IQRCodeScanner qrCodeScanner, IGeolocation geolocation, IWorkItemServiceProvider workItemServiceProvider)
             : base(securityService, logProvider, cacheProvider, outboxSyncHandler)
         {
             if (daoFactory == null)
@@ -131,6 +134,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             this.rfidReader = rfidReader;
             this.qrCodeScanner = qrCodeScanner;
             this.geolocation = geolocation;
+            this.workItemServiceProvider = workItemServiceProvider;
             this.log = logProvider.GetLogger("DashboardFormViewModel");
         }
 
@@ -412,6 +416,41 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
 
             this.OnPropertyChanged("IsAttachmentUploaded");
+            this.ShowLoader = false;
+        }
+
+        /// <summary>
+        /// Makes an attachment of the form ready for the page to open through "data:attachment":
+        /// its name and data go to the security service, from the offline copy when offline
+        /// attachments are on, else from the server; a failure shows the attachment error.
+        /// </summary>
+        /// <param name="attachment">The attachment as JSON: Id, FileName, FilePath, StorageType, Settings.</param>
+        [BindableMember(BindingType.Command)]
+        public async void ViewAttachment(string attachment)
+        {
+            this.CancellationTokenSource = new CancellationTokenSource();
+            FormAttachmentData found = null;
+            try
+            {
+                FormAttachmentData formAttachmentData = JsonConvert.DeserializeObject<FormAttachmentData>(attachment);
+                if (this.IsOfflineAttachmentSupportEnabled)
+                {
+                    found = (await this.formAttachmentDao.GetAllAsyncWithFileName(formAttachmentData.FileName, "=", this.CancellationTokenSource.Token)).FirstOrDefault();
+                }
+                else
+                {
+                    WorkItemAttachmentResultData result = await this.workItemServiceProvider.GetAttachmentData(this.securityService.UserSessionConfigurationData(), formAttachmentData, this.CancellationTokenSource.Token);
+                    found = result == null ? null : result.WorkItemAttachmentData;
+                }
+            }
+            catch (Exception ex)
+            {
+                this.log.LogError(ex, "Error while fetching an attachment");
+            }
+
+            this.securityService.AttachmentFileName = found == null ? null : found.FileName;
+            this.securityService.AttachmentFileData = found == null ? null : found.FileData;
+            this.securityService.AttachmentViewError = found == null || string.IsNullOrEmpty(found.FileData);
             this.ShowLoader = false;
         }
 
@@ -747,11 +786,13 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
 
             // The form is handled: a draft leaves the drafts, a work item leaves the inbox when
-            // the work item list is shown again.
+            // the work item list is shown again, and the next submission is a new one.
             if (previousStatus == SubmissionStatus.Drafted)
             {
                 this.DraftCount -= 1;
             }
+
+            this.submission = null;
 
             if (this.workItem != null)
             {

@@ -738,6 +738,11 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 				{
 					OnStateChanged("QUEUE", "OnQueueListingDone", "DASHBOARDFORM");
 				}
+				else if (switchCaseSplit[0] == "DASHBOARDFORM")
+				{
+					// Another form from a form (a navigation link, the landing form): the form names itself as the origin.
+					OnStateChanged("DASHBOARDFORM", "OnDashboardFormDone", switchCaseSplit.Length > 1 ? switchCase : null);
+				}
 			}
 			catch (InvalidCastException)
 			{

@@ -835,14 +835,13 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         }
 
         /// <summary>
-        /// In demo mode the flag is toggled and saved locally with no server call. Any failure
-        /// returns false instead of throwing.
+        /// In demo mode there is no server call: the caller toggles and saves the flag once this
+        /// returns true. Any failure returns false instead of throwing.
         /// </summary>
         private async Task<bool> UpdateDemoWorkItemFlag(WorkItemData selectedWorkItem)
         {
             try
             {
-                selectedWorkItem.IsFlagged = !selectedWorkItem.IsFlagged;
                 await this.workItemDao.UpdateWorkItemFlagAsync(selectedWorkItem, CancellationToken.None);
                 return true;
             }
@@ -1102,8 +1101,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
                     // Older items are written to the store and the cache before they are appended
                     // in memory. This keeps a later LoadWorkItemFromCache consistent with what is
-                    // shown.
-                    await this.workItemDao.InsertAsync(olderWorkItemCollection, cancellationToken);
+                    // shown. InsertAsync replaces every stored row, so the shown items go with them.
+                    await this.workItemDao.InsertAsync(this.workItems.Concat(olderWorkItemCollection), cancellationToken);
 
                     await this.workItemSyncHandler.UpdateWorkItemsCache(cancellationToken);
                     string itemCounts = persistenceProvider.GetValue("WorkTasks_WorkItemsToSync");
