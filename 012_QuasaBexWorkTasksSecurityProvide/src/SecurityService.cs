@@ -982,8 +982,7 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
         /// <returns>true when drafts are on.</returns>
         public bool IsSaveAsDraftEnabled()
         {
-            string value = this.GetValue(SharedPreferencesKeys.IsSaveAsDraftEnabled);
-            return !string.IsNullOrEmpty(value) && value != bool.FalseString;
+            return this.GetSetting(SharedPreferencesKeys.IsSaveAsDraftEnabled);
         }
 
         /// <summary>
@@ -992,8 +991,7 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
         /// <returns>true when sent items are on.</returns>
         public bool IsSentItemsEnabled()
         {
-            string value = this.GetValue(SharedPreferencesKeys.IsSentItemsEnabled);
-            return string.IsNullOrEmpty(value) || value == bool.TrueString;
+            return this.GetSettingOnByDefault(SharedPreferencesKeys.IsSentItemsEnabled);
         }
 
         /// <summary>
@@ -1253,7 +1251,6 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
                 return null;
             }
 
-            string offlineSupport = this.GetValue(SharedPreferencesKeys.IsOfflineSupportEnabled);
             return new UserSession
             {
                 ServerPath = serverPath,
@@ -1280,7 +1277,7 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
                 LastSyncDateTime = ParseDateTime(this.GetValue(SharedPreferencesKeys.LastSyncTime)),
                 ProductVersion = this.GetValue(SharedPreferencesKeys.ProductVersion),
                 // As on the settings page: unset counts as on.
-                IsOfflineSupportEnabled = string.IsNullOrEmpty(offlineSupport) || offlineSupport == bool.TrueString,
+                IsOfflineSupportEnabled = this.GetSettingOnByDefault(SharedPreferencesKeys.IsOfflineSupportEnabled),
                 IsRefreshOnWorkItemSubmissionEnabled = this.GetFlag(SharedPreferencesKeys.IsRefreshOnWorkItemSubmissionEnabled),
                 AccessToken = this.GetValue(SharedPreferencesKeys.AccessToken),
                 IsMelnovoConnect = this.GetFlag(SharedPreferencesKeys.IsMelnovoConnect),
@@ -1601,6 +1598,15 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
         {
             string value = this.GetValue(key);
             return !string.IsNullOrEmpty(value) && value != bool.FalseString;
+        }
+
+        /// <summary>
+        /// Reads a setting that is on by default: unset or "True" is on, anything else off.
+        /// </summary>
+        private bool GetSettingOnByDefault(string key)
+        {
+            string value = this.GetValue(key);
+            return string.IsNullOrEmpty(value) || value == bool.TrueString;
         }
 
         private void SetFlag(string key, bool value)

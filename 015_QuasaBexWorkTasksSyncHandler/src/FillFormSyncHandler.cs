@@ -179,7 +179,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
 
             ReportMessage(callbackActionForUpdatingSyncMessage, "ModalDialog_Title_SyncingLookupMessage");
             await this.SyncLookupsAsync(configurationData, lookups, true, callbackActionForUpdatingSyncPercentage, cancellationToken);
-            await this.SyncGridsAsync(configurationData, grids, true, callbackActionForUpdatingSyncPercentage, cancellationToken);
+            await this.SyncGridsAsync(configurationData, grids, await this.formGridDao.GetAllAsync(cancellationToken), true, callbackActionForUpdatingSyncPercentage, cancellationToken);
 
             ReportMessage(callbackActionForUpdatingSyncMessage, "ModalDialog_Title_SyncingCustomFiles");
             var customFiles = new List<FormsCustomFileData>();
@@ -232,7 +232,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
             this.SetCached<IEnumerable<FillFormData>>(CacheKeys.FillForms, cachedForms.Where(cached => forms.All(form => form.Id != cached.Id)).Concat(forms).ToList());
 
             await this.SyncLookupsAsync(configurationData, FormLookupData.Distinct(forms.Where(form => form.LookupMetadata != null).SelectMany(form => form.LookupMetadata)).ToList(), false, null, cancellationToken);
-            await this.SyncGridsAsync(configurationData, DistinctGrids(forms.Where(form => form.DataGridMetadata != null).SelectMany(form => form.DataGridMetadata)), false, null, cancellationToken);
+            await this.SyncGridsAsync(configurationData, DistinctGrids(forms.Where(form => form.DataGridMetadata != null).SelectMany(form => form.DataGridMetadata)), await this.formGridDao.GetAllAsync(cancellationToken), false, null, cancellationToken);
         }
 
         /// <summary>
@@ -283,7 +283,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
             }
             finally
             {
-                this.DecreaseOutboxCount(submittedCount);
+                DecreaseOutboxCount(this.cacheProvider, submittedCount);
             }
         }
 
@@ -393,7 +393,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
             }
             finally
             {
-                this.DecreaseOutboxCount(submittedCount);
+                DecreaseOutboxCount(this.cacheProvider, submittedCount);
             }
         }
 
@@ -413,7 +413,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
             IList<FormGridData> storedGrids = await this.formGridDao.GetAllAsync(cancellationToken);
             FormGridData storedGrid = storedGrids.FirstOrDefault(grid => grid.Name == gridConfigurationName);
             var grids = new List<FormGridData> { new FormGridData { Name = gridConfigurationName, ExtendedInformationEnabled = storedGrid != null && storedGrid.ExtendedInformationEnabled } };
-            await this.SyncGridsAsync(this.securityService.UserSessionConfigurationData(), grids, false, null, cancellationToken);
+            await this.SyncGridsAsync(this.securityService.UserSessionConfigurationData(), grids, storedGrids, false, null, cancellationToken);
 
             IEnumerable<FormGridData> cachedGrids = this.cacheProvider.Get<string, IEnumerable<FormGridData>>(CacheKeys.FormGridData);
             return cachedGrids != null && cachedGrids.Any(grid => grid.Name == gridConfigurationName);
@@ -457,6 +457,22 @@ namespace QuasaBex.WorkTasks.SyncHandler
         {
             this.Dispose(true);
             GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Lowers the cached outbox count by the number of items sent; a count not cached stays
+        /// unset. Also used by the work item sync handler.
+        /// </summary>
+        /// <param name="cacheProvider">The cache holding the outbox count.</param>
+        /// <param name="submittedCount">The number of items sent.</param>
+        internal static void DecreaseOutboxCount(ICacheProvider cacheProvider, int submittedCount)
+        {
+            int outboxCount;
+            if (submittedCount > 0 && int.TryParse(cacheProvider.Get<string, string>(CacheKeys.OutboxCount), NumberStyles.Integer, CultureInfo.InvariantCulture, out outboxCount))
+            {
+                cacheProvider.Remove<string>(CacheKeys.OutboxCount);
+                cacheProvider.Add<string, string>(CacheKeys.OutboxCount, Math.Max(0, outboxCount - submittedCount).ToString(CultureInfo.InvariantCulture));
+            }
         }
 
         /// <summary>
@@ -578,11 +594,11 @@ namespace QuasaBex.WorkTasks.SyncHandler
         }
 
         /// <summary>
-        /// Syncs grids the way <see cref="SyncLookupsAsync"/> syncs lookups.
+        /// Syncs grids the way <see cref="SyncLookupsAsync"/> syncs lookups; storedGrids are the
+        /// grids read from the database by the caller.
         /// </summary>
-        private async Task SyncGridsAsync(ConfigurationData configurationData, List<FormGridData> grids, bool removeOthers, Action callbackActionForUpdatingSyncPercentage, CancellationToken cancellationToken)
+        private async Task SyncGridsAsync(ConfigurationData configurationData, List<FormGridData> grids, IList<FormGridData> storedGrids, bool removeOthers, Action callbackActionForUpdatingSyncPercentage, CancellationToken cancellationToken)
         {
-            IList<FormGridData> storedGrids = await this.formGridDao.GetAllAsync(cancellationToken);
             var removedIds = new List<Guid>();
             var newGrids = new List<FormGridData>();
             foreach (FormGridData grid in grids)
@@ -635,21 +651,6 @@ namespace QuasaBex.WorkTasks.SyncHandler
             if (null != value)
             {
                 this.cacheProvider.Add<string, T>(key, value);
-            }
-        }
-
-        /// <summary>
-        /// Lowers the cached outbox count by the number of items sent; a count not cached stays
-        /// unset.
-        /// </summary>
-        /// <param name="submittedCount">The number of items sent.</param>
-        private void DecreaseOutboxCount(int submittedCount)
-        {
-            int outboxCount;
-            if (submittedCount > 0 && int.TryParse(this.cacheProvider.Get<string, string>(CacheKeys.OutboxCount), NumberStyles.Integer, CultureInfo.InvariantCulture, out outboxCount))
-            {
-                this.cacheProvider.Remove<string>(CacheKeys.OutboxCount);
-                this.cacheProvider.Add<string, string>(CacheKeys.OutboxCount, Math.Max(0, outboxCount - submittedCount).ToString(CultureInfo.InvariantCulture));
             }
         }
 

@@ -2,7 +2,6 @@ namespace QuasaBex.WorkTasks.SyncHandler
 {
     using System;
     using System.Collections.Generic;
-    using System.Globalization;
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
@@ -224,7 +223,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
             {
                 if (submittedCount > 0)
                 {
-                    this.DecreaseOutboxCount(submittedCount);
+                    FillFormSyncHandler.DecreaseOutboxCount(this.cacheProvider, submittedCount);
                     await this.UpdateWorkItemsCache(CancellationToken.None);
                 }
             }
@@ -326,21 +325,6 @@ namespace QuasaBex.WorkTasks.SyncHandler
         {
             this.Dispose(true);
             GC.SuppressFinalize(this);
-        }
-
-        /// <summary>
-        /// Lowers the cached outbox count by the number of items sent; a count not cached stays
-        /// unset.
-        /// </summary>
-        /// <param name="submittedCount">The number of items sent.</param>
-        private void DecreaseOutboxCount(int submittedCount)
-        {
-            int outboxCount;
-            if (int.TryParse(this.cacheProvider.Get<string, string>(CacheKeys.OutboxCount), NumberStyles.Integer, CultureInfo.InvariantCulture, out outboxCount))
-            {
-                this.cacheProvider.Remove<string>(CacheKeys.OutboxCount);
-                this.cacheProvider.Add<string, string>(CacheKeys.OutboxCount, Math.Max(0, outboxCount - submittedCount).ToString(CultureInfo.InvariantCulture));
-            }
         }
 
         /// <summary>
