@@ -2,12 +2,12 @@ namespace QuasaBex.WorkTasks.Droid
 {
     using System;
     using System.Globalization;
-    using System.Reflection;
     using System.Threading.Tasks;
     using Android.Webkit;
     using Java.Interop;
     using QuasaBex.WorkTasks.BindingDataTypes;
     using QuasaBex.WorkTasks.Framework.Interfaces;
+    using QuasaBex.WorkTasks.ViewModels;
 
     /// <summary>
     /// Joins the state manager and the page: page script reaches it as the global
@@ -157,7 +157,7 @@ namespace QuasaBex.WorkTasks.Droid
             }
             else
             {
-                this.RunInPage(string.Format(CultureInfo.InvariantCulture, "window.onStateChanged({0})", Navigator.Quote(state)));
+                this.RunStateChangedInPage(state);
             }
         }
 
@@ -207,7 +207,7 @@ namespace QuasaBex.WorkTasks.Droid
                 previous.Dispose();
             }
 
-            this.RunInPage(string.Format(CultureInfo.InvariantCulture, "window.onStateChanged({0})", Navigator.Quote(state)));
+            this.RunStateChangedInPage(state);
         }
 
         /// <summary>
@@ -248,10 +248,10 @@ namespace QuasaBex.WorkTasks.Droid
                 proxy = this.currentProxy;
             }
 
-            MethodInfo done = proxy?.BindingTarget.GetType().GetMethod("Done", Type.EmptyTypes);
-            if (done != null)
+            ViewModelBase viewModel = proxy?.BindingTarget as ViewModelBase;
+            if (viewModel != null)
             {
-                Task.Run(() => done.Invoke(proxy.BindingTarget, null));
+                Task.Run(() => viewModel.Done());
             }
         }
 
@@ -301,6 +301,15 @@ namespace QuasaBex.WorkTasks.Droid
                     view.EvaluateJavascript(script, null);
                 }
             });
+        }
+
+        /// <summary>
+        /// Tells the page that the current state changed.
+        /// </summary>
+        /// <param name="state">The state name.</param>
+        private void RunStateChangedInPage(string state)
+        {
+            this.RunInPage(string.Format(CultureInfo.InvariantCulture, "window.onStateChanged({0})", Navigator.Quote(state)));
         }
 
         /// <summary>

@@ -70,6 +70,28 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         /// </summary>
         private FormSubmissionData submission;
 
+        /// <summary>
+        /// Gets the state that opened the form (the first part of the context), or null.
+        /// </summary>
+        private string Origin
+        {
+            get
+            {
+                return this.contextParts.Length > 0 ? this.contextParts[0] : null;
+            }
+        }
+
+        /// <summary>
+        /// Gets the status of the submission this form edits; a new one counts as submitted.
+        /// </summary>
+        private SubmissionStatus StoredStatus
+        {
+            get
+            {
+                return this.submission == null ? SubmissionStatus.Submitted : this.submission.IsSubmitted;
+            }
+        }
+
         #endregion
 
         #region Constructor
@@ -284,7 +306,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         [BindableMember(BindingType.Command)]
         public override void Done()
         {
-            this.OnStateCompleted(this.contextParts.Length > 0 ? this.contextParts[0] : null);
+            this.OnStateCompleted(this.Origin);
         }
 
         #endregion
@@ -343,7 +365,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 if (this.form != null && this.SaveAsDraftEnabled)
                 {
-                    SubmissionStatus previousStatus = this.submission == null ? SubmissionStatus.Submitted : this.submission.IsSubmitted;
+                    SubmissionStatus previousStatus = this.StoredStatus;
                     await this.StoreSubmissionAsync(this.CreateSubmission(instanceXml, SubmissionStatus.Drafted));
                     if (previousStatus != SubmissionStatus.Drafted)
                     {
@@ -380,13 +402,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             try
             {
                 formAttachmentData = JsonConvert.DeserializeObject<FormAttachmentData>(attachment);
-                if (!this.IsDemoMode)
+                if (this.ShouldSend())
                 {
-                    if (!this.IsConnected)
-                    {
-                        throw new WorkTasksException(0);
-                    }
-
                     this.IsAttachmentUploaded = await this.fillFormServiceProvider.SubmitFormAttachmentData(this.securityService.UserSessionConfigurationData(), formAttachmentData, this.CancellationTokenSource.Token);
                 }
                 else
@@ -474,13 +491,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 }
 
                 string result = string.Empty;
-                if (!this.IsDemoMode)
+                if (this.ShouldSend())
                 {
-                    if (!this.IsConnected)
-                    {
-                        throw new WorkTasksException(0);
-                    }
-
                     result = await this.fillFormServiceProvider.SubmitFormInvokeWorkflowData(this.securityService.UserSessionConfigurationData(), formInvokeWorkflowData, this.CancellationTokenSource.Token);
                 }
 
@@ -578,11 +590,31 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         #region Private Methods
 
         /// <summary>
+        /// Tells whether a request goes to the server: not in demo mode; offline it throws
+        /// WorkTasksException with error code 0, which queues the request in the outbox.
+        /// </summary>
+        /// <returns>True when the request is to be sent.</returns>
+        private bool ShouldSend()
+        {
+            if (this.IsDemoMode)
+            {
+                return false;
+            }
+
+            if (!this.IsConnected)
+            {
+                throw new WorkTasksException(0);
+            }
+
+            return true;
+        }
+
+        /// <summary>
         /// Finds the form, its data and the submission it edits from the context.
         /// </summary>
         private async Task LoadFormAsync()
         {
-            string origin = this.contextParts.Length > 0 ? this.contextParts[0] : null;
+            string origin = this.Origin;
             Guid id = Guid.Empty;
             if (this.contextParts.Length > 1)
             {
@@ -712,18 +744,13 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
 
             this.log.LogInformation("Submitting form '{0}'", this.form.Title);
-            SubmissionStatus previousStatus = this.submission == null ? SubmissionStatus.Submitted : this.submission.IsSubmitted;
+            SubmissionStatus previousStatus = this.StoredStatus;
             FormSubmissionData formSubmissionData = this.CreateSubmission(instanceXml, SubmissionStatus.Submitted);
             try
             {
                 string result = string.Empty;
-                if (!this.IsDemoMode)
+                if (this.ShouldSend())
                 {
-                    if (!this.IsConnected)
-                    {
-                        throw new WorkTasksException(0);
-                    }
-
                     result = await this.fillFormServiceProvider.SubmitFillForm(this.securityService.UserSessionConfigurationData(), formSubmissionData, cancellationToken);
                 }
 

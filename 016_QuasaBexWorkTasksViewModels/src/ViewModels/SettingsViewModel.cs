@@ -676,7 +676,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         public async void DeleteAllSentItems()
         {
             var toDelete = await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Submitted, CancellationToken.None);
-            // Only submissions with Sent status are removed; a null or empty result skips the
+            // Only submissions with Submitted status are removed; a null or empty result skips the
             // delete call.
             if (toDelete != null && toDelete.Any())
             {

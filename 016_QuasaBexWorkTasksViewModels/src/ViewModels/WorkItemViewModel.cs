@@ -797,7 +797,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 }
                 else
                 {
-                    this.UpdateFlagSuccess = await UpdateDemoWorkItemFlag(selectedWorkItem);
+                    // Demo mode has no server call: the flag is toggled and saved below.
+                    this.UpdateFlagSuccess = true;
                 }
 
                 if (this.UpdateFlagSuccess)
@@ -831,24 +832,6 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 this.ErrorMessage = Utility.GetErrorMessageForCode(100);
                 this.log.LogError(ex, "Error while updating flag for work item with Id '{0}'", new object[] { workItemId });
-            }
-        }
-
-        /// <summary>
-        /// In demo mode there is no server call: the caller toggles and saves the flag once this
-        /// returns true. Any failure returns false instead of throwing.
-        /// </summary>
-        private async Task<bool> UpdateDemoWorkItemFlag(WorkItemData selectedWorkItem)
-        {
-            try
-            {
-                await this.workItemDao.UpdateWorkItemFlagAsync(selectedWorkItem, CancellationToken.None);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                this.log.LogError(ex, "Error while updating flag for work item with id '{0};", selectedWorkItem.Id);
-                return false;
             }
         }
 
