@@ -8,7 +8,6 @@ using QuasaBex.WorkTasks.Dal.Dao;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
 using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
-using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.SQLite;
 using QuasaBex.WorkTasks.SQLite;
@@ -323,44 +322,6 @@ namespace QuasaBex.WorkTasks.Tests
             public string ReadFarmKey() => throw new NotSupportedException();
 
             public void WriteEncryptedFarmKey(string farmCode) => throw new NotSupportedException();
-        }
-
-        /// <summary>
-        /// Keeps the error messages the SQLite wrappers log.
-        /// </summary>
-        private sealed class TestLog : ILogProvider, ILog
-        {
-            public List<string> Errors { get; } = new List<string>();
-
-            public ILog GetLogger(string logSource) => this;
-
-            public ILog GetLogger() => this;
-
-            public void LogError(Exception ex, string messageFormat, params object[] args) => this.Errors.Add(messageFormat);
-
-            public void LogError(string messageFormat, params object[] args) => this.Errors.Add(messageFormat);
-
-            public void LogWarning(Exception ex, string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogInformation(string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogSyncTime(string messageFormat, params object[] args)
-            {
-            }
-
-            public void ResetLogLevel()
-            {
-            }
-
-            public Task<bool> PurgeOldLogs(int maximumNumberOfLogs) => Task.FromResult(true);
-
-            public void Dispose()
-            {
-            }
         }
     }
 }

@@ -108,17 +108,5 @@ namespace QuasaBex.WorkTasks.Tests
                 Thread.Sleep(50);
             }
         }
-
-        /// <summary>
-        /// Raises tags as the main activity does for each NFC intent.
-        /// </summary>
-        private sealed class TagSource : INotifyResponseReceived
-        {
-            public event EventHandler<RFIDResponseEventArgs> OnResponseReceived;
-
-            public bool Listening => this.OnResponseReceived != null;
-
-            public void Raise(RFIDResponseEventArgs args) => this.OnResponseReceived?.Invoke(this, args);
-        }
     }
 }

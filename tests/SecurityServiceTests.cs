@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using QuasaBex.WorkTasks.CacheProvider;
@@ -11,7 +10,6 @@ using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
 using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
-using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.SecurityProvider.Droid;
 using QuasaBex.WorkTasks.ServiceProvider;
@@ -119,11 +117,7 @@ namespace QuasaBex.WorkTasks.Tests
             var signInPage = configuration.RepositoryList.Single().ProviderList.Single(provider => provider.InstanceName == "SSO").RedirectUrl;
 
             // The sign-in page sends the browser back with a code, which the web view hands over.
-            string redirect;
-            using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                redirect = (await browser.GetAsync(signInPage + "&user=alice&password=alice123")).Headers.Location.ToString();
-            }
+            string redirect = (await ServerFixture.SignInPageAsync(signInPage, "alice", "alice123")).Headers.Location.ToString();
 
             var signedIn = 0;
             service.LogOntoMelnovoConnectAndAim += (sender, args) => signedIn++;
@@ -199,7 +193,7 @@ namespace QuasaBex.WorkTasks.Tests
 
         public CacheProvider.CacheProvider Cache { get; } = new CacheProvider.CacheProvider();
 
-        public QuietLog Log { get; } = new QuietLog();
+        public TestLog Log { get; } = new TestLog();
 
         public SQLiteConnectionProvider Connection { get; }
 
@@ -334,43 +328,6 @@ namespace QuasaBex.WorkTasks.Tests
         internal sealed class TestApp : IAppInfoProvider
         {
             public string AppVersion => "1.0";
-        }
-
-        internal sealed class QuietLog : ILogProvider, ILog
-        {
-            public ILog GetLogger(string logSource) => this;
-
-            public ILog GetLogger() => this;
-
-            public void ResetLogLevel()
-            {
-            }
-
-            public Task<bool> PurgeOldLogs(int maximumNumberOfLogs) => Task.FromResult(true);
-
-            public void LogError(Exception ex, string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogError(string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogWarning(Exception ex, string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogInformation(string messageFormat, params object[] args)
-            {
-            }
-
-            public void LogSyncTime(string messageFormat, params object[] args)
-            {
-            }
-
-            public void Dispose()
-            {
-            }
         }
     }
 }

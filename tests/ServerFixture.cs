@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using QuasaBex.WorkTasks.Stubs.Server;
 
@@ -32,6 +36,41 @@ namespace QuasaBex.WorkTasks.Tests
         /// the API paths).
         /// </summary>
         public string Repository => "Default";
+
+        /// <summary>
+        /// Returns the address of a loopback port nobody listens on.
+        /// </summary>
+        internal static string ClosedPortUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "http://127.0.0.1:" + port;
+        }
+
+        /// <summary>
+        /// Signs in on the identity server's page as the browser does, without following the
+        /// redirect, and returns the page's answer.
+        /// </summary>
+        internal static async Task<HttpResponseMessage> SignInPageAsync(string signInUrl, string userName, string password)
+        {
+            using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                return await browser.GetAsync(signInUrl + "&user=" + userName + "&password=" + password);
+            }
+        }
+
+        /// <summary>
+        /// Returns what the server logged of the calls it was given (/log).
+        /// </summary>
+        internal async Task<string> LogAsync()
+        {
+            using (var client = new HttpClient())
+            {
+                return await client.GetStringAsync(this.BaseUrl + "/log");
+            }
+        }
 
         public void Dispose()
         {

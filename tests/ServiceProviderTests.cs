@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -9,7 +8,6 @@ using System.Threading.Tasks;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
 using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
-using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.SecurityProvider.Droid;
 using QuasaBex.WorkTasks.ServiceProvider;
 using Xunit;
@@ -42,16 +40,16 @@ namespace QuasaBex.WorkTasks.Tests
         [Fact]
         public async Task ServerAnswersPingAndRepositoryListWhileAClosedPortDoesNotAndASilentOneTimesOut()
         {
-            var connectivity = new ConnectivityInfoProvider(this.cryptography, new SecurityTestEnvironment.QuietLog());
+            var connectivity = new ConnectivityInfoProvider(this.cryptography, new TestLog());
             Assert.True(await connectivity.GetConnectivityStatusToServer(this.Configuration(), CancellationToken.None));
-            Assert.False(await connectivity.GetConnectivityStatusToServer(this.Configuration(ClosedPortUrl()), CancellationToken.None));
+            Assert.False(await connectivity.GetConnectivityStatusToServer(this.Configuration(ServerFixture.ClosedPortUrl()), CancellationToken.None));
 
             var repositories = new RepositoryServiceProvider(this.persistence);
             var repository = repositories.GetRepositoryListAsync(this.Configuration()).Single();
             Assert.Equal(this.server.Repository, repository.InstanceName);
             Assert.Contains(repository.ProviderList, p => p.RedirectUrl.StartsWith(this.server.BaseUrl + "/identity/authorize?", StringComparison.Ordinal));
             Assert.Equal("7.2.0", this.persistence.GetValue("WorkTasks_ProductVersion"));
-            Assert.Equal(130, Assert.Throws<WorkTasksException>(() => repositories.GetRepositoryListAsync(this.Configuration(ClosedPortUrl()))).ErrorCode);
+            Assert.Equal(130, Assert.Throws<WorkTasksException>(() => repositories.GetRepositoryListAsync(this.Configuration(ServerFixture.ClosedPortUrl()))).ErrorCode);
 
             // The stored timeout (seconds) ends a call to a server that never answers.
             var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -219,19 +217,7 @@ namespace QuasaBex.WorkTasks.Tests
 
             Assert.StartsWith("SharedAccessSignature ", (await handler.RenewToken(this.server.BaseUrl, request, CancellationToken.None)).AccessToken);
             Assert.Equal(ServiceProviderErrorConstants.ServiceNotAvailable, (await Assert.ThrowsAsync<WorkTasksException>(() => handler.RenewToken(this.server.BaseUrl, request, CancellationToken.None))).ErrorCode);
-            Assert.Equal(ServiceProviderErrorConstants.ServiceNotAvailable, (await Assert.ThrowsAsync<WorkTasksException>(() => handler.RenewToken(ClosedPortUrl(), request, CancellationToken.None))).ErrorCode);
-        }
-
-        /// <summary>
-        /// Returns the address of a loopback port nobody listens on.
-        /// </summary>
-        private static string ClosedPortUrl()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return "http://127.0.0.1:" + port;
+            Assert.Equal(ServiceProviderErrorConstants.ServiceNotAvailable, (await Assert.ThrowsAsync<WorkTasksException>(() => handler.RenewToken(ServerFixture.ClosedPortUrl(), request, CancellationToken.None))).ErrorCode);
         }
 
         private ConfigurationData Configuration(string serverPath = null)
@@ -260,13 +246,10 @@ namespace QuasaBex.WorkTasks.Tests
         /// </summary>
         private async Task<string> SignInAsync(ConfigurationData configuration, string userName, string password)
         {
-            using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                var query = "client_id=" + configuration.ClientId + "&redirect_uri=" + Uri.EscapeDataString(configuration.ApplicationRedirectionPath) + "&user=" + userName + "&password=" + password;
-                var response = await browser.GetAsync(configuration.IdentityServerUrl + "/authorize?" + query);
-                Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-                return Uri.UnescapeDataString(response.Headers.Location.Query.Split("code=")[1].Split('&')[0]);
-            }
+            var query = "client_id=" + configuration.ClientId + "&redirect_uri=" + Uri.EscapeDataString(configuration.ApplicationRedirectionPath);
+            var response = await ServerFixture.SignInPageAsync(configuration.IdentityServerUrl + "/authorize?" + query, userName, password);
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            return Uri.UnescapeDataString(response.Headers.Location.Query.Split("code=")[1].Split('&')[0]);
         }
     }
 }

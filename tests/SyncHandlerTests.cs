@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using QuasaBex.WorkTasks.Dal.Dao;
@@ -121,12 +120,9 @@ namespace QuasaBex.WorkTasks.Tests
             var sent = await ((FormSubmissionDao)this.environment.Daos.CreateDao<FormSubmissionData>()).GetAllAsyncWithSubmissionStatus(SubmissionStatus.Submitted, None);
             Assert.Equal("<Leave><Days>2</Days></Leave>", sent.Single().InstanceXml);
 
-            using (var client = new HttpClient())
-            {
-                var serverLog = await client.GetStringAsync(this.environment.Server.BaseUrl + "/log");
-                Assert.Contains(Announcement.ToString(), serverLog);
-                Assert.Contains("<Leave><Days>2</Days></Leave>", serverLog);
-            }
+            var serverLog = await this.environment.Server.LogAsync();
+            Assert.Contains(Announcement.ToString(), serverLog);
+            Assert.Contains("<Leave><Days>2</Days></Leave>", serverLog);
         }
 
         [Fact]

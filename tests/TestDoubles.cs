@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
+using QuasaBex.WorkTasks.Interfaces.Forms;
+using QuasaBex.WorkTasks.Interfaces.Log;
 
 namespace QuasaBex.WorkTasks.Tests
 {
@@ -29,5 +34,55 @@ namespace QuasaBex.WorkTasks.Tests
         public void Dispose()
         {
         }
+    }
+
+    /// <summary>
+    /// A logger that writes nowhere and keeps the error messages it is given.
+    /// </summary>
+    internal sealed class TestLog : ILogProvider, ILog
+    {
+        public List<string> Errors { get; } = new List<string>();
+
+        public ILog GetLogger(string logSource) => this;
+
+        public ILog GetLogger() => this;
+
+        public void LogError(Exception ex, string messageFormat, params object[] args) => this.Errors.Add(messageFormat);
+
+        public void LogError(string messageFormat, params object[] args) => this.Errors.Add(messageFormat);
+
+        public void LogWarning(Exception ex, string messageFormat, params object[] args)
+        {
+        }
+
+        public void LogInformation(string messageFormat, params object[] args)
+        {
+        }
+
+        public void LogSyncTime(string messageFormat, params object[] args)
+        {
+        }
+
+        public void ResetLogLevel()
+        {
+        }
+
+        public Task<bool> PurgeOldLogs(int maximumNumberOfLogs) => Task.FromResult(true);
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// Raises tags as the main activity does for each NFC intent.
+    /// </summary>
+    internal sealed class TagSource : INotifyResponseReceived
+    {
+        public event EventHandler<RFIDResponseEventArgs> OnResponseReceived;
+
+        public bool Listening => this.OnResponseReceived != null;
+
+        public void Raise(RFIDResponseEventArgs args) => this.OnResponseReceived?.Invoke(this, args);
     }
 }

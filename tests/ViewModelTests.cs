@@ -2,9 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Android;
@@ -53,7 +50,7 @@ namespace QuasaBex.WorkTasks.Tests
         {
             var configuration = await this.StartAtConfigurationAsync();
 
-            configuration.ServerPath = ClosedPortUrl();
+            configuration.ServerPath = ServerFixture.ClosedPortUrl();
             configuration.LoadRepositories();
             await Until(() => configuration.ErrorMessage != null);
             Assert.Equal(Utility.GetErrorMessageForCode(130), configuration.ErrorMessage);
@@ -119,12 +116,8 @@ namespace QuasaBex.WorkTasks.Tests
 
             // The sign-in page in the WebView ends on the redirect carrying the code, which the web
             // view client hands to the security service.
-            string redirect;
-            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                var response = await client.GetAsync(configuration.SingleSignInUrl + "&user=alice&password=alice123");
-                redirect = response.Headers.Location.ToString();
-            }
+            var response = await ServerFixture.SignInPageAsync(configuration.SingleSignInUrl, "alice", "alice123");
+            string redirect = response.Headers.Location.ToString();
 
             Assert.StartsWith("https://www.worktasksprodummy.com/?code=", redirect, StringComparison.Ordinal);
             App.Current.SecurityService.TemporarySingleSignInUrl = redirect;
@@ -170,7 +163,7 @@ namespace QuasaBex.WorkTasks.Tests
             form.SubmitForm("<claim>1</claim>");
             await Until(() => form.FormSubmissionMessage != null);
             Assert.Equal("Expense claim submitted successfully.", form.FormSubmissionMessage);
-            Assert.Contains("<claim>1</claim>", await this.ServerLogAsync());
+            Assert.Contains("<claim>1</claim>", await this.server.LogAsync());
 
             // Offline: no connectivity checks, the server counts as unreachable.
             App.Current.SecurityService.ClearTimerForConnectivity();
@@ -178,7 +171,7 @@ namespace QuasaBex.WorkTasks.Tests
             form.SubmitForm("<claim>2</claim>");
             await Until(() => form.FormSubmissionMessage.StartsWith("Expense claim saved to outbox", StringComparison.Ordinal));
             Assert.Equal(1, form.OutboxCount);
-            Assert.DoesNotContain("<claim>2</claim>", await this.ServerLogAsync());
+            Assert.DoesNotContain("<claim>2</claim>", await this.server.LogAsync());
 
             // The next form from the same screen is a submission of its own.
             form.SubmitForm("<claim>3</claim>");
@@ -309,14 +302,14 @@ namespace QuasaBex.WorkTasks.Tests
             form.InvokeWorkflow("{\"buttonText\":\"Escalate\",\"instanceXml\":\"<claim>5</claim>\"}");
             await Until(() => form.FormSubmissionMessage != null);
             Assert.Equal("Workflow 'ExpenseClaim' started.", form.FormSubmissionMessage);
-            string log = await this.ServerLogAsync();
+            string log = await this.server.LogAsync();
             Assert.Contains("receipt.txt", log);
             Assert.Contains("<claim>5</claim>", log);
 
             var tags = new TagSource();
             App.Current.RFIDReader.MainActivity = tags;
             form.ScanRFIDTag();
-            tags.Read("ASSET-0042");
+            tags.Raise(new RFIDResponseEventArgs(RFIDResponseEventType.TagFound, "ASSET-0042"));
             await Until(() => form.RFIDTag != null);
             Assert.Equal("ASSET-0042", form.RFIDTag);
 
@@ -386,15 +379,6 @@ namespace QuasaBex.WorkTasks.Tests
             }
         }
 
-        private static string ClosedPortUrl()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return "http://127.0.0.1:" + port;
-        }
-
         /// <summary>
         /// Starts the app at MAIN as the page does, and accepts the EULA of a first start.
         /// </summary>
@@ -440,25 +424,7 @@ namespace QuasaBex.WorkTasks.Tests
             return form;
         }
 
-        private async Task<string> ServerLogAsync()
-        {
-            using (var client = new HttpClient())
-            {
-                return await client.GetStringAsync(this.server.BaseUrl + "/log");
-            }
-        }
-
         #endregion
-
-        /// <summary>
-        /// Stands in for the main activity's NFC tag reading.
-        /// </summary>
-        private sealed class TagSource : INotifyResponseReceived
-        {
-            public event EventHandler<RFIDResponseEventArgs> OnResponseReceived;
-
-            public void Read(string text) => this.OnResponseReceived?.Invoke(this, new RFIDResponseEventArgs(RFIDResponseEventType.TagFound, text));
-        }
 
         /// <summary>
         /// Stands in for the page: records the screen the state manager shows.

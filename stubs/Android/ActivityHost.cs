@@ -212,7 +212,7 @@ namespace Android.App
                         }
                     }
 
-                    results = permissions.Select(p => !Granted.TryGetValue(p, out bool granted) || granted ? Permission.Granted : Permission.Denied).ToArray();
+                    results = permissions.Select(p => IsPermissionGranted(p) ? Permission.Granted : Permission.Denied).ToArray();
                 }
 
                 if (!activity.IsDestroyed)

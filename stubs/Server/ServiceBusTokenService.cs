@@ -33,7 +33,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
         public Dictionary<string, string> Issue(RepositoryModel repository, string userName)
         {
             var bus = repository.ServiceBus;
-            var refreshToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+            var refreshToken = NewRefreshToken();
             var accessToken = CreateSignature(bus.ServiceBusName, bus.Listener, bus.KeyName, bus.IssuerKey, bus.TokenLifetime);
             this.grants[refreshToken] = new Grant { Repository = repository.Name, UserName = userName, ClientId = bus.ClientId, ClientSecret = bus.ClientSecret, AccessToken = accessToken };
             return TokenData(bus.ClientId, bus.ClientSecret, accessToken, refreshToken);
@@ -69,7 +69,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
 
                 // The refresh token is used up and replaced by a new one.
                 this.grants.Remove(refreshToken);
-                var newRefreshToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+                var newRefreshToken = NewRefreshToken();
                 grant.AccessToken = accessToken;
                 this.grants[newRefreshToken] = grant;
                 this.state.Record("servicebustoken", grant.Repository, grant.UserName, new { keyName, expiresInSeconds = bus.TokenLifetime });
@@ -85,6 +85,12 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key ?? string.Empty));
             var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(resource + "\n" + expiry)));
             return $"SharedAccessSignature sr={resource}&sig={WebUtility.UrlEncode(signature)}&se={expiry}&skn={keyName}";
+        }
+
+        /// <summary>A new refresh token: 24 random bytes in lower-case hex.</summary>
+        private static string NewRefreshToken()
+        {
+            return Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
         }
 
         private static Dictionary<string, string> TokenData(string clientId, string clientSecret, string accessToken, string refreshToken)

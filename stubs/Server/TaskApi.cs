@@ -143,7 +143,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             var registration = ReadBody(call.Body);
             if (registration.ValueKind != JsonValueKind.Object)
             {
-                return this.Envelope(call, RequestDataNullOrEmpty);
+                return this.Envelope(RequestDataNullOrEmpty);
             }
 
             var userName = Text(registration, "UserName");
@@ -203,31 +203,28 @@ namespace QuasaBex.WorkTasks.Stubs.Server
 
             this.state.Record("logon", call.Repository.Name, user.Name, new { deviceId, deviceName = Text(registration, "DeviceName"), provider = provider.Name, sessionToken = session.Token });
             var bus = call.Repository.ServiceBus;
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["productName"] = this.state.Data.ProductName,
-                ["badgeCount"] = this.Inbox(call.Repository, user).Count(),
-                ["userRights"] = user.Rights,
-                ["sessionToken"] = session.Token,
-                ["deviceSubscriptionId"] = subscriptionId,
-                ["FarmId"] = user.FarmId,
-                ["serviceBusMetadata"] = new Dictionary<string, string>
+            return this.Envelope(
+                RequestSuccess,
+                ("productName", this.state.Data.ProductName),
+                ("badgeCount", this.Inbox(call.Repository, user).Count()),
+                ("userRights", user.Rights),
+                ("sessionToken", session.Token),
+                ("deviceSubscriptionId", subscriptionId),
+                ("FarmId", user.FarmId),
+                ("serviceBusMetadata", new Dictionary<string, string>
                 {
                     ["serviceBusName"] = bus.ServiceBusName,
                     ["issuer"] = bus.Issuer,
                     ["issuerKey"] = bus.IssuerKey,
                     ["listener"] = bus.Listener,
-                },
-                ["refreshTokenMetadata"] = this.serviceBus.Issue(call.Repository, user.Name),
-                ["autoLogOffDuration"] = user.AutoLogOffDuration,
-                ["offlineSupport"] = user.OfflineSupport,
-                ["IsRefreshOnWorkItemSubmissionEnabled"] = user.RefreshOnWorkItemSubmission,
-                ["timeout"] = user.Timeout,
-                ["userName"] = user.Name,
-                ["accessToken"] = this.identity.CreateAccessToken(call.Http.Request, user, "worktasks-server"),
-            });
+                }),
+                ("refreshTokenMetadata", this.serviceBus.Issue(call.Repository, user.Name)),
+                ("autoLogOffDuration", user.AutoLogOffDuration),
+                ("offlineSupport", user.OfflineSupport),
+                ("IsRefreshOnWorkItemSubmissionEnabled", user.RefreshOnWorkItemSubmission),
+                ("timeout", user.Timeout),
+                ("userName", user.Name),
+                ("accessToken", this.identity.CreateAccessToken(call.Http.Request, user, "worktasks-server")));
         }
 
         /// <summary>#7: ends the session.</summary>
@@ -235,7 +232,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
         {
             this.state.Sessions.Remove(call.Session.Token);
             this.state.Record("logoff", call.Repository.Name, call.User.Name, new { sessionToken = call.Session.Token });
-            return this.Envelope(call, RequestSuccess);
+            return this.Envelope(RequestSuccess);
         }
 
         /// <summary>#8: ends every session of the device and forgets its subscription.</summary>
@@ -252,7 +249,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             }
 
             this.state.Record("clear", call.Repository.Name, call.User.Name, new { deviceId = call.Session.DeviceId });
-            return this.Envelope(call, RequestSuccess);
+            return this.Envelope(RequestSuccess);
         }
 
         /// <summary>#9: keeps the user's notification sound (body: a JSON string).</summary>
@@ -262,12 +259,12 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             var sound = body.ValueKind == JsonValueKind.String ? body.GetString() : call.Body?.Trim();
             if (string.IsNullOrEmpty(sound))
             {
-                return this.Envelope(call, RequestDataNullOrEmpty);
+                return this.Envelope(RequestDataNullOrEmpty);
             }
 
             call.User.NotificationSound = sound;
             this.state.Record("notificationsound", call.Repository.Name, call.User.Name, new { sound });
-            return this.Envelope(call, RequestSuccess);
+            return this.Envelope(RequestSuccess);
         }
 
         #endregion
@@ -287,11 +284,11 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             var item = this.FindInboxItem(call, call.Values["id"], call.Values["workflow"]);
             if (item == null || !bool.TryParse(call.Values["value"], out var flagged))
             {
-                return this.Envelope(call, item == null ? CannotActOnWorkItem : RequestDataNullOrEmpty);
+                return this.Envelope(item == null ? CannotActOnWorkItem : RequestDataNullOrEmpty);
             }
 
             item.IsFlagged = flagged;
-            return this.Json(new Dictionary<string, object> { ["statusCode"] = RequestSuccess, ["productVersion"] = this.state.Data.ProductVersion, ["result"] = true });
+            return this.Envelope(RequestSuccess, ("result", true));
         }
 
         /// <summary>#12: records the action (approve, reject, dismiss...) and takes the item out of the inbox.</summary>
@@ -300,19 +297,19 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             var submission = ReadBody(call.Body);
             if (submission.ValueKind != JsonValueKind.Object)
             {
-                return this.ErrorEnvelope(call, RequestDataNullOrEmpty, string.Empty);
+                return this.ErrorEnvelope(RequestDataNullOrEmpty, string.Empty);
             }
 
             var item = this.FindInboxItem(call, Text(submission, "id"), Text(submission, "workflow"));
             if (item == null)
             {
-                return this.ErrorEnvelope(call, CannotActOnWorkItem, string.Empty);
+                return this.ErrorEnvelope(CannotActOnWorkItem, string.Empty);
             }
 
             var button = Text(submission, "buttonClicked");
             if (string.IsNullOrEmpty(button))
             {
-                return this.ErrorEnvelope(call, RequestDataNullOrEmpty, "No action was chosen for the work item.");
+                return this.ErrorEnvelope(RequestDataNullOrEmpty, "No action was chosen for the work item.");
             }
 
             item.Completed = true;
@@ -325,7 +322,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 comments = Text(submission, "comments"),
                 instanceXml = Text(submission, "instanceXml"),
             });
-            return this.ErrorEnvelope(call, RequestSuccess, string.Empty);
+            return this.ErrorEnvelope(RequestSuccess, string.Empty);
         }
 
         /// <summary>#13: the user's items whose subject or body contains the text (any case).</summary>
@@ -343,7 +340,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             var query = call.Http.Request.Query;
             if (!DateTime.TryParse(query["date"].ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
             {
-                return this.Envelope(call, RequestDataNullOrEmpty);
+                return this.Envelope(RequestDataNullOrEmpty);
             }
 
             var items = Take(this.Inbox(call.Repository, call.User).Where(w => w.Timestamp < date), query["count"].ToString());
@@ -354,12 +351,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
         private IResult Attachments(Call call)
         {
             var items = Take(this.Inbox(call.Repository, call.User), call.Values["count"]);
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["formAttachmentDataList"] = items.SelectMany(w => w.Attachments).Select(AttachmentWire).ToList(),
-            });
+            return this.Envelope(RequestSuccess, ("formAttachmentDataList", items.SelectMany(w => w.Attachments).Select(AttachmentWire).ToList()));
         }
 
         /// <summary>#16: one attachment of the user's items, found by id (or file name), with its data.</summary>
@@ -372,15 +364,10 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 .FirstOrDefault(a => (Guid.TryParse(id, out var guid) && guid != Guid.Empty && a.Id == guid) || (!string.IsNullOrEmpty(fileName) && a.FileName == fileName));
             if (attachment == null)
             {
-                return this.Envelope(call, UnknownError);
+                return this.Envelope(UnknownError);
             }
 
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["formAttachmentData"] = AttachmentWire(attachment),
-            });
+            return this.Envelope(RequestSuccess, ("formAttachmentData", AttachmentWire(attachment)));
         }
 
         #endregion
@@ -392,13 +379,11 @@ namespace QuasaBex.WorkTasks.Stubs.Server
         {
             var repository = call.Repository;
             var landing = repository.Forms.FirstOrDefault(f => f.Id == repository.LandingFormId);
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["fillFormLabel"] = repository.FillFormLabel,
-                ["fillforms"] = repository.Forms.Select(f => this.FormWire(repository, f, true)).ToList(),
-                ["_embedded"] = new Dictionary<string, object>
+            return this.Envelope(
+                RequestSuccess,
+                ("fillFormLabel", repository.FillFormLabel),
+                ("fillforms", repository.Forms.Select(f => this.FormWire(repository, f, true)).ToList()),
+                ("_embedded", new Dictionary<string, object>
                 {
                     ["pageDefaults"] = new Dictionary<string, object>
                     {
@@ -411,8 +396,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                         ["userId"] = call.User.Id.ToString(),
                     },
                     ["landingForm"] = landing == null ? null : this.FormWire(repository, landing, true),
-                },
-            });
+                }));
         }
 
         /// <summary>#18: the view of one form and its parameters.</summary>
@@ -424,17 +408,14 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 return Results.NotFound();
             }
 
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["View"] = form.View,
-                ["FormParameters"] = form.Parameters,
-                ["_embedded"] = new Dictionary<string, object>
+            return this.Envelope(
+                RequestSuccess,
+                ("View", form.View),
+                ("FormParameters", form.Parameters),
+                ("_embedded", new Dictionary<string, object>
                 {
                     ["associatedForms"] = this.AssociatedForms(call.Repository, form).Select(f => this.FormWire(call.Repository, f, false)).ToList(),
-                },
-            });
+                }));
         }
 
         /// <summary>#19: keeps a filled form (found by its title).</summary>
@@ -445,7 +426,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             var form = call.Repository.Forms.FirstOrDefault(f => string.Equals(f.Title, title, StringComparison.OrdinalIgnoreCase));
             if (form == null)
             {
-                return this.ErrorEnvelope(call, FailToSaveForm, $"The form '{title}' is not available.");
+                return this.ErrorEnvelope(FailToSaveForm, $"The form '{title}' is not available.");
             }
 
             this.state.Record("formsubmission", call.Repository.Name, call.User.Name, new
@@ -456,7 +437,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 instanceXml = Text(submission, "InstanceXml"),
                 itemInConflict = Property(submission, "ItemInConflict").ValueKind == JsonValueKind.True,
             });
-            return this.ErrorEnvelope(call, RequestSuccess, string.Empty);
+            return this.ErrorEnvelope(RequestSuccess, string.Empty);
         }
 
         /// <summary>#20: lookup rows, or 138 when the caller's hash is current.</summary>
@@ -470,20 +451,17 @@ namespace QuasaBex.WorkTasks.Stubs.Server
 
             if (call.Values["hash"] == lookup.Hash)
             {
-                return this.Envelope(call, LookupNotModified);
+                return this.Envelope(LookupNotModified);
             }
 
             bool.TryParse(call.Values["withExtendedInfo"], out var extended);
             var rows = Take(lookup.Rows, call.Values["count"]).Select(row => extended ? (object)row : Project(row, lookup.DisplayColumn, lookup.ValueColumn)).ToList();
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["data"] = JsonSerializer.Serialize(rows, ServerState.WriteOptions),
-                ["displayColumn"] = lookup.DisplayColumn,
-                ["valueColumn"] = lookup.ValueColumn,
-                ["hash"] = lookup.Hash,
-            });
+            return this.Envelope(
+                RequestSuccess,
+                ("data", JsonSerializer.Serialize(rows, ServerState.WriteOptions)),
+                ("displayColumn", lookup.DisplayColumn),
+                ("valueColumn", lookup.ValueColumn),
+                ("hash", lookup.Hash));
         }
 
         /// <summary>#21: grid rows, or 138 when the caller's hash is current.</summary>
@@ -497,45 +475,34 @@ namespace QuasaBex.WorkTasks.Stubs.Server
 
             if (call.Values["hash"] == grid.Hash)
             {
-                return this.Envelope(call, LookupNotModified);
+                return this.Envelope(LookupNotModified);
             }
 
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["data"] = JsonSerializer.Serialize(Take(grid.Rows, call.Values["count"]).ToList(), ServerState.WriteOptions),
-                ["hash"] = grid.Hash,
-            });
+            return this.Envelope(
+                RequestSuccess,
+                ("data", JsonSerializer.Serialize(Take(grid.Rows, call.Values["count"]).ToList(), ServerState.WriteOptions)),
+                ("hash", grid.Hash));
         }
 
         /// <summary>#22 / #24: custom scripts or style sheets, file name to content.</summary>
         private IResult CustomFiles(Call call, Dictionary<string, string> files)
         {
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["FileCollection"] = files,
-            });
+            return this.Envelope(RequestSuccess, ("FileCollection", files));
         }
 
         /// <summary>#25: navigation links in menu order.</summary>
         private IResult NavigationLinks(Call call)
         {
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["navigationLinks"] = call.Repository.NavigationLinks.OrderBy(l => l.MenuOrder).Select(l => new Dictionary<string, object>
+            return this.Envelope(
+                RequestSuccess,
+                ("navigationLinks", call.Repository.NavigationLinks.OrderBy(l => l.MenuOrder).Select(l => new Dictionary<string, object>
                 {
                     ["id"] = l.Id,
                     ["formId"] = l.FormId,
                     ["formLinkTitle"] = l.FormLinkTitle,
                     ["formParameters"] = l.FormParameters,
                     ["menuOrder"] = l.MenuOrder,
-                }).ToList(),
-            });
+                }).ToList()));
         }
 
         /// <summary>#26: keeps a form attachment; result false when its data is not Base64.</summary>
@@ -552,7 +519,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 bytes = valid ? Convert.FromBase64String(data).Length : 0,
                 accepted = valid,
             });
-            return this.Json(new Dictionary<string, object> { ["statusCode"] = RequestSuccess, ["productVersion"] = this.state.Data.ProductVersion, ["result"] = valid });
+            return this.Envelope(RequestSuccess, ("result", valid));
         }
 
         /// <summary>#27: starts the form's workflow (kept in the log); the success text comes back.</summary>
@@ -565,7 +532,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 : call.Repository.Forms.FirstOrDefault(f => string.Equals(f.Title, formName, StringComparison.OrdinalIgnoreCase));
             if (form == null)
             {
-                return this.ErrorEnvelope(call, FailToSaveForm, string.Empty);
+                return this.ErrorEnvelope(FailToSaveForm, string.Empty);
             }
 
             var workflow = form.AssociatedWorkflow ?? form.Title;
@@ -577,7 +544,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 buttonText = Text(request, "buttonText"),
                 instanceXml = Text(request, "instanceXml"),
             });
-            return this.ErrorEnvelope(call, RequestSuccess, $"Workflow '{workflow}' started.");
+            return this.ErrorEnvelope(RequestSuccess, $"Workflow '{workflow}' started.");
         }
 
         #endregion
@@ -626,7 +593,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                     }).ToList(),
                 };
             }).ToList();
-            return this.Json(new Dictionary<string, object> { ["statusCode"] = RequestSuccess, ["productVersion"] = this.state.Data.ProductVersion, ["queueItems"] = queues });
+            return this.Envelope(RequestSuccess, ("queueItems", queues));
         }
 
         /// <summary>
@@ -642,7 +609,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             var queue = item == null ? null : repository.Queues.FirstOrDefault(q => q.Id == item.QueueId);
             if (queue == null || !queue.AccessRights.TryGetValue(call.User.Name, out var rights))
             {
-                return this.ErrorEnvelope(call, CannotActOnWorkItem, "The work item is not in any of your queues.");
+                return this.ErrorEnvelope(CannotActOnWorkItem, "The work item is not in any of your queues.");
             }
 
             var allowed = action switch
@@ -747,11 +714,11 @@ namespace QuasaBex.WorkTasks.Stubs.Server
 
             if (error != null)
             {
-                return this.ErrorEnvelope(call, CannotActOnWorkItem, error);
+                return this.ErrorEnvelope(CannotActOnWorkItem, error);
             }
 
             this.state.Record("queue-" + action, repository.Name, call.User.Name, new { workItemId = item.WorkItemId, queue = queue.Name, detail });
-            return this.ErrorEnvelope(call, RequestSuccess, string.Empty);
+            return this.ErrorEnvelope(RequestSuccess, string.Empty);
         }
 
         #endregion
@@ -775,12 +742,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
 
         private IResult WorkItemList(Call call, IEnumerable<WorkItemModel> items)
         {
-            return this.Json(new Dictionary<string, object>
-            {
-                ["statusCode"] = RequestSuccess,
-                ["productVersion"] = this.state.Data.ProductVersion,
-                ["workItems"] = items.Select(w => this.WorkItemWire(call, w)).ToList(),
-            });
+            return this.Envelope(RequestSuccess, ("workItems", items.Select(w => this.WorkItemWire(call, w)).ToList()));
         }
 
         private Dictionary<string, object> WorkItemWire(Call call, WorkItemModel item)
@@ -854,16 +816,22 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             };
         }
 
-        /// <summary>A statusCode-only answer.</summary>
-        private IResult Envelope(Call call, int statusCode)
+        /// <summary>An answer with statusCode and productVersion, then the extra fields in their order.</summary>
+        private IResult Envelope(int statusCode, params (string Key, object Value)[] extra)
         {
-            return this.Json(new Dictionary<string, object> { ["statusCode"] = statusCode, ["productVersion"] = this.state.Data.ProductVersion });
+            var answer = new Dictionary<string, object> { ["statusCode"] = statusCode, ["productVersion"] = this.state.Data.ProductVersion };
+            foreach (var (key, value) in extra)
+            {
+                answer[key] = value;
+            }
+
+            return this.Json(answer);
         }
 
         /// <summary>An answer with statusCode and errorDescription.</summary>
-        private IResult ErrorEnvelope(Call call, int statusCode, string errorDescription)
+        private IResult ErrorEnvelope(int statusCode, string errorDescription)
         {
-            return this.Json(new Dictionary<string, object> { ["statusCode"] = statusCode, ["productVersion"] = this.state.Data.ProductVersion, ["errorDescription"] = errorDescription });
+            return this.Envelope(statusCode, ("errorDescription", errorDescription));
         }
 
         private IResult Json(object value)
