@@ -313,6 +313,7 @@ namespace QuasaBex.WorkTasks.Tests
             await Until(() => form.RFIDTag != null);
             Assert.Equal("ASSET-0042", form.RFIDTag);
 
+            Plugin.Geolocator.CrossGeolocator.DevicePosition = new Plugin.Geolocator.Abstractions.Position(52.52, 13.405);
             form.GetGeolocation();
             await Until(() => form.Geolocation != null);
             Assert.Equal("{\"latitude\":\"52.52\",\"longitude\":\"13.405\"}", form.Geolocation);

@@ -84,7 +84,7 @@ namespace Plugin.Geolocator
         public static IGeolocator Current { get; } = new Geolocator();
 
         /// <summary>Where the device is; null = location off (no position available).</summary>
-        public static Position DevicePosition { get; set; } = new Position(52.52, 13.405);
+        public static Position DevicePosition { get; set; }
 
         /// <summary>How long the device takes to get a fix.</summary>
         public static TimeSpan DeviceFixDelay { get; set; } = TimeSpan.Zero;

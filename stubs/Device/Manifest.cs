@@ -1,5 +1,5 @@
 // Stand-in for the phone's package installer: reads the app's AndroidManifest.xml (launcher
-// activity, push messaging service, requested permissions) and finds the classes it names.
+// activity, push messaging and token services, requested permissions) and finds the classes it names.
 namespace QuasaBex.WorkTasks.Stubs.Device
 {
     using System;
@@ -30,6 +30,7 @@ namespace QuasaBex.WorkTasks.Stubs.Device
             XElement application = manifest.Element("application");
             this.LauncherActivity = Find(app, application.Elements("activity"), "android.intent.action.MAIN");
             this.MessagingService = Find(app, application.Elements("service"), "com.google.firebase.MESSAGING_EVENT");
+            this.IdService = Find(app, application.Elements("service"), "com.google.firebase.INSTANCE_ID_EVENT");
         }
 
         public string Package { get; }
@@ -41,6 +42,9 @@ namespace QuasaBex.WorkTasks.Stubs.Device
 
         /// <summary>The service push messages are delivered to.</summary>
         public Type MessagingService { get; }
+
+        /// <summary>The service push registration tokens are delivered to.</summary>
+        public Type IdService { get; }
 
         private static Type Find(Assembly app, IEnumerable<XElement> components, string action)
         {

@@ -1,19 +1,28 @@
 // Stand-in for the phone: the installed app's data folder, its launcher, the other apps on the phone
 // (browser, scanner, camera, file picker), the permission dialog, the NFC reader, push delivery and
-// the back key; it prints what the app does and runs the typed commands.
+// registration token, position, battery, an administrator's app restrictions and the back key; it
+// prints what the app does and runs the typed commands.
 namespace QuasaBex.WorkTasks.Stubs.Device
 {
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
+    using System.Text.Json;
     using System.Threading;
     using Android.App;
     using Android.Content;
     using Android.Nfc;
+    using Android.Provider;
     using IParcelable = Android.OS.IParcelable;
+    using Firebase.Iid;
     using Firebase.Messaging;
+    using Plugin.Battery;
+    using Plugin.Battery.Abstractions;
+    using Plugin.Geolocator;
+    using Plugin.Geolocator.Abstractions;
     using QuasaBex.WorkTasks.BindingDataTypes;
 
     /// <summary>
@@ -44,7 +53,9 @@ namespace QuasaBex.WorkTasks.Stubs.Device
             "push MESSAGE            a push notification arrives",
             "open URL                the page navigates to URL (the app's web view client decides first)",
             "file [TYPE] [capture]   tap the page's <input type=file> (accept TYPE, capture: camera only)",
-            "pick [PATH...]          the file picker returns these files (none: cancelled; camera: scan TEXT)",
+            "pick [PATH...]          the file picker returns these files, the camera takes PATH (none: cancelled)",
+            "position LAT LON|off    the phone is at latitude LAT, longitude LON; off: location off",
+            "battery N [charging]    the battery is N % charged (charging: on the charger)",
             "quit                    close the app",
         });
 
@@ -54,13 +65,31 @@ namespace QuasaBex.WorkTasks.Stubs.Device
         private readonly Manifest manifest;
         private readonly Page page;
         private long lastEvent;
+        private string cameraOutput;
 
-        public Phone(string dataFolder)
+        /// <summary>Installs the app in the data folder, with the app restrictions an administrator set in a JSON file (or none).</summary>
+        public Phone(string dataFolder, string restrictions)
         {
             Directory.CreateDirectory(dataFolder);
             Application.DataDirectory = dataFolder;
             this.manifest = new Manifest(Path.Combine(AppContext.BaseDirectory, "Properties", "AndroidManifest.xml"), typeof(QuasaBex.WorkTasks.Droid.App).Assembly);
             this.page = new Page(this.Print);
+            var configuration = RestrictionsManager.ManagedConfiguration;
+            foreach (JsonProperty setting in restrictions == null ? Enumerable.Empty<JsonProperty>() : JsonDocument.Parse(File.ReadAllText(restrictions)).RootElement.EnumerateObject())
+            {
+                if (setting.Value.ValueKind == JsonValueKind.String)
+                {
+                    configuration.PutString(setting.Name, setting.Value.GetString());
+                }
+                else if (setting.Value.ValueKind == JsonValueKind.Number)
+                {
+                    configuration.PutInt(setting.Name, setting.Value.GetInt32());
+                }
+                else
+                {
+                    configuration.PutBoolean(setting.Name, setting.Value.GetBoolean());
+                }
+            }
         }
 
         public bool Closed => this.closed.IsSet;
@@ -79,7 +108,11 @@ namespace QuasaBex.WorkTasks.Stubs.Device
                 this.page.OnLoaded(view, url, loaded);
             };
             ActivityHost.ExternalActivityStarted += intent => this.Print("[phone] another app opens " + intent);
-            ActivityHost.ActivityForResultStarted += (intent, requestCode) => this.Print("[phone] " + intent + " waits for its result (type: scan [TEXT] or pick [PATH...])");
+            ActivityHost.ActivityForResultStarted += (intent, requestCode) =>
+            {
+                this.cameraOutput = intent.Action == MediaStore.ActionImageCapture ? (intent.GetParcelableExtra(MediaStore.ExtraOutput) as Android.Net.Uri)?.Path : null;
+                this.Print("[phone] " + intent + " waits for its result (type: scan [TEXT] or pick [PATH...])");
+            };
             ActivityHost.PermissionsRequested += permissions => this.Print("[phone] permission dialog: " + string.Join(", ", permissions) + " answered " + (ActivityHost.PermissionRequestAnswer ? "Allow" : "Deny"));
             ActivityHost.UnhandledException += exception => this.Print("[phone] the app crashed: " + exception.Message);
             ActivityHost.AllActivitiesFinished += () =>
@@ -91,6 +124,7 @@ namespace QuasaBex.WorkTasks.Stubs.Device
             ActivityHost.ResolvableActions.Add(ScanAction);
             ActivityHost.PermissionRequestAnswer = true;
             this.Print("[phone] data folder " + Application.DataDirectory);
+            this.Print("[phone] app restrictions " + RestrictionsManager.ManagedConfiguration);
             this.Print("[phone] starting " + this.manifest.Package + "/" + this.manifest.LauncherActivity.FullName);
             ActivityHost.Start();
             ActivityHost.Launch(this.manifest.LauncherActivity);
@@ -99,6 +133,17 @@ namespace QuasaBex.WorkTasks.Stubs.Device
             this.Settle();
             if (this.page.Bound.IsSet)
             {
+                // As Firebase does on a first start: a registration token for this installation, kept in its data folder.
+                string tokenFile = Path.Combine(Application.DataDirectory, "firebase_token");
+                if (!File.Exists(tokenFile))
+                {
+                    string token = Guid.NewGuid().ToString("N");
+                    File.WriteAllText(tokenFile, token);
+                    this.Print("[phone] push registration token " + token + " for " + this.manifest.IdService.Name);
+                    ActivityHost.RefreshToken(this.manifest.IdService, token).Wait();
+                }
+
+                FirebaseInstanceId.Instance.Token = File.ReadAllText(tokenFile);
                 this.Print("[phone] ready; type help for the commands");
             }
 
@@ -157,6 +202,7 @@ namespace QuasaBex.WorkTasks.Stubs.Device
                         ActivityHost.DeliverNewIntent(new Intent(NfcAdapter.ActionNdefDiscovered).SetType("text/plain").PutExtra(NfcAdapter.ExtraNdefMessages, new IParcelable[] { tag }));
                         break;
                     case "scan":
+                        this.cameraOutput = null;
                         ActivityHost.DeliverActivityResult(rest.Length > 0 ? Result.Ok : Result.Canceled, rest.Length > 0 ? new Intent().PutExtra(ScanResultExtra, rest) : null);
                         break;
                     case "permission":
@@ -183,6 +229,16 @@ namespace QuasaBex.WorkTasks.Stubs.Device
                         break;
                     case "pick":
                         Android.Net.Uri[] files = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(file => Android.Net.Uri.Parse("file://" + Path.GetFullPath(file))).ToArray();
+                        string camera = Interlocked.Exchange(ref this.cameraOutput, null);
+                        if (camera != null && files.Length > 0)
+                        {
+                            // The camera writes its picture (this file) to the output file it was given, and returns no data.
+                            Directory.CreateDirectory(Path.GetDirectoryName(camera));
+                            File.Copy(files[0].Path, camera, true);
+                            ActivityHost.DeliverActivityResult(Result.Ok, null);
+                            break;
+                        }
+
                         Intent picked = files.Length == 0 ? null : new Intent().SetData(files[0]);
                         if (files.Length > 1)
                         {
@@ -191,6 +247,15 @@ namespace QuasaBex.WorkTasks.Stubs.Device
                         }
 
                         ActivityHost.DeliverActivityResult(files.Length > 0 ? Result.Ok : Result.Canceled, picked);
+                        break;
+                    case "position":
+                        double[] at = rest == "off" ? null : rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(number => double.Parse(number, CultureInfo.InvariantCulture)).ToArray();
+                        CrossGeolocator.DevicePosition = at == null ? null : at.Length == 2 ? new Position(at[0], at[1]) : throw new ArgumentException("position LAT LON|off");
+                        break;
+                    case "battery":
+                        string[] battery = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        CrossBattery.DeviceChargePercent = int.Parse(battery.FirstOrDefault() ?? throw new ArgumentException("battery N [charging]"), CultureInfo.InvariantCulture);
+                        CrossBattery.DeviceStatus = battery.Contains("charging") ? BatteryStatus.Charging : BatteryStatus.Discharging;
                         break;
                     case "quit":
                         return false;
