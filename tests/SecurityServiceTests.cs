@@ -76,6 +76,11 @@ namespace QuasaBex.WorkTasks.Tests
             var ended = await Assert.ThrowsAsync<WorkTasksException>(() => service.LogOff(service.UserSessionConfigurationData(), None, false));
             Assert.Equal(ServiceProviderErrorConstants.InvalidSessionToken, ended.ErrorCode);
             Assert.True(await service.LogOff(service.UserSessionConfigurationData(), None, true));
+
+            // A server that turns offline support off turns offline attachments off with it.
+            service.OfflineAttachmentSupport = true;
+            await service.LogOn(this.environment.Configuration("bob", "bob123"), None);
+            Assert.False(service.ActiveSession.IsOfflineSupportEnabled || service.OfflineAttachmentSupport);
         }
 
         [Fact]
@@ -131,28 +136,30 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal(this.environment.Server.BaseUrl + "/identity", this.environment.Persistence.GetValue("WorkTasks_IdentityServerUrl"));
             Assert.Null(service.AuthorizationCode);
 
-            // A token past its expiry is renewed with the refresh token.
+            // Back online past its expiry, the access token is renewed with the refresh token and the
+            // service-bus signature with the client it was issued to.
             var accessToken = this.environment.Persistence.GetValue("WorkTasks_AccessToken");
-            var changed = 0;
-            service.AccessTokenValueChanged += (sender, args) => changed++;
+            var signature = service.ActiveSession.SharedAccessSignatureToken;
+            var changed = new TaskCompletionSource<bool>();
+            service.AccessTokenValueChanged += (sender, args) => changed.TrySetResult(true);
+            this.environment.Persistence.SetValue("WorkTasks_RefreshTokenExpiryTime", DateTime.UtcNow.AddMinutes(-1).ToString("o"));
+            service.CheckTokenRenewalSubscriptionAndRenewToken();
+            Assert.True(await changed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.NotEqual(accessToken, this.environment.Persistence.GetValue("WorkTasks_AccessToken"));
+            for (var wait = 0; wait < 100 && service.ActiveSession.SharedAccessSignatureToken == signature; wait++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.NotEqual(signature, this.environment.Persistence.GetValue("WorkTasks_SharedAccessSignatureToken"));
+
+            // A refresh token the identity server refuses asks the user to sign in again.
+            var refused = 0;
+            service.ShowErrorMessage += (sender, args) => refused++;
+            this.environment.Persistence.SetValue("WorkTasks_RefreshToken", "unknown");
             this.environment.Persistence.SetValue("WorkTasks_RefreshTokenExpiryTime", DateTime.UtcNow.AddMinutes(-1).ToString("o"));
             await service.RenewAccessTokenIfExpired();
-            Assert.Equal(1, changed);
-            Assert.NotEqual(accessToken, this.environment.Persistence.GetValue("WorkTasks_AccessToken"));
-        }
-
-        [Fact]
-        public async Task TheServiceBusSignatureIsRenewedWithItsRefreshToken()
-        {
-            var service = this.environment.NewSecurityService();
-            await service.LogOn(this.environment.Configuration("alice", "alice123"), None);
-            var signature = service.ActiveSession.SharedAccessSignatureToken;
-            Assert.StartsWith("SharedAccessSignature ", signature);
-
-            await service.RenewServiceBusToken(None);
-
-            Assert.NotEqual(signature, service.ActiveSession.SharedAccessSignatureToken);
-            Assert.Equal(service.ActiveSession.SharedAccessSignatureToken, this.environment.Persistence.GetValue("WorkTasks_SharedAccessSignatureToken"));
+            Assert.Equal(1, refused);
         }
 
         [Fact]

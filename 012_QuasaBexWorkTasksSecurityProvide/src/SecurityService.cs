@@ -752,7 +752,7 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
 
             var request = new ServiceBusTokenRequestData
             {
-                TokenMetadata = new TokenData(this.ClientId, session.SharedAccessSignatureClientSecret, session.SharedAccessSignatureToken)
+                TokenMetadata = new TokenData(this.GetValue(SharedPreferencesKeys.SharedAccessSignatureClientId), session.SharedAccessSignatureClientSecret, session.SharedAccessSignatureToken)
                 {
                     RefreshToken = session.SharedAccessSignatureRefreshToken
                 },
@@ -1111,8 +1111,8 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
         }
 
         /// <summary>
-        /// Called when the connection is back: renews the shared access signature (when the
-        /// session has one) and the access token (when it has expired), without waiting.
+        /// Called when the connection is back: renews the access token (when it has expired) and
+        /// the shared access signature (when the session has one), without waiting.
         /// </summary>
         public void CheckTokenRenewalSubscriptionAndRenewToken()
         {
@@ -1120,8 +1120,8 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
             {
                 try
                 {
-                    await this.RenewServiceBusToken(CancellationToken.None).ConfigureAwait(false);
                     await this.RenewAccessTokenIfExpired().ConfigureAwait(false);
+                    await this.RenewServiceBusToken(CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception exception)
                 {
@@ -1370,13 +1370,9 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
             this.persistenceProvider.SetValue(SharedPreferencesKeys.SharedAccessSignatureToken, FirstNonEmpty(signature == null ? null : signature.AccessToken, configuration.SharedAccessSignatureToken));
             this.persistenceProvider.SetValue(SharedPreferencesKeys.SharedAccessSignatureRefreshToken, signature == null ? null : signature.RefreshToken);
             this.persistenceProvider.SetValue(SharedPreferencesKeys.SharedAccessSignatureClientSecret, signature == null ? null : signature.ClientSecret);
+            this.persistenceProvider.SetValue(SharedPreferencesKeys.SharedAccessSignatureClientId, signature == null ? null : signature.ClientId);
             this.persistenceProvider.SetValue(SharedPreferencesKeys.SharedAccessSignatureTokenRenewalService, signature == null ? null : configuration.ServerPath);
             this.persistenceProvider.SetValue(SharedPreferencesKeys.SharedAccessSignatureGeneratedDateTime, FormatDateTime(now));
-            if (signature != null && !isSingleSignOn)
-            {
-                // Without single sign-on the client id is the one of the signature's renewal.
-                this.ClientId = signature.ClientId;
-            }
 
             // The session rules the server sets.
             this.persistenceProvider.SetValue(SharedPreferencesKeys.AutoLogOffDuration, result.AutoLogOffDuration.ToString(CultureInfo.InvariantCulture));
@@ -1388,6 +1384,7 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
             if (!result.IsOfflineSupportEnabled)
             {
                 this.SetFlag(SharedPreferencesKeys.IsOfflineSupportEnabled, false);
+                this.SetFlag(SharedPreferencesKeys.IsOfflineAttachmentSupportEnabled, false);
             }
 
             this.SetFlag(SharedPreferencesKeys.IsRefreshOnWorkItemSubmissionEnabled, result.IsRefreshOnWorkItemSubmissionEnabled);

@@ -129,6 +129,11 @@ namespace QuasaBex.WorkTasks.Framework.Configuration
         public const string SharedAccessSignatureClientSecret = "WorkTasks_SharedAccessSignatureClientSecret";
 
         /// <summary>
+        /// WorkTasks_SharedAccessSignatureClientId
+        /// </summary>
+        public const string SharedAccessSignatureClientId = "WorkTasks_SharedAccessSignatureClientId";
+
+        /// <summary>
         /// WorkTasks_SharedAccessSignatureKeyName
         /// </summary>
         public const string SharedAccessSignatureKeyName = "WorkTasks_SharedAccessSignatureKeyName";
@@ -541,6 +546,7 @@ namespace QuasaBex.WorkTasks.Framework.Configuration
                                         SharedAccessSignatureToken,
                                         SharedAccessSignatureTokenRenewalService,
                                         SharedAccessSignatureClientSecret,
+                                        SharedAccessSignatureClientId,
                                         SharedAccessSignatureKeyName,
                                         SharedAccessSignatureKeyValue,
                                         AuthorizationCode ,
