@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Webkit;
 using QuasaBex.WorkTasks.Droid;
+using QuasaBex.WorkTasks.ViewModels;
+using QuasaBex.WorkTasks.ViewModels.ViewModels;
 using Xunit;
 
 namespace QuasaBex.WorkTasks.Tests
@@ -97,6 +101,18 @@ namespace QuasaBex.WorkTasks.Tests
             app.Uninitialize();
             app.Uninitialize();
             Assert.False(app.Initialized);
+        }
+
+        [Fact]
+        public async Task EveryHelpPageTheScreensOpenIsInTheAssets()
+        {
+            Assert.True(await App.Current.InitializeAsync(string.Empty, CancellationToken.None));
+            var help = new HelpViewModel(App.Current.SecurityService, null);
+            foreach (FieldInfo page in typeof(ContextSensitiveHelpConstants).GetFields().Where(field => field.IsInitOnly))
+            {
+                help.Load(page.GetValue(null));
+                Assert.True(File.Exists(Path.Combine(Application.AssetsDirectory, help.CurrentHelpPage)), page.Name + ": " + help.CurrentHelpPage);
+            }
         }
     }
 

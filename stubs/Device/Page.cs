@@ -6,10 +6,12 @@ namespace QuasaBex.WorkTasks.Stubs.Device
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Reflection;
     using System.Text.RegularExpressions;
     using System.Threading;
+    using Android.App;
     using Android.Webkit;
     using QuasaBex.WorkTasks.BindingDataTypes;
     using QuasaBex.WorkTasks.Droid;
@@ -23,6 +25,7 @@ namespace QuasaBex.WorkTasks.Stubs.Device
         private const int OneTime = 12;
 
         private static readonly Regex StateChanged = new Regex(@"^window\.onStateChanged\('((?:[^'\\]|\\.)*)'\)$");
+        private static readonly Regex HelpPageChanged = new Regex(@"^window\.onPropertyChanged\('([^']*)', 'CurrentHelpPage'\)$");
 
         private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private readonly HashSet<Guid> initialized = new HashSet<Guid>();
@@ -67,6 +70,12 @@ namespace QuasaBex.WorkTasks.Stubs.Device
             {
                 string state = Regex.Unescape(match.Groups[1].Value);
                 this.Post(() => this.Bind(state));
+            }
+
+            Match help = HelpPageChanged.Match(script);
+            if (help.Success)
+            {
+                this.Post(() => this.ShowHelpPage(help.Groups[1].Value));
             }
         }
 
@@ -197,6 +206,28 @@ namespace QuasaBex.WorkTasks.Stubs.Device
                 this.print("[page] invokeMethod('Initialize')");
                 this.ViewModel.InvokeMethod("Initialize");
             }
+
+            this.ShowHelpPage(this.ViewModel.GetPeerIdentifier());
+        }
+
+        /// <summary>As app.html in HELP: the page CurrentHelpPage names, read from the app's assets, with its heading and links.</summary>
+        private void ShowHelpPage(string peerId)
+        {
+            if (this.ViewModel?.GetPeerIdentifier() != peerId || !Bindables(this.ViewModel).Any(b => b.Name == "CurrentHelpPage"))
+            {
+                return;
+            }
+
+            string page = this.ViewModel.GetStringPropertyValue("CurrentHelpPage");
+            string file = Path.Combine(Application.AssetsDirectory, page ?? string.Empty);
+            if (!File.Exists(file))
+            {
+                this.print("[page] help page " + Quote(page) + " is missing");
+                return;
+            }
+
+            string html = File.ReadAllText(file);
+            this.print("[page] help page " + page + ": " + Regex.Match(html, "<h1>(.*?)</h1>").Groups[1].Value + "; links: " + string.Join(", ", Regex.Matches(html, "href=\"([^\"]*)\"").Select(link => link.Groups[1].Value)));
         }
 
         private void Post(Action action) => this.queue.Add(action);
