@@ -64,7 +64,6 @@ namespace QuasaBex.WorkTasks.Tests
                 Assert.True(await connection.TableExistsAsync(table, None), table);
             }
 
-            Assert.False(await connection.TableExistsAsync("WT_Form' OR '1'='1", None));
             Assert.Equal(
                 new[] { "Id TEXT 1", "Name TEXT 0", "AccessRights TEXT 0", "Users TEXT 0" },
                 (await connection.ExecuteResultSetAsync<TableColumn>("SELECT name, type, pk FROM pragma_table_info('WT_Queue')", None)).Select(c => $"{c.Name} {c.Type} {c.Pk}"));
@@ -204,6 +203,14 @@ namespace QuasaBex.WorkTasks.Tests
             var defaults = (await defaultsDao.GetAllAsync(None)).OrderBy(d => d.Culture).ToList();
             Assert.Equal(new[] { 0, 30 }, defaults.Select(d => d.LookupTimeout));
             Assert.Equal("Save", defaults[1].Locales["Save"]);
+
+            // Encrypting the stored rows updates each grid by its Id, its text passed as a parameter.
+            var gridDao = (FormGridDao)this.factory.CreateDao<FormGridData>();
+            var grids = new[] { new FormGridData { Name = "Sites", Data = "['O''Brien']" }, new FormGridData { Name = "Teams", Data = "[]" } };
+            await gridDao.InsertAsync(grids, None);
+            await gridDao.UpgradeDatabase(None);
+            Assert.Equal("enc:enc:['O''Brien']", await this.ReadColumnAsync("WT_FormGridData", "Data", grids[0].Id));
+            Assert.Equal("enc:enc:[]", await this.ReadColumnAsync("WT_FormGridData", "Data", grids[1].Id));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
@@ -49,7 +50,8 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             try
             {
                 var connection = await this.EnsureConnection();
-                await connection.ExecuteNonQueryAsync(existingEntity.UpdateStatement, cancellationToken);
+                var parameters = new[] { this.CreateParameter("Data", DbType.String, existingEntity.Data), this.CreateParameter("Hash", DbType.String, existingEntity.Hash), this.CreateParameter("Id", DbType.String, existingEntity.Id.ToString("B")) };
+                await connection.ExecuteNonQueryAsync(existingEntity.UpdateStatement, parameters, cancellationToken);
             }
             catch (Exception)
             {

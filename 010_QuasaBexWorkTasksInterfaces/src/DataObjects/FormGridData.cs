@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
-using System.Text;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using Newtonsoft.Json;
 using SQLite;
@@ -75,17 +74,9 @@ namespace QuasaBex.WorkTasks.Interfaces.DataObjects
         {
             get
             {
-                var update = new StringBuilder();
-                update.Append("UPDATE ");
-                update.Append(TableName);
-                // Only Data and Hash are updated, and quotes are doubled so the values stay inside
-                // their SQL literals.
-                update.AppendFormat(CultureInfo.InvariantCulture, " SET {0} = '{1}',", "Data", Data == null ? null : Data.Replace("'", "''"));
-                update.AppendFormat(CultureInfo.InvariantCulture, " {0} = '{1}'", "Hash", Hash == null ? null : Hash.Replace("'", "''"));
-                // The "B" format writes the Id in braces, so stored Ids must be written in the
-                // same format to match.
-                update.AppendFormat(CultureInfo.InvariantCulture, " WHERE {0} = '{1}'", "Id", Id.ToString("B"));
-                return update.ToString();
+                // Only Data and Hash are updated; their values and the Id (in the "B" format, braces,
+                // as the Ids are stored) go in as the parameters @Data, @Hash and @Id.
+                return string.Format(CultureInfo.InvariantCulture, "UPDATE {0} SET Data = @Data, Hash = @Hash WHERE Id = @Id", TableName);
             }
         }
         #endregion
