@@ -93,22 +93,77 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
             IDaoFactory daoFactory,
             IDatabaseManager databaseManager)
         {
-            this.persistenceProvider = persistenceProvider ?? throw new ArgumentNullException(nameof(persistenceProvider), "IPersistenceProvider cannot be null.");
-            this.cryptographyProvider = cryptographyProvider ?? throw new ArgumentNullException(nameof(cryptographyProvider), "ICryptographyProvider cannot be null.");
-            this.cacheProvider = cacheProvider ?? throw new ArgumentNullException(nameof(cacheProvider), "ICacheProvider cannot be null.");
-            this.deviceInfoProvider = deviceInfoProvider ?? throw new ArgumentNullException(nameof(deviceInfoProvider), "IDeviceInfoProvider cannot be null.");
-            this.appInfoProvider = appInfoProvider ?? throw new ArgumentNullException(nameof(appInfoProvider), "IAppInfoProvider cannot be null.");
-            this.userServiceProvider = userServiceProvider ?? throw new ArgumentNullException(nameof(userServiceProvider), "IUserServiceProvider cannot be null.");
-            this.connectivityInfoProvider = connectivityInfoProvider ?? throw new ArgumentNullException(nameof(connectivityInfoProvider), "IConnectivityInfoProvider cannot be null.");
-            this.identityManagerServiceProvider = identityManagerServiceProvider ?? throw new ArgumentNullException(nameof(identityManagerServiceProvider), "IIdentityManagerServiceProvider cannot be null.");
-            this.serviceBusTokenHandler = serviceBusTokenHandler ?? throw new ArgumentNullException(nameof(serviceBusTokenHandler), "IServiceBusTokenHandler cannot be null.");
-            this.daoFactory = daoFactory ?? throw new ArgumentNullException(nameof(daoFactory), "IDaoFactory cannot be null.");
-            this.databaseManager = databaseManager ?? throw new ArgumentNullException(nameof(databaseManager), "IDatabaseManager cannot be null.");
-            if (logProvider == null)
+            if (persistenceProvider == null)
             {
-                throw new ArgumentNullException(nameof(logProvider), "ILogProvider cannot be null.");
+                throw new ArgumentNullException("persistenceProvider", "IPersistenceProvider cannot be null.");
             }
 
+            if (cryptographyProvider == null)
+            {
+                throw new ArgumentNullException("cryptographyProvider", "ICryptographyProvider cannot be null.");
+            }
+
+            if (cacheProvider == null)
+            {
+                throw new ArgumentNullException("cacheProvider", "ICacheProvider cannot be null.");
+            }
+
+            if (deviceInfoProvider == null)
+            {
+                throw new ArgumentNullException("deviceInfoProvider", "IDeviceInfoProvider cannot be null.");
+            }
+
+            if (appInfoProvider == null)
+            {
+                throw new ArgumentNullException("appInfoProvider", "IAppInfoProvider cannot be null.");
+            }
+
+            if (logProvider == null)
+            {
+                throw new ArgumentNullException("logProvider", "ILogProvider cannot be null.");
+            }
+
+            if (userServiceProvider == null)
+            {
+                throw new ArgumentNullException("userServiceProvider", "IUserServiceProvider cannot be null.");
+            }
+
+            if (connectivityInfoProvider == null)
+            {
+                throw new ArgumentNullException("connectivityInfoProvider", "IConnectivityInfoProvider cannot be null.");
+            }
+
+            if (identityManagerServiceProvider == null)
+            {
+                throw new ArgumentNullException("identityManagerServiceProvider", "IIdentityManagerServiceProvider cannot be null.");
+            }
+
+            if (serviceBusTokenHandler == null)
+            {
+                throw new ArgumentNullException("serviceBusTokenHandler", "IServiceBusTokenHandler cannot be null.");
+            }
+
+            if (daoFactory == null)
+            {
+                throw new ArgumentNullException("daoFactory", "IDaoFactory cannot be null.");
+            }
+
+            if (databaseManager == null)
+            {
+                throw new ArgumentNullException("databaseManager", "IDatabaseManager cannot be null.");
+            }
+
+            this.persistenceProvider = persistenceProvider;
+            this.cryptographyProvider = cryptographyProvider;
+            this.cacheProvider = cacheProvider;
+            this.deviceInfoProvider = deviceInfoProvider;
+            this.appInfoProvider = appInfoProvider;
+            this.userServiceProvider = userServiceProvider;
+            this.connectivityInfoProvider = connectivityInfoProvider;
+            this.identityManagerServiceProvider = identityManagerServiceProvider;
+            this.serviceBusTokenHandler = serviceBusTokenHandler;
+            this.daoFactory = daoFactory;
+            this.databaseManager = databaseManager;
             this.log = logProvider.GetLogger("SecurityService");
         }
 

@@ -144,9 +144,24 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 throw new ArgumentNullException("fillFormSyncHandler", "IFillFormSyncHandler cannot be null.");
             }
 
-            if (rfidReader == null || qrCodeScanner == null || geolocation == null)
+            if (rfidReader == null)
             {
-                throw new ArgumentNullException(rfidReader == null ? "rfidReader" : qrCodeScanner == null ? "qrCodeScanner" : "geolocation");
+                throw new ArgumentNullException("rfidReader", "IRFIDReader cannot be null.");
+            }
+
+            if (qrCodeScanner == null)
+            {
+                throw new ArgumentNullException("qrCodeScanner", "IQRCodeScanner cannot be null.");
+            }
+
+            if (geolocation == null)
+            {
+                throw new ArgumentNullException("geolocation", "IGeolocation cannot be null.");
+            }
+
+            if (workItemServiceProvider == null)
+            {
+                throw new ArgumentNullException("workItemServiceProvider", "IWorkItemServiceProvider cannot be null.");
             }
 
             this.securityService = securityService;

@@ -44,6 +44,10 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 			}
 			this.deviceInfoProvider = deviceInfoProvider;
 
+			if (securityService == null)
+			{
+				throw new ArgumentNullException("securityService", "SecurityService cannot be null.");
+			}
 			this.securityService = securityService;
 			if (daoFactory == null)
 			{

@@ -28,6 +28,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             ILogProvider logProvider,
             ICacheProvider cacheProvider) : base(securityService, logProvider, cacheProvider, null)
         {
+            if (securityService == null)
+                throw new ArgumentNullException("securityService", "ISecurityService cannot be null.");
             this.securityService = securityService;
 
             if (fillFormSyncHandler == null)
