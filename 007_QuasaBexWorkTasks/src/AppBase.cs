@@ -44,12 +44,6 @@ namespace QuasaBex.WorkTasks.Portable
         /// </summary>
         private DependencyInjectionFactory dependencyInjectionFactory;
 
-        /// <summary>
-        /// Counts the calls to <see cref="Uninitialize"/>, so an initialization that was overtaken by
-        /// one does not publish what it built.
-        /// </summary>
-        private int generation;
-
         #endregion
 
         /// <summary>
@@ -126,7 +120,6 @@ namespace QuasaBex.WorkTasks.Portable
             DependencyInjectionFactory factory;
             lock (this.synchronization)
             {
-                this.generation++;
                 stateManager = this.StateManager;
                 factory = this.dependencyInjectionFactory;
                 this.Initialized = false;
@@ -141,19 +134,16 @@ namespace QuasaBex.WorkTasks.Portable
         }
 
         /// <summary>
-        /// Builds the parts and publishes them, unless cancelled or uninitialized meanwhile.
+        /// Builds the parts and publishes them, unless cancelled meanwhile (what was built is then torn down).
         /// </summary>
         private async Task<bool> InitializeCoreAsync(string appName, CancellationToken cancellationToken)
         {
-            int startedGeneration;
             lock (this.synchronization)
             {
                 if (this.Initialized)
                 {
                     return true;
                 }
-
-                startedGeneration = this.generation;
             }
 
             var factory = new DependencyInjectionFactory();
@@ -162,24 +152,19 @@ namespace QuasaBex.WorkTasks.Portable
             {
                 stateManager = this.RegisterAll(factory, appName, cancellationToken);
                 await this.PrepareAsync(factory, cancellationToken).ConfigureAwait(false);
+                cancellationToken.ThrowIfCancellationRequested();
 
                 lock (this.synchronization)
                 {
-                    if (startedGeneration == this.generation && !cancellationToken.IsCancellationRequested && !this.Initialized)
-                    {
-                        this.dependencyInjectionFactory = factory;
-                        this.StateManager = stateManager;
-                        this.SecurityService = factory.Resolve<ISecurityService>();
-                        this.RFIDReader = factory.Resolve<IRFIDReader>();
-                        this.QRCodeScanner = factory.Resolve<IQRCodeScanner>();
-                        this.Initialized = true;
-                        return true;
-                    }
+                    this.dependencyInjectionFactory = factory;
+                    this.StateManager = stateManager;
+                    this.SecurityService = factory.Resolve<ISecurityService>();
+                    this.RFIDReader = factory.Resolve<IRFIDReader>();
+                    this.QRCodeScanner = factory.Resolve<IQRCodeScanner>();
+                    this.Initialized = true;
                 }
 
-                // Overtaken by Uninitialize, a cancel or another initialization: what was built here is dropped.
-                this.TearDown(stateManager, factory);
-                return this.Initialized;
+                return true;
             }
             catch (Exception exception)
             {

@@ -13,7 +13,6 @@ namespace Android.App
     using System.Threading.Tasks;
     using Android.Content;
     using Android.Content.PM;
-    using Android.Content.Res;
     using Android.OS;
     using Android.Webkit;
     using Firebase.Iid;
@@ -107,9 +106,6 @@ namespace Android.App
 
         /// <summary>An intent for the activity in front (an NFC tag, for one).</summary>
         public static void DeliverNewIntent(Intent intent) => Post(() => CurrentActivity?.PerformNewIntent(intent));
-
-        /// <summary>A device configuration change (rotation, locale) the activity handles itself.</summary>
-        public static void ChangeConfiguration() => Post(() => CurrentActivity?.OnConfigurationChanged(new Configuration()));
 
         /// <summary>The result of the activity last started for a result.</summary>
         public static void DeliverActivityResult(Result resultCode, Intent data) => Post(() =>

@@ -85,9 +85,6 @@ namespace Android.App
         public bool IsDestroyed { get; private set; }
         public bool IsFinishing { get; private set; }
 
-        /// <summary>The layout id last given to SetContentView.</summary>
-        public int ContentLayoutId { get; private set; }
-
         public virtual void OnBackPressed() => this.Finish();
         public virtual void OnConfigurationChanged(Configuration newConfig) { }
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
@@ -125,7 +122,6 @@ namespace Android.App
         /// <summary>Inflates a layout: its views are made on demand by FindViewById.</summary>
         public void SetContentView(int layoutResID)
         {
-            this.ContentLayoutId = layoutResID;
             this.hasContent = true;
             this.views.Clear();
         }

@@ -34,10 +34,8 @@ namespace Android.Content
         public Resources Resources => Resources.Instance;
         public string PackageName => Application.PackageId;
 
-        // Folders as on a phone: data/files, data/cache, data/app_NAME; the app-specific external
-        // folders under the emulated sdcard (sdcard/Android/data/PACKAGE/...). Created on access.
-        public Java.IO.File FilesDir => Application.Folder("files");
-        public Java.IO.File CacheDir => Application.Folder("cache");
+        // Folders as on a phone: data/app_NAME; the app-specific external folders under the
+        // emulated sdcard (sdcard/Android/data/PACKAGE/...). Created on access.
         public Java.IO.File ExternalCacheDir => Application.Folder(Application.SdCard, "Android", "data", Application.PackageId, "cache");
         public Java.IO.File GetDir(string name, FileCreationMode mode) => Application.Folder("app_" + name);
         public Java.IO.File GetExternalFilesDir(string type) => Application.Folder(Application.SdCard, "Android", "data", Application.PackageId, "files", type ?? string.Empty);
@@ -118,9 +116,6 @@ namespace Android.Content
         public string Type { get; private set; }
         public ActivityFlags Flags { get; private set; }
         public ClipData ClipData { get; set; }
-        public ICollection<string> Categories => this.categories;
-        public Bundle Extras => this.extras.IsEmpty ? null : new Bundle(this.extras);
-        public ComponentName Component => this.TargetType == null ? null : new ComponentName(Application.PackageId, this.TargetType.FullName);
 
         /// <summary>The app activity this intent starts (explicit intent), if any.</summary>
         internal System.Type TargetType { get; }
@@ -191,7 +186,6 @@ namespace Android.Content
     {
         ISharedPreferencesEditor Clear();
         bool Commit();
-        ISharedPreferencesEditor PutString(string key, string value);
     }
 
     /// <summary>Managed configuration (MDM/EMM) pushed to the app.</summary>

@@ -5,22 +5,17 @@ namespace Android.Graphics
 
     public sealed class Bitmap : Java.Lang.Object
     {
-        internal Bitmap(int resourceId) { this.ResourceId = resourceId; }
-
-        internal int ResourceId { get; }
+        internal Bitmap() { }
     }
 
     public class BitmapFactory : Java.Lang.Object
     {
-        public static Bitmap DecodeResource(Resources res, int id) => new Bitmap(id);
+        public static Bitmap DecodeResource(Resources res, int id) => new Bitmap();
     }
 
     public class Typeface : Java.Lang.Object
     {
-        private Typeface(string file) { this.File = file; }
-
-        /// <summary>The font file.</summary>
-        internal string File { get; }
+        private Typeface() { }
 
         /// <summary>Reads a font from the assets folder; a missing asset throws, as on a phone.</summary>
         public static Typeface CreateFromAsset(AssetManager mgr, string path)
@@ -31,7 +26,7 @@ namespace Android.Graphics
                 throw new System.IO.FileNotFoundException("Font asset not found " + path, file);
             }
 
-            return new Typeface(file);
+            return new Typeface();
         }
     }
 }

@@ -25,12 +25,10 @@ namespace Android.Nfc
 
     public sealed class NdefRecord : Java.Lang.Object, IParcelable
     {
-        private readonly string mimeType;
         private readonly byte[] payload;
 
-        private NdefRecord(string mimeType, byte[] payload)
+        private NdefRecord(byte[] payload)
         {
-            this.mimeType = mimeType;
             this.payload = payload;
         }
 
@@ -39,11 +37,9 @@ namespace Android.Nfc
         {
             byte[] language = Encoding.ASCII.GetBytes(languageCode ?? "en");
             byte[] body = Encoding.UTF8.GetBytes(text);
-            return new NdefRecord("text/plain", new[] { (byte)(language.Length & 63) }.Concat(language).Concat(body).ToArray());
+            return new NdefRecord(new[] { (byte)(language.Length & 63) }.Concat(language).Concat(body).ToArray());
         }
 
         public byte[] GetPayload() => this.payload.ToArray();
-
-        public string ToMimeType() => this.mimeType;
     }
 }

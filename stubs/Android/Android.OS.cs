@@ -19,7 +19,6 @@ namespace Android.OS
 
         public bool IsEmpty => this.map.Count == 0;
         public bool ContainsKey(string key) => this.map.ContainsKey(key);
-        public ICollection<string> KeySet() => this.map.Keys.ToList();
         public bool GetBoolean(string key) => this.Get(key, false);
         public int GetInt(string key) => this.Get(key, 0);
         public string GetString(string key) => this.Get<string>(key, null);

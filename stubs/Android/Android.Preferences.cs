@@ -27,11 +27,10 @@ namespace Android.Preferences
             public string GetString(string key, string defValue) => JsonFileStore.Read(this.file).TryGetValue(key, out string value) ? value : defValue;
         }
 
-        /// <summary>Changes are kept until Commit writes them (Clear first, then the puts).</summary>
+        /// <summary>A Clear is kept until Commit writes it.</summary>
         private sealed class Editor : Java.Lang.Object, ISharedPreferencesEditor
         {
             private readonly string file;
-            private readonly Dictionary<string, string> puts = new Dictionary<string, string>();
             private bool clear;
 
             public Editor(string file) { this.file = file; }
@@ -42,22 +41,11 @@ namespace Android.Preferences
                 return this;
             }
 
-            public ISharedPreferencesEditor PutString(string key, string value)
-            {
-                this.puts[key] = value;
-                return this;
-            }
-
             public bool Commit() => JsonFileStore.Update(this.file, values =>
             {
                 if (this.clear)
                 {
                     values.Clear();
-                }
-
-                foreach (KeyValuePair<string, string> put in this.puts)
-                {
-                    values[put.Key] = put.Value;
                 }
 
                 return true;

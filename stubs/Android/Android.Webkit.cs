@@ -34,9 +34,7 @@ namespace Android.Webkit
 
     public class SslErrorHandler : Java.Lang.Object
     {
-        public bool IsCancelled { get; private set; }
-
-        public void Cancel() => this.IsCancelled = true;
+        public void Cancel() { }
     }
 
     public class CookieManager : Java.Lang.Object
@@ -121,9 +119,6 @@ namespace Android.Webkit
         /// <summary>The URL of the current page.</summary>
         public string Url { get; private set; }
 
-        /// <summary>The asset file shown, or null (no asset page or an error page).</summary>
-        public string PageFile { get; private set; }
-
         /// <summary>The error of the last load, or null.</summary>
         public WebResourceError LastError { get; private set; }
 
@@ -152,17 +147,11 @@ namespace Android.Webkit
             }
 
             this.Url = url;
-            this.PageFile = null;
             this.LastError = null;
             if (url.StartsWith(AssetPrefix, StringComparison.Ordinal))
             {
                 string asset = Uri.UnescapeDataString(url.Substring(AssetPrefix.Length).Split('#', '?')[0]);
-                string file = Application.Context.Assets.PathOf(asset);
-                if (System.IO.File.Exists(file))
-                {
-                    this.PageFile = file;
-                }
-                else
+                if (!System.IO.File.Exists(Application.Context.Assets.PathOf(asset)))
                 {
                     this.LastError = new LoadError(-14, "net::ERR_FILE_NOT_FOUND");
                     this.WebViewClient?.OnReceivedError(this, new Request(url), this.LastError);

@@ -3,7 +3,6 @@
 namespace Xamarin.Essentials
 {
     using System;
-    using System.Globalization;
     using System.Threading.Tasks;
     using Android.App;
     using Android.Content;
@@ -14,9 +13,6 @@ namespace Xamarin.Essentials
     public static class AppInfo
     {
         public static string Name => Application.Label;
-        public static string PackageName => Application.Context.PackageName;
-        public static string VersionString => Application.VersionName;
-        public static string BuildString => Application.VersionCode.ToString(CultureInfo.InvariantCulture);
     }
 
     public static class Platform

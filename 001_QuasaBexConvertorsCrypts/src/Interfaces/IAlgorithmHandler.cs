@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace QuasaBex.Convertors.Interfaces
 {
     /// <summary>
@@ -8,18 +6,5 @@ namespace QuasaBex.Convertors.Interfaces
     /// </summary>
     public interface IAlgorithmHandler
     {
-        uint KeySize { get; }
-
-        uint InitializationVectorSize { get; }
-
-        SymmetricAlgorithm Algorithm { get; }
-
-        byte[] Decrypt(byte[] cipherData, string key, byte[] salt);
-
-        byte[] Decrypt(byte[] cipherData, byte[] key, byte[] salt);
-
-        byte[] Encrypt(string data, string key, byte[] salt);
-
-        byte[] Encrypt(string data, byte[] key, byte[] salt);
     }
 }
