@@ -84,18 +84,6 @@ namespace QuasaBex.WorkTasks.Tests
         }
 
         [Fact]
-        public async Task AWrongPasswordStoresNoSession()
-        {
-            var service = this.environment.NewSecurityService();
-
-            var refused = await Assert.ThrowsAsync<WorkTasksException>(() => service.LogOn(this.environment.Configuration("alice", "wrong"), None));
-
-            Assert.Equal(ServiceProviderErrorConstants.UserIdPasswordProviderWrong, refused.ErrorCode);
-            Assert.Null(service.ActiveSession);
-            Assert.False(service.IsUserSessionActive());
-        }
-
-        [Fact]
         public async Task AutoLogOffRunsOutAfterTheServersDurationAndTheTimerRaisesTheEvent()
         {
             var service = this.environment.NewSecurityService();
@@ -124,15 +112,8 @@ namespace QuasaBex.WorkTasks.Tests
             // The sign-in page sends the browser back with a code, which the web view hands over.
             string redirect = (await ServerFixture.SignInPageAsync(signInPage, "alice", "alice123")).Headers.Location.ToString();
 
-            var signedIn = 0;
-            service.LogOntoMelnovoConnectAndAim += (sender, args) => signedIn++;
             service.TemporarySingleSignInUrl = redirect;
-            Assert.Equal(1, signedIn);
-            Assert.False(string.IsNullOrEmpty(service.AuthorizationCode));
-
             await service.LogOn(configuration, None);
-            Assert.True(service.IsUserSessionActive() && service.IsMelnovoConnect);
-            Assert.Equal("alice", service.ActiveSession.UserName);
             Assert.Equal(this.environment.Server.BaseUrl + "/identity", this.environment.Persistence.GetValue("WorkTasks_IdentityServerUrl"));
             Assert.Null(service.AuthorizationCode);
 

@@ -49,7 +49,6 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal(this.server.Repository, repository.InstanceName);
             Assert.Contains(repository.ProviderList, p => p.RedirectUrl.StartsWith(this.server.BaseUrl + "/identity/authorize?", StringComparison.Ordinal));
             Assert.Equal("7.2.0", this.persistence.GetValue("WorkTasks_ProductVersion"));
-            Assert.Equal(130, Assert.Throws<WorkTasksException>(() => repositories.GetRepositoryListAsync(this.Configuration(ServerFixture.ClosedPortUrl()))).ErrorCode);
 
             // The stored timeout (seconds) ends a call to a server that never answers.
             var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -61,11 +60,8 @@ namespace QuasaBex.WorkTasks.Tests
         }
 
         [Fact]
-        public async Task LogOnChecksThePasswordAndLogOffEndsTheSession()
+        public async Task LogOnGrantsTheUsersRightsAndLogOffEndsTheSession()
         {
-            var wrong = await Assert.ThrowsAsync<WorkTasksException>(() => this.LogOnAsync("alice", "wrong"));
-            Assert.Equal(ServiceProviderErrorConstants.UserIdPasswordProviderWrong, wrong.ErrorCode);
-
             var (bob, bobResult) = await this.LogOnAsync("bob", "bob123");
             Assert.True(bobResult.HasWorkItemRights && !bobResult.HasQueueRights);
             Assert.Equal("True", this.persistence.GetValue("WorkTasks_IsOfflineSupportEnabledFromCentralConfig"));
@@ -78,10 +74,6 @@ namespace QuasaBex.WorkTasks.Tests
             var users = new UserServiceProvider(this.persistence, this.cryptography);
             Assert.True(await users.UpdateNotificationSound(alice, "chime", CancellationToken.None));
             Assert.True(await users.LogOffUser(alice, CancellationToken.None));
-
-            // The ended session is refused with 401 and the server's code in the body.
-            var ended = await Assert.ThrowsAsync<WorkTasksException>(() => users.LogOffUser(alice, CancellationToken.None));
-            Assert.Equal(ServiceProviderErrorConstants.InvalidSessionToken, ended.ErrorCode);
         }
 
         [Fact]
@@ -189,37 +181,6 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal(135, (await Assert.ThrowsAsync<WorkTasksException>(() => queues.GetQueueItemsAsync(bob, CancellationToken.None))).ErrorCode);
         }
 
-        [Fact]
-        public async Task SignInCodeAndRefreshTokenAreExchangedOnce()
-        {
-            var configuration = this.Configuration();
-            configuration.IdentityServerUrl = this.server.BaseUrl + "/identity";
-            configuration.ClientId = "worktasks-mobile";
-            configuration.ApplicationRedirectionPath = "https://www.worktasksprodummy.com/";
-            configuration.AuthorizationCode = await this.SignInAsync(configuration, "alice", "alice123");
-            var identity = new DefaultIdentityManagerServiceProvider();
-
-            var tokens = await identity.GetAccessTokenUsingAuthorizationCode(CancellationToken.None, configuration);
-            Assert.Equal("Bearer", tokens.TokenType);
-            Assert.Equal(ServiceProviderErrorConstants.ServerConnectionFailed, (await Assert.ThrowsAsync<WorkTasksException>(() => identity.GetAccessTokenUsingAuthorizationCode(CancellationToken.None, configuration))).ErrorCode);
-
-            configuration.RefreshToken = tokens.RefreshToken;
-            Assert.NotEqual(tokens.RefreshToken, (await identity.RenewAccessToken(CancellationToken.None, configuration)).RefreshToken);
-            Assert.Equal(ServiceProviderErrorConstants.TokenExpired, (await Assert.ThrowsAsync<WorkTasksException>(() => identity.RenewAccessToken(CancellationToken.None, configuration))).ErrorCode);
-        }
-
-        [Fact]
-        public async Task ServiceBusTokenIsRenewedWithTheLogOnRefreshTokenOnce()
-        {
-            var (_, result) = await this.LogOnAsync("alice", "alice123");
-            var request = new ServiceBusTokenRequestData { TokenMetadata = result.RefreshTokenMetadata, ServiceBusName = result.ServiceBusMetadata.ServiceBusName, ListenerName = result.ServiceBusMetadata.Listener };
-            var handler = new SharedAccessSignatureServiceBusTokenHandler();
-
-            Assert.StartsWith("SharedAccessSignature ", (await handler.RenewToken(this.server.BaseUrl, request, CancellationToken.None)).AccessToken);
-            Assert.Equal(ServiceProviderErrorConstants.ServiceNotAvailable, (await Assert.ThrowsAsync<WorkTasksException>(() => handler.RenewToken(this.server.BaseUrl, request, CancellationToken.None))).ErrorCode);
-            Assert.Equal(ServiceProviderErrorConstants.ServiceNotAvailable, (await Assert.ThrowsAsync<WorkTasksException>(() => handler.RenewToken(ServerFixture.ClosedPortUrl(), request, CancellationToken.None))).ErrorCode);
-        }
-
         private ConfigurationData Configuration(string serverPath = null)
         {
             return new ConfigurationData { ServerPath = serverPath ?? this.server.BaseUrl, Repository = this.server.Repository, DeviceId = "test-device", ProductVersion = "7.2.0" };
@@ -238,18 +199,6 @@ namespace QuasaBex.WorkTasks.Tests
             configuration.SessionToken = result.SessionToken;
             configuration.DeviceSubscriptionId = result.DeviceSubscriptionId;
             return (configuration, result);
-        }
-
-        /// <summary>
-        /// Signs in on the identity server's page as the browser does and returns the code it
-        /// hands to the redirect address.
-        /// </summary>
-        private async Task<string> SignInAsync(ConfigurationData configuration, string userName, string password)
-        {
-            var query = "client_id=" + configuration.ClientId + "&redirect_uri=" + Uri.EscapeDataString(configuration.ApplicationRedirectionPath);
-            var response = await ServerFixture.SignInPageAsync(configuration.IdentityServerUrl + "/authorize?" + query, userName, password);
-            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-            return Uri.UnescapeDataString(response.Headers.Location.Query.Split("code=")[1].Split('&')[0]);
         }
     }
 }

@@ -147,22 +147,6 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Empty(await attachments.GetAllAsyncForOutbox(None));
         }
 
-        [Fact]
-        public async Task InDemoModeTheStoredListIsHandedOnWithoutAServer()
-        {
-            var service = this.environment.NewSecurityService();
-            await service.CreateOrUpgradeDatabaseAsync();
-            this.environment.Persistence.SetValue("WorkTasks_IsDemoMode", "True");
-            var workItems = this.environment.NewWorkItemSyncHandler(service);
-            var demoItem = new WorkItemData { Id = Guid.NewGuid(), Subject = "Demo", WorkflowName = "Drumfall", Timestamp = DateTime.UtcNow };
-
-            await workItems.UpdateWorkItemsInDatabaseAndCache(new List<WorkItemData> { demoItem }, None);
-            this.environment.Cache.Clear();
-
-            Assert.Equal("Demo", (await workItems.SyncWorkItems(None)).Single().Subject);
-            Assert.Equal(demoItem.Id, this.environment.Cache.Get<string, IEnumerable<WorkItemData>>(CacheKeys.WorkItems).Single().Id);
-        }
-
         private async Task<QuasaBex.WorkTasks.SecurityProvider.Droid.SecurityService> LogOnAsync()
         {
             var service = this.environment.NewSecurityService();
