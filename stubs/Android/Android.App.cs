@@ -41,8 +41,7 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class IntentFilterAttribute : Attribute
     {
-        public IntentFilterAttribute(string[] actions) { this.Actions = actions; }
-        public string[] Actions { get; }
+        public IntentFilterAttribute(string[] actions) { }
     }
 
     /// <summary>The installed app: its context, data folder, assets folder and version.</summary>
@@ -62,7 +61,6 @@ namespace Android.App
         public static string AssetsDirectory { get; set; } = Path.Combine(AppContext.BaseDirectory, "Assets");
 
         public static string VersionName { get; set; } = "1.0";
-        public static int VersionCode { get; set; } = 1;
 
         /// <summary>A folder under the data folder, created if absent.</summary>
         internal static Java.IO.File Folder(params string[] parts)
@@ -137,7 +135,6 @@ namespace Android.App
             if (!this.views.TryGetValue(id, out View view))
             {
                 view = (View)Activator.CreateInstance(typeof(T), this);
-                view.Id = id;
                 this.views[id] = view;
             }
 
@@ -187,12 +184,10 @@ namespace Android.App
         {
             this.Id = id;
             this.Name = name;
-            this.Importance = importance;
         }
 
         public string Id { get; }
         public string Name { get; }
-        public NotificationImportance Importance { get; }
         public string Description { get; set; }
     }
 
@@ -224,10 +219,8 @@ namespace Android.App
     /// <summary>An intent to start later (the notification's tap action).</summary>
     public class PendingIntent : Java.Lang.Object
     {
-        private PendingIntent(Intent intent) { this.Intent = intent; }
+        private PendingIntent() { }
 
-        internal Intent Intent { get; }
-
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent();
     }
 }

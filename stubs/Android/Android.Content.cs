@@ -61,17 +61,7 @@ namespace Android.Content
         private sealed class AppContentResolver : ContentResolver { }
     }
 
-    public class ComponentName : Java.Lang.Object
-    {
-        public ComponentName(string pkg, string cls)
-        {
-            this.PackageName = pkg;
-            this.ClassName = cls;
-        }
-
-        public string PackageName { get; }
-        public string ClassName { get; }
-    }
+    public class ComponentName : Java.Lang.Object { }
 
     /// <summary>Items picked in a chooser (several files).</summary>
     public class ClipData : Java.Lang.Object
@@ -155,7 +145,7 @@ namespace Android.Content
         public IParcelable[] GetParcelableArrayExtra(string name) => this.extras.GetParcelableArray(name);
 
         /// <summary>The activity that would handle this intent; null when no app on the phone does.</summary>
-        public ComponentName ResolveActivity(PackageManager pm) => ActivityHost.CanResolve(this) ? new ComponentName(this.TargetType == null ? "android" : Application.PackageId, this.TargetType?.FullName ?? this.Action) : null;
+        public ComponentName ResolveActivity(PackageManager pm) => ActivityHost.CanResolve(this) ? new ComponentName() : null;
 
         public override string ToString() => "Intent { " + string.Join(" ", new[]
         {
@@ -217,15 +207,13 @@ namespace Android.Content.PM
     public enum LaunchMode { SingleTask = 2 }
 
     [Flags]
-    public enum PackageInfoFlags { Activities = 1 }
+    public enum PackageInfoFlags { }
 
     public enum Permission { Denied = -1, Granted = 0 }
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; internal set; }
         public string VersionName { get; internal set; }
-        public int VersionCode { get; internal set; }
     }
 
     /// <summary>Knows the one installed package: this app.</summary>
@@ -240,7 +228,7 @@ namespace Android.Content.PM
                 throw new NameNotFoundException(packageName);
             }
 
-            return new PackageInfo { PackageName = packageName, VersionName = Application.VersionName, VersionCode = Application.VersionCode };
+            return new PackageInfo { VersionName = Application.VersionName };
         }
 
         public class NameNotFoundException : Exception

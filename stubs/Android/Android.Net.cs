@@ -10,8 +10,6 @@ namespace Android.Net
 
         private Uri(string text) { this.text = text; }
 
-        public string Scheme => this.text.IndexOf(':') > 0 ? this.text.Substring(0, this.text.IndexOf(':')) : null;
-
         /// <summary>The decoded path (for a file: or FileProvider content: URI, the file's absolute path).</summary>
         public string Path => System.Uri.TryCreate(this.text, System.UriKind.Absolute, out System.Uri uri) ? System.Uri.UnescapeDataString(uri.AbsolutePath) : null;
 

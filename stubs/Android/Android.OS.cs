@@ -35,7 +35,7 @@ namespace Android.OS
         private T Get<T>(string key, T defaultValue) => this.map.TryGetValue(key, out object value) && value is T typed ? typed : defaultValue;
     }
 
-    public enum BuildVersionCodes { Lollipop = 21, LollipopMr1 = 22, M = 23, N = 24, NMr1 = 25, O = 26, OMr1 = 27, P = 28, Q = 29, R = 30 }
+    public enum BuildVersionCodes { R = 30 }
 
     /// <summary>Device and OS description; settable by the device program.</summary>
     public static class Build

@@ -18,7 +18,7 @@ namespace Android.Runtime
                 return false;
             }
 
-            var args = new RaiseThrowableEventArgs(exception);
+            var args = new RaiseThrowableEventArgs();
             handlers(null, args);
             return args.Handled;
         }
@@ -26,8 +26,6 @@ namespace Android.Runtime
 
     public class RaiseThrowableEventArgs : EventArgs
     {
-        public RaiseThrowableEventArgs(Exception exception) { this.Exception = exception; }
-        public Exception Exception { get; }
         public bool Handled { get; set; }
     }
 

@@ -10,10 +10,8 @@ namespace Android.Views
 
     public class View : Java.Lang.Object
     {
-        public View(Context context) { this.Context = context; }
+        public View(Context context) { }
 
-        public Context Context { get; }
-        public int Id { get; set; }
         public ScrollbarStyles ScrollBarStyle { get; set; }
         public bool ScrollbarFadingEnabled { get; set; }
     }
@@ -35,7 +33,6 @@ namespace Android.Widget
     {
         public TextView(Context context) : base(context) { }
 
-        public string Text { get; set; }
         public Typeface Typeface { get; set; }
     }
 }

@@ -26,11 +26,7 @@ namespace Android.Webkit
         Android.Net.Uri Url { get; }
     }
 
-    public abstract class WebResourceError : Java.Lang.Object
-    {
-        public abstract int ErrorCode { get; }
-        public abstract string Description { get; }
-    }
+    public abstract class WebResourceError : Java.Lang.Object { }
 
     public class SslErrorHandler : Java.Lang.Object
     {
@@ -62,11 +58,9 @@ namespace Android.Webkit
         public bool JavaScriptEnabled { get; set; }
         public bool LoadWithOverviewMode { get; set; }
         public bool UseWideViewPort { get; set; }
-        public bool AppCacheEnabled { get; private set; }
-        public bool GeolocationEnabled { get; private set; }
 
-        public void SetAppCacheEnabled(bool flag) => this.AppCacheEnabled = flag;
-        public void SetGeolocationEnabled(bool flag) => this.GeolocationEnabled = flag;
+        public void SetAppCacheEnabled(bool flag) { }
+        public void SetGeolocationEnabled(bool flag) { }
     }
 
     public class WebViewClient : Java.Lang.Object
@@ -153,7 +147,7 @@ namespace Android.Webkit
                 string asset = Uri.UnescapeDataString(url.Substring(AssetPrefix.Length).Split('#', '?')[0]);
                 if (!System.IO.File.Exists(Application.Context.Assets.PathOf(asset)))
                 {
-                    this.LastError = new LoadError(-14, "net::ERR_FILE_NOT_FOUND");
+                    this.LastError = new LoadError();
                     this.WebViewClient?.OnReceivedError(this, new Request(url), this.LastError);
                 }
             }
@@ -192,16 +186,6 @@ namespace Android.Webkit
             public Android.Net.Uri Url { get; }
         }
 
-        private sealed class LoadError : WebResourceError
-        {
-            public LoadError(int code, string description)
-            {
-                this.ErrorCode = code;
-                this.Description = description;
-            }
-
-            public override int ErrorCode { get; }
-            public override string Description { get; }
-        }
+        private sealed class LoadError : WebResourceError { }
     }
 }

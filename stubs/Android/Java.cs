@@ -39,7 +39,6 @@ namespace Java.Net
         /// <summary>The local path of a file: URI.</summary>
         internal string FilePath => new System.Uri(this.text).LocalPath;
 
-        public override string ToString() => this.text;
     }
 }
 
@@ -52,7 +51,6 @@ namespace Java.IO
     /// <summary>java.io.IOException (not a System.IO.IOException).</summary>
     public class IOException : System.Exception
     {
-        public IOException() { }
         public IOException(string message) : base(message) { }
         public IOException(string message, System.Exception innerException) : base(message, innerException) { }
     }
@@ -211,9 +209,6 @@ namespace Java.Interop
     public sealed class ExportAttribute : Attribute
     {
         public ExportAttribute() { }
-        public ExportAttribute(string name) { this.Name = name; }
-
-        /// <summary>The Java-visible name; null means the member's own name.</summary>
-        public string Name { get; }
+        public ExportAttribute(string name) { }
     }
 }

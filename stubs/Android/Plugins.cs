@@ -4,7 +4,7 @@ namespace Plugin.Battery.Abstractions
 {
     using System;
 
-    public enum BatteryStatus { Charging = 0, Discharging, Full, NotCharging, Unknown }
+    public enum BatteryStatus { Charging = 0, Discharging }
 
     public interface IBattery : IDisposable
     {
@@ -52,7 +52,6 @@ namespace Plugin.Geolocator.Abstractions
 
     public class Position
     {
-        public Position() { }
         public Position(double latitude, double longitude)
         {
             this.Latitude = latitude;
@@ -131,7 +130,6 @@ namespace Plugin.CurrentActivity
 
     public interface ICurrentActivity
     {
-        Activity Activity { get; set; }
         void Init(Activity activity, Bundle bundle);
     }
 
@@ -141,9 +139,7 @@ namespace Plugin.CurrentActivity
 
         private sealed class CurrentActivity : ICurrentActivity
         {
-            public Activity Activity { get; set; }
-
-            public void Init(Activity activity, Bundle bundle) => this.Activity = activity;
+            public void Init(Activity activity, Bundle bundle) { }
         }
     }
 }

@@ -17,9 +17,7 @@ namespace Xamarin.Essentials
 
     public static class Platform
     {
-        public static Activity CurrentActivity { get; private set; }
-
-        public static void Init(Activity activity, Bundle bundle) => CurrentActivity = activity;
+        public static void Init(Activity activity, Bundle bundle) { }
 
         /// <summary>Essentials keeps no permission requests of its own here.</summary>
         public static void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }

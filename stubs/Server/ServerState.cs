@@ -17,10 +17,6 @@ namespace QuasaBex.WorkTasks.Stubs.Server
         public string UserName { get; set; }
 
         public string DeviceId { get; set; }
-
-        public Guid DeviceSubscriptionId { get; set; }
-
-        public DateTime StartedUtc { get; set; }
     }
 
     /// <summary>One thing the app sent that the server kept.</summary>

@@ -35,7 +35,7 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             var bus = repository.ServiceBus;
             var refreshToken = NewRefreshToken();
             var accessToken = CreateSignature(bus.ServiceBusName, bus.Listener, bus.KeyName, bus.IssuerKey, bus.TokenLifetime);
-            this.grants[refreshToken] = new Grant { Repository = repository.Name, UserName = userName, ClientId = bus.ClientId, ClientSecret = bus.ClientSecret, AccessToken = accessToken };
+            this.grants[refreshToken] = new Grant { Repository = repository.Name, UserName = userName, ClientId = bus.ClientId, ClientSecret = bus.ClientSecret };
             return TokenData(bus.ClientId, bus.ClientSecret, accessToken, refreshToken);
         }
 
@@ -70,7 +70,6 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 // The refresh token is used up and replaced by a new one.
                 this.grants.Remove(refreshToken);
                 var newRefreshToken = NewRefreshToken();
-                grant.AccessToken = accessToken;
                 this.grants[newRefreshToken] = grant;
                 this.state.Record("servicebustoken", grant.Repository, grant.UserName, new { keyName, expiresInSeconds = bus.TokenLifetime });
                 return Results.Json(TokenData(grant.ClientId, grant.ClientSecret, accessToken, newRefreshToken), ServerState.WriteOptions);
@@ -113,8 +112,6 @@ namespace QuasaBex.WorkTasks.Stubs.Server
             public string ClientId { get; set; }
 
             public string ClientSecret { get; set; }
-
-            public string AccessToken { get; set; }
         }
     }
 }

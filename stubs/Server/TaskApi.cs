@@ -191,8 +191,6 @@ namespace QuasaBex.WorkTasks.Stubs.Server
                 Repository = call.Repository.Name,
                 UserName = user.Name,
                 DeviceId = deviceId,
-                DeviceSubscriptionId = subscriptionId,
-                StartedUtc = DateTime.UtcNow,
             };
             this.state.Sessions[session.Token] = session;
             var sound = Text(registration, "NotificationSound");
