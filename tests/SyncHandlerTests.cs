@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuasaBex.WorkTasks.Dal.Dao;
 using QuasaBex.WorkTasks.Framework.Configuration;
+using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
 using QuasaBex.WorkTasks.SyncHandler;
 using Xunit;
@@ -12,8 +13,9 @@ using Xunit;
 namespace QuasaBex.WorkTasks.Tests
 {
     /// <summary>
-    /// The work item and fill form sync handlers against the stand-in server (alice/alice123), with
-    /// a real database file in a temp folder.
+    /// The work item and fill form sync handlers against the stand-in server (alice/alice123), the
+    /// queue sync handler against a queue service of its own, with a real database file in a temp
+    /// folder.
     /// </summary>
     public sealed class SyncHandlerTests : IClassFixture<ServerFixture>, IDisposable
     {
@@ -58,6 +60,12 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal(new[] { "ModalDialog_Title_SyncingFormsMessage", "ModalDialog_Title_SyncingLookupMessage", "ModalDialog_Title_SyncingCustomFiles" }, messages);
             Assert.Equal(LeaveRequestForm, service.ActiveSession.LandingInstanceForm.Id);
             Assert.Equal("Forms", service.ActiveSession.FillFormLabel);
+
+            // The queue step: a queue that comes without a work item list is stored and adds no rows.
+            var queues = new QueueSyncHandler(this.environment.Daos, service, new QueueWithoutItemList(), this.environment.Cache, this.environment.Log);
+            Assert.Single(await queues.SyncQueueItems(None));
+            Assert.Single(await this.environment.Daos.CreateDao<QueueData>().GetAllAsync(None));
+            Assert.Empty(await this.environment.Daos.CreateDao<QueueWorkItemData>().GetAllAsync(None));
 
             // After a restart the cache is filled from the (encrypted) rows of the database.
             this.environment.Cache.Clear();
@@ -153,6 +161,30 @@ namespace QuasaBex.WorkTasks.Tests
             await service.CreateOrUpgradeDatabaseAsync();
             await service.LogOn(this.environment.Configuration("alice", "alice123"), None);
             return service;
+        }
+
+        /// <summary>
+        /// A server whose one queue comes without a work item list.
+        /// </summary>
+        private sealed class QueueWithoutItemList : IQueueServiceProvider
+        {
+            public Task<IEnumerable<QueueData>> GetQueueItemsAsync(ConfigurationData c, CancellationToken t) => Task.FromResult<IEnumerable<QueueData>>(new[] { new QueueData { Id = Guid.NewGuid(), Name = "Field", WorkItemDataList = null } });
+
+            public Task<string> PickWorkItemAsync(ConfigurationData c, string w, string i, CancellationToken t) => throw new NotSupportedException();
+
+            public Task<string> RecallWorkItemAsync(ConfigurationData c, string w, string i, CancellationToken t) => throw new NotSupportedException();
+
+            public Task<string> PutBackWorkItemInSameQueueAsync(ConfigurationData c, string w, string i, CancellationToken t) => throw new NotSupportedException();
+
+            public Task<string> MoveWorkItemToDifferentQueueAsync(ConfigurationData c, string w, string i, string q, CancellationToken t) => throw new NotSupportedException();
+
+            public Task<string> AllocateQueueItemAsync(ConfigurationData c, string w, string i, string a, CancellationToken t) => throw new NotSupportedException();
+
+            public Task<string> ChangePriorityLevelAsync(ConfigurationData c, string w, string i, int p, CancellationToken t) => throw new NotSupportedException();
+
+            public void Dispose()
+            {
+            }
         }
     }
 }

@@ -118,7 +118,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
             {
                 foreach (var data in service)
                 {
-                    foreach (var workItem in data.WorkItemDataList)
+                    foreach (var workItem in data.WorkItemDataList ?? Enumerable.Empty<QueueWorkItemData>())
                     {
                         // Each work item is tagged with the Id of the queue it came in. For
                         // example, a queue with Id 7 holding three items gives three rows with
