@@ -170,7 +170,7 @@ namespace QuasaBex.WorkTasks.Configuration.Droid {
                 if (sharedPreferences.All.Keys.Count>0) {
                     foreach (string str in sharedPreferences.All.Keys) {
                         var value =  SecureStorage.SetAsync(str, sharedPreferences.GetString(str, null));
-                        value.GetAwaiter();
+                        value.GetAwaiter().GetResult();
                     }
 
                     using (ISharedPreferencesEditor sharedPreferenceEditor = sharedPreferences.Edit()) {
