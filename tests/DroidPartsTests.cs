@@ -76,6 +76,35 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.DoesNotContain("Warnings are off", text);
             Assert.False(File.Exists(Path.Combine(folder, "worktaskspro.20190103.log")));
             Assert.True(File.Exists(Path.Combine(folder, "worktaskspro.20190104.log")));
+
+            // Emulated storage without an external folder logs to the internal folder, and a pass
+            // that fails (a folder holds today's name) does not end the rolling.
+            File.Delete(today);
+            Directory.CreateDirectory(today);
+            persistence.RemoveValue("WorkTasks_HasExternalStorage");
+            Android.OS.Environment.ExternalStorageState = "removed";
+            try
+            {
+                using (new AndroidLogProvider("Work Tasks", persistence))
+                {
+                    WaitUntil(() => new PersistenceProvider().GetValue("WorkTasks_HasExternalStorage") == "True");
+                    Thread.Sleep(500);
+                    Directory.Delete(today);
+                    WaitUntil(() => File.Exists(today));
+
+                    // A daily file over half the budget (a tenth of the volume) rolls over the same day.
+                    using (var log = File.OpenWrite(today))
+                    {
+                        log.SetLength(new DriveInfo(folder).TotalSize / 19);
+                    }
+
+                    WaitUntil(() => AndroidLog.CurrentFileName != today);
+                }
+            }
+            finally
+            {
+                Android.OS.Environment.ExternalStorageState = "mounted";
+            }
         }
 
         [Fact]

@@ -70,9 +70,9 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
         /// </value>
         internal string LogStorageLocation
         {
-            // Item1 is internal storage and Item2 external; the external path can be empty when no
+            // Item1 is internal storage and Item2 external; the internal folder is used when no
             // external folder could be made.
-            get { return !this.CanStoreOnExternalMedia() ? LogStoragePaths.Item1 : LogStoragePaths.Item2; }
+            get { return !this.CanStoreOnExternalMedia() || string.IsNullOrEmpty(LogStoragePaths.Item2) ? LogStoragePaths.Item1 : LogStoragePaths.Item2; }
         }
 
         /// <summary>
@@ -321,7 +321,15 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
             {
                 while (true)
                 {
-                    this.RollingLogs();
+                    try
+                    {
+                        this.RollingLogs();
+                    }
+                    catch (Exception)
+                    {
+                        // A failed pass is skipped; the next pass tries again.
+                    }
+
                     // Runs every five seconds; cancellation surfaces as TaskCanceledException and
                     // ends the loop.
                     await Task.Delay(new TimeSpan(0, 0, 0, 5), this.cancellationTokenSource.Token);
@@ -357,7 +365,7 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
                 // file still exists.
                 if (logDate.Date.Equals(workingDate.Date))
                 {
-                    var tmpFileName = this.GetFileName(logDate);
+                    var tmpFileName = this.GetFileName(logDate, "yyyyMMddHHmmss");
                     if (File.Exists(tmpFileName))
                     {
                         workingDate = logDate;
@@ -422,22 +430,21 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
             if (!string.IsNullOrWhiteSpace(AndroidLog.CurrentFileName) && File.Exists(AndroidLog.CurrentFileName) && (decimal)new FileInfo(AndroidLog.CurrentFileName).Length > Math.Round(maximumSpaceForLog / 2))
             {
                 var timeStamp = System.DateTime.Now;
-                // The name depends only on the date, so a same-day rollover gives the same name as
-                // the current file.
-                var fileName = this.GetFileName(timeStamp);
+                // The name carries the time, so a same-day rollover starts a new file.
+                var fileName = this.GetFileName(timeStamp, "yyyyMMddHHmmss");
                 this.persistenceProvider.SetValue("WorkTasks_LastLogCreationDate", timeStamp.ToString(CultureInfo.InvariantCulture));
                 AndroidLog.CurrentFileName = fileName;
             }
         }
 
-        private string GetFileName(DateTime timeStamp)
+        private string GetFileName(DateTime timeStamp, string format = "yyyyMMdd")
         {
             var logFileName = string.Format(
                 CultureInfo.InvariantCulture,
                 "{0}.{1}.{2}",
                 "worktaskspro",
                 timeStamp.ToString(
-                    "yyyyMMdd",
+                    format,
                     CultureInfo.InvariantCulture),
                 "log");
 

@@ -35,10 +35,11 @@ namespace Android.Content
         public string PackageName => Application.PackageId;
 
         // Folders as on a phone: data/app_NAME; the app-specific external folders under the
-        // emulated sdcard (sdcard/Android/data/PACKAGE/...). Created on access.
+        // emulated sdcard (sdcard/Android/data/PACKAGE/...). Created on access; the external files
+        // folder is null while shared storage is not mounted.
         public Java.IO.File ExternalCacheDir => Application.Folder(Application.SdCard, "Android", "data", Application.PackageId, "cache");
         public Java.IO.File GetDir(string name, FileCreationMode mode) => Application.Folder("app_" + name);
-        public Java.IO.File GetExternalFilesDir(string type) => Application.Folder(Application.SdCard, "Android", "data", Application.PackageId, "files", type ?? string.Empty);
+        public Java.IO.File GetExternalFilesDir(string type) => Android.OS.Environment.ExternalStorageState != "mounted" ? null : Application.Folder(Application.SdCard, "Android", "data", Application.PackageId, "files", type ?? string.Empty);
         public Java.IO.File[] GetExternalFilesDirs(string type) => new[] { this.GetExternalFilesDir(type) };
 
         public Java.Lang.Object GetSystemService(string name) => name switch

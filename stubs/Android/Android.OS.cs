@@ -49,12 +49,12 @@ namespace Android.OS
         }
     }
 
-    /// <summary>Shared storage: an emulated, mounted "sdcard" folder inside the device's data folder.</summary>
+    /// <summary>Shared storage: an emulated "sdcard" folder inside the device's data folder, mounted unless a test sets another state.</summary>
     public class Environment : Java.Lang.Object
     {
         public static string DirectoryDownloads => "Download";
         public static string DirectoryPictures => "Pictures";
-        public static string ExternalStorageState => "mounted";
+        public static string ExternalStorageState { get; set; } = "mounted";
         public static bool IsExternalStorageEmulated => true;
         public static bool IsExternalStorageRemovable => false;
 
