@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
+using Android.Content;
 using Android.Webkit;
+using QuasaBex.WorkTasks.BindingDataTypes;
 using QuasaBex.WorkTasks.Droid;
+using QuasaBex.WorkTasks.Framework;
+using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.ViewModels;
 using QuasaBex.WorkTasks.ViewModels.ViewModels;
 using Xunit;
@@ -66,6 +71,31 @@ namespace QuasaBex.WorkTasks.Tests
                 Assert.True(scripts.TryTake(out string script, TimeSpan.FromSeconds(30)), "the page was told no state");
                 Assert.Equal("window.onStateChanged('MAIN')", script);
                 Assert.Equal(App.Current.StateManager.CurrentState.ViewModel.Id.ToString(), controller.GetCurrentViewModel().GetPeerIdentifier());
+
+                // The sign-in redirect's code is taken, not loaded; a foreign host goes to the browser even with a trusted name in its URL.
+                bool[] handled = null;
+                ActivityHost.Invoke(() => handled = new[] { page.Navigate("https://www.worktasksprodummy.com/?code=abc"), page.Navigate("https://foreign.example/?to=www.worktasksprodummy.com") });
+                Assert.Equal(new[] { true, true }, handled);
+                Assert.Equal("file:///android_asset/app.html", page.Url);
+                Assert.Equal("abc", App.Current.SecurityService.AuthorizationCode);
+
+                // A camera app that returns data with its result still hands the captured picture to the file input.
+                var input = new FileInput();
+                ActivityHost.Invoke(() => page.WebChromeClient.OnShowFileChooser(page, input, new WebChromeClient.FileChooserParams(null, true)));
+                ActivityHost.DeliverActivityResult(Result.Ok, new Intent().SetData(Android.Net.Uri.Parse("content://camera/1")));
+                ActivityHost.Invoke(() => { });
+                Assert.Contains("/Pictures/IMG_", Assert.Single(Assert.IsType<Android.Runtime.JavaArray>(input.Value).Items).ToString());
+
+                // A nullable double keeps its exponent; a proxy the page disposed forwards no more changes of its object.
+                var reading = new Reading { Value = 1.2345678901234567E+20 };
+                var proxy = new BindingProxy(reading);
+                string peer = proxy.GetPeerIdentifier();
+                Assert.True(proxy.HasBindables());
+                Assert.Equal("1.23456789012346E+20", proxy.GetNullablePropertyValue("Value"));
+                proxy.DisposeObject();
+                reading.Raise();
+                ActivityHost.Invoke(() => { });
+                Assert.DoesNotContain(scripts, text => text.Contains(peer, StringComparison.Ordinal));
             }
             finally
             {
@@ -114,6 +144,29 @@ namespace QuasaBex.WorkTasks.Tests
                 Assert.True(File.Exists(Path.Combine(Application.AssetsDirectory, help.CurrentHelpPage)), page.Name + ": " + help.CurrentHelpPage);
             }
         }
+    }
+
+    /// <summary>
+    /// What a page's file input is given.
+    /// </summary>
+    internal sealed class FileInput : Java.Lang.Object, IValueCallback
+    {
+        public Java.Lang.Object Value { get; private set; }
+
+        public void OnReceiveValue(Java.Lang.Object value) => this.Value = value;
+    }
+
+    /// <summary>
+    /// A child object that tells of its changes.
+    /// </summary>
+    internal sealed class Reading : INotifyPropertyChange
+    {
+        public event PropertyChangedEventHandler PropertyChangedEvent;
+
+        [BindableMember]
+        public double? Value { get; set; }
+
+        public void Raise() => this.PropertyChangedEvent?.Invoke(this, new PropertyChangedEventArgs(nameof(this.Value)));
     }
 
     /// <summary>

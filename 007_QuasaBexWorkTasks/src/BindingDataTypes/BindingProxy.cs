@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
@@ -33,6 +34,10 @@ namespace QuasaBex.WorkTasks.BindingDataTypes
         /// again and removed before being re-added.
         /// </summary>
         Dictionary<object, Delegate> virtualizedListChangedHandlersMap = new Dictionary<object, Delegate>();
+        /// <summary>
+        /// The handler forwarding the target's property changes; Dispose removes it.
+        /// </summary>
+        PropertyChangedEventHandler propertyChangedHandler;
 
         public BindingProxy(object target)
         {
@@ -47,11 +52,12 @@ namespace QuasaBex.WorkTasks.BindingDataTypes
             if (notifyPropChange != null)
             {
                 Id = System.Guid.NewGuid();
-                notifyPropChange.PropertyChangedEvent += ((sender, args) =>
+                propertyChangedHandler = ((sender, args) =>
                 {
                     // Broadcast it to all of the Navigator Instances
                     Navigator.DefaultInstance.RaisePropertyChanged(Id, args.PropertyName);
                 });
+                notifyPropChange.PropertyChangedEvent += propertyChangedHandler;
             }
             BindingTarget = target;
         }
@@ -466,10 +472,20 @@ namespace QuasaBex.WorkTasks.BindingDataTypes
             {
                 if (!isDisposed)
                 {
-                    // Bound lists are only disposed on an explicit dispose, not during
-                    // finalization.
+                    // The handlers on the target and its lists are removed, and bound lists
+                    // disposed, only on an explicit dispose, not during finalization.
                     if (disposing)
                     {
+                        var notifyPropChange = BindingTarget as INotifyPropertyChange;
+                        if (notifyPropChange != null)
+                        {
+                            notifyPropChange.PropertyChangedEvent -= propertyChangedHandler;
+                        }
+                        foreach (var eachHandler in virtualizedListChangedHandlersMap)
+                        {
+                            ((VirtualizedList)eachHandler.Key).OnCurrentSetLoaded -= (EventHandler<EventArgs>)eachHandler.Value;
+                        }
+                        virtualizedListChangedHandlersMap.Clear();
                         // The lists are copied to an array before disposing them.
                         foreach (BindableList eachBinding in boundLists.ToArray())
                         {
@@ -587,10 +603,9 @@ namespace QuasaBex.WorkTasks.BindingDataTypes
             var value = (Nullable<double>)(propInfo.GetValue(BindingTarget));
             if (value.HasValue)
             {
-                string s = value.Value.ToString(CultureInfo.InvariantCulture);
-                // The text is cut to 15 characters, which can drop digits rather than round them.
-                // For example, 3.14159265358979 (16 chars) becomes "3.1415926535897".
-                return (s.Length <= 15) ? s : s.Substring(0, 15);
+                // Rounded to 15 significant digits, keeping any exponent. For example,
+                // 1.2345678901234567E+20 becomes "1.23456789012346E+20".
+                return value.Value.ToString("G15", CultureInfo.InvariantCulture);
             }
             // A null double gives null, while a null int gives an empty string.
             return null;

@@ -141,8 +141,9 @@ namespace QuasaBex.WorkTasks.Droid
         private void OnActivityResult(int requestCode, Result resultCode, Intent intentData)
         {
             // Returns the files picked through the file chooser or the image captured by the camera
-            // to the web view callback that requested them.
-            if (intentData != null && (intentData.Data != null || intentData.ClipData != null))
+            // to the web view callback that requested them. A camera result is the captured file,
+            // whatever data the camera app returns.
+            if (requestCode == filechooser && intentData != null && (intentData.Data != null || intentData.ClipData != null))
             {
                 if (requestCode == filechooser)
                 {

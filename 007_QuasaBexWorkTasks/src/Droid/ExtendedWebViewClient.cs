@@ -56,7 +56,7 @@ namespace QuasaBex.WorkTasks.Droid
                 CreateAndSaveFileFromBase64Url();
                 return false;
             }
-            else if((url.Contains("https://www.worktasksprodummy.com/?code=") || url.Contains("https://www.worktasksprodummy.com/#code=")))
+            else if((url.StartsWith("https://www.worktasksprodummy.com/?code=", StringComparison.Ordinal) || url.StartsWith("https://www.worktasksprodummy.com/#code=", StringComparison.Ordinal)))
             {
                 if (!(view.Url.Contains("file:///android_asset/app.html")))
                 {
@@ -71,6 +71,9 @@ namespace QuasaBex.WorkTasks.Droid
                     view.StopLoading();
                     App.Current.SecurityService.TemporarySingleSignInUrl = url;
                 }
+
+                // The WebView must not go on to load the code URL itself.
+                return true;
             }
 
             // if this is an EndSession. This is triggered if the client session expired. It will also validate if the user wants to log out and return
@@ -112,8 +115,9 @@ namespace QuasaBex.WorkTasks.Droid
                 clearCache = false;
             }
 
-            // if the Url is the app URL file, cloud's logout URL address or cloud's endsession URL address then we want to allow them to navigate within the app
-            if (url.Contains("android_asset") || url.Contains("www.worktasksprodummy.com") || url.EndsWith("identitymanager/account/logout") || url.Contains("/connect/endsession"))
+            // if the Url is the app URL file, cloud's logout URL address or cloud's endsession URL address then we want to allow them to navigate within the app;
+            // the URL's scheme, host and path are compared, not text anywhere in the URL
+            if (System.Uri.TryCreate(url, UriKind.Absolute, out System.Uri target) && ((target.IsFile && target.AbsolutePath.StartsWith("/android_asset/", StringComparison.Ordinal)) || target.Host == "www.worktasksprodummy.com" || target.AbsolutePath.EndsWith("identitymanager/account/logout") || target.AbsolutePath.Contains("/connect/endsession")))
             {
                 return false;
             }

@@ -675,8 +675,8 @@ namespace QuasaBex.WorkTasks.Droid
                                     // and a length of 7.
                                     byte[] payload = record.GetPayload();
 
-                                    // Get the Language Code length
-                                    int languageCodeLength = payload[0] & 63;
+                                    // Get the Language Code length (an empty payload has no text)
+                                    int languageCodeLength = payload.Length == 0 ? 0 : payload[0] & 63;
 
                                     // Get the text after the Language Code
                                     string text = this.ByteArrayToString(payload, languageCodeLength + 1, payload.Length - languageCodeLength - 1);
@@ -716,15 +716,13 @@ namespace QuasaBex.WorkTasks.Droid
         {
             string returnString = string.Empty;
 
-            // Check If Byte Array Is Not Null
-            if (byteArray == null)
+            // Check If Byte Array Is Not Null and the range lies within it. For example, a 3-byte
+            // payload whose status byte claims a 5-byte language code gives a length of -3.
+            if (byteArray == null || length < 0)
             {
                 return string.Empty;
             }
 
-            // Encoding.GetString throws ArgumentOutOfRangeException when the range falls outside
-            // the array. For example, a 3-byte payload whose status byte claims a 5-byte language
-            // code gives a length of -3. A null array returns an empty string instead.
             returnString = Encoding.UTF8.GetString(byteArray, startIndex, length);
 
             return returnString;

@@ -127,8 +127,8 @@ namespace QuasaBex.WorkTasks.Droid
                 return;
             }
 
-            // Result is read only after both tasks are done, so it does not block. If
-            // initialization was cancelled or faulted, this throws instead of returning false.
+            // Result is read only after both tasks are done, so it does not block. A failed or
+            // cancelled initialization gives false; InitializeAsync's task never faults.
             if ((tasks[0] as Task<bool>).Result)
             {
                 // Set before starting MainActivity so the OnDestroy that follows Finish does not
