@@ -209,6 +209,8 @@ namespace QuasaBex.WorkTasks.Tests
             var grids = new[] { new FormGridData { Name = "Sites", Data = "['O''Brien']" }, new FormGridData { Name = "Teams", Data = "[]" } };
             await gridDao.InsertAsync(grids, None);
             await gridDao.UpgradeDatabase(None);
+            // A row that cannot be saved stops the upgrade with its error, for the caller to restore the backup.
+            await Assert.ThrowsAsync<OperationCanceledException>(() => gridDao.UpgradeDatabase(new CancellationToken(true)));
             Assert.Equal("enc:enc:['O''Brien']", await this.ReadColumnAsync("WT_FormGridData", "Data", grids[0].Id));
             Assert.Equal("enc:enc:[]", await this.ReadColumnAsync("WT_FormGridData", "Data", grids[1].Id));
         }
@@ -257,6 +259,8 @@ namespace QuasaBex.WorkTasks.Tests
             var formDao = this.factory.CreateDao<FillFormData>() as FormDao;
             var form = new FillFormData { Id = Guid.NewGuid(), Title = "Inspection", Version = "1" };
 
+            // A batch that fails partway reports it; the rows it wrote are rolled back.
+            await Assert.ThrowsAsync<OperationCanceledException>(() => formDao.InsertAsync(new[] { new FillFormData { Title = "Inspection", Version = "3" } }, new CancellationToken(true)));
             await formDao.InsertAsync(form, None);
             await formDao.InsertAsync(form, None);
             await formDao.InsertAsync(new FillFormData { Id = Guid.NewGuid(), Title = "Inspection", Version = "2" }, None);

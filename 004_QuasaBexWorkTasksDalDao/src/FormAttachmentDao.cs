@@ -9,8 +9,8 @@ using System.Linq;
 namespace QuasaBex.WorkTasks.Dal.Dao
 {
     /// <summary>
-    /// Attachment store. Every method swallows failures, so callers get no error and read methods
-    /// return an empty list.
+    /// Attachment store. A failed update reaches the caller; the other methods swallow failures,
+    /// so callers get no error and read methods return an empty list.
     /// </summary>
     public class FormAttachmentDao : GenericDao<FormAttachmentData>
     {
@@ -29,8 +29,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>Returns the task for the asynchronous operation.</returns>
         public override async Task UpdateAsync(FormAttachmentData existingEntity, CancellationToken cancellationToken)
         {
-            // Any exception, including cancellation, is ignored, so the task completes normally
-            // even when nothing was written.
+            // Any exception, including cancellation, reaches the caller.
             try
             {
                 // The SQL comes from the entity's own UpdateStatement, so the row and columns
@@ -38,7 +37,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 await (await EnsureConnection())
                           .ExecuteNonQueryAsync(existingEntity.UpdateStatement, cancellationToken);
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
 
         /// <summary>Indicates whether to clear all of the form values with status.</summary>

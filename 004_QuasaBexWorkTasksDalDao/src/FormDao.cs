@@ -112,8 +112,8 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>A task that represents the asynchronous insert operation.</returns>
         public override async Task InsertAsync(IEnumerable<FillFormData> newEntities, CancellationToken cancellationToken)
         {
-            // Any failure, including a null newEntities, is swallowed; the caller cannot tell
-            // whether some, all or none of the forms were written.
+            // Any failure, including a null newEntities, reaches the caller; the base insert rolls
+            // back the forms it wrote.
             try
             {
                 // Inserts clones encrypted with the provider, so the callers' instances keep their
@@ -123,7 +123,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
-                // If we have problems to insert, we didn't insert item.
+                throw;
             }
         }
 
@@ -144,13 +144,14 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                     // and saved.
                     form.EncryptData(this.cryptographyProvider);
                     // Each form is updated one at a time; if one update throws, the forms before
-                    // it stay re-encrypted and the rest are left as they were, with no error
-                    // reported.
+                    // it stay re-encrypted, the rest are left as they were, and the error reaches
+                    // the caller.
                     await this.UpdateAsync(form, cancellationToken);
                 }
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }

@@ -45,8 +45,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         public override async Task UpdateAsync(FormGridData existingEntity, CancellationToken cancellationToken)
         {
             // Runs the entity's own UpdateStatement on the connection, not the base update. Any
-            // error, including a null entity or cancellation, is swallowed and the task completes
-            // normally.
+            // error, including a null entity or cancellation, reaches the caller.
             try
             {
                 var connection = await this.EnsureConnection();
@@ -55,6 +54,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -66,8 +66,8 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>A task that represents the insert operation.</returns>
         public override async Task InsertAsync(IEnumerable<FormGridData> newEntities, CancellationToken cancellationToken)
         {
-            // Errors are swallowed, including a null list and cancellation, so callers cannot tell
-            // whether rows were stored.
+            // Errors, including a null list and cancellation, reach the caller; the base insert
+            // rolls back the rows it stored.
             try
             {
                 // ToList encrypts the whole batch before any insert starts, so an encryption
@@ -77,6 +77,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -93,15 +94,14 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 foreach (var formGridData in formGridList)
                 {
                     formGridData.EncryptData(this.cryptographyProvider);
-                    // This class's UpdateAsync swallows its own errors, so a row that fails to
-                    // save is skipped and the loop goes on. Only a failure while loading or
-                    // encrypting stops the remaining rows.
+                    // A failure while loading, encrypting or saving stops the remaining rows,
+                    // and the error reaches the caller.
                     await this.UpdateAsync(formGridData, cancellationToken);
                 }
             }
             catch (Exception)
             {
-                // Eat exceptions
+                throw;
             }
         }
 

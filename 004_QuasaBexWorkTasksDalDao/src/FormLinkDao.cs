@@ -43,8 +43,8 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>A task that represents the insert operation.</returns>
         public override async Task InsertAsync(IEnumerable<FormLinkData> newEntities, CancellationToken cancellationToken)
         {
-            // Errors are swallowed, including a null list and cancellation, so the returned task
-            // completes normally even when nothing was stored.
+            // Errors, including a null list and cancellation, reach the caller; the base insert
+            // rolls back the rows it stored.
             try
             {
                 // ToList encrypts the whole batch before any insert starts, so an encryption
@@ -54,6 +54,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -70,14 +71,14 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 foreach (var formLinkData in formLinkDataList)
                 {
                     // Each row is encrypted in place and written back one at a time. An exception
-                    // ends the loop, and rows already rewritten stay encrypted.
+                    // ends the loop and reaches the caller; rows already rewritten stay encrypted.
                     formLinkData.EncryptData(this.cryptographyProvider);
                     await this.UpdateAsync(formLinkData, cancellationToken);
                 }
             }
             catch (Exception)
             {
-                // Eat exceptions
+                throw;
             }
         }
 

@@ -39,8 +39,8 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         }
 
         /// <summary>
-        /// Runs the entity's own UpdateStatement; any failure, including a null entity, is
-        /// discarded so the call still completes.
+        /// Runs the entity's own UpdateStatement; any failure, including a null entity, reaches
+        /// the caller.
         /// </summary>
         public override async Task UpdateAsync(FormLookupData existingEntity, CancellationToken cancellationToken)
         {
@@ -52,7 +52,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
-                // ignored
+                throw;
             }
         }
 
@@ -99,8 +99,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 foreach (FormLookupData formLookupData in existingFormLookupData)
                 {
                     formLookupData.EncryptData(cryptographyProvider);
-                    // UpdateAsync discards its own failures, so one row that fails to save does
-                    // not stop the remaining rows.
+                    // A row that fails to save stops the remaining rows.
                     await UpdateAsync(formLookupData, cancellationToken);
                 }
             }

@@ -61,12 +61,12 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             {
                 var connection = await this.EnsureConnection();
 
-                // The statement is taken from the entity itself. Because errors are caught here,
-                // the caller cannot tell whether the row was written.
+                // The statement is taken from the entity itself. Errors reach the caller.
                 await connection.ExecuteNonQueryAsync(existingEntity.UpdateStatement, cancellationToken);
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -78,8 +78,8 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>List of <see cref="FormSubmissionData"/></returns>
         public async Task<IList<FormSubmissionData>> GetAllAsyncWithSubmissionStatus(SubmissionStatus submissionStatus, CancellationToken cancellationToken)
         {
-            // The list starts empty, so if the query throws, the caller gets an empty list and no
-            // exception.
+            // The list starts empty. A query the database refuses gives an empty list (the
+            // connection logs it); other failures, including cancellation, reach the caller.
             var result = new List<FormSubmissionData>();
 
             try
@@ -93,9 +93,8 @@ namespace QuasaBex.WorkTasks.Dal.Dao
 
                 foreach (var item in result)
                 {
-                    // Cancellation is checked around each decrypt, but the exception is caught
-                    // below, so the caller then gets the whole list with only the earlier items
-                    // decrypted.
+                    // Cancellation is checked around each decrypt and reaches the caller, so a
+                    // partly decrypted list is never returned.
                     cancellationToken.ThrowIfCancellationRequested();
                     this.PreInitialize(item);
                     cancellationToken.ThrowIfCancellationRequested();
@@ -103,6 +102,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
 
             return result;
@@ -137,6 +137,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
 
             return result;
@@ -158,13 +159,13 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                     // Encryption has to come before the update, because UpdateAsync writes
                     // whatever the item's UpdateStatement holds at that moment.
                     item.EncryptData(this.cryptographyProvider);
-                    // UpdateAsync catches its own errors, so a row that fails to save does not
-                    // stop the loop or reach the caller.
+                    // A row that fails to save stops the loop, and the error reaches the caller.
                     await this.UpdateAsync(item, cancellationToken);
                 }
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

@@ -90,8 +90,8 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>An async task.</returns>
         public virtual async Task DeleteByIdAsync(IEnumerable<Guid> identifiers, CancellationToken cancellationToken)
         {
-            // Any failure, including cancellation, is swallowed here, so the caller's task
-            // completes normally either way.
+            // Any failure, including cancellation, rolls back the deletes made so far and reaches
+            // the caller.
             try
             {
                 await EnsureConnection();
@@ -125,6 +125,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             catch (Exception)
             {
                 RollbackTransaction();
+                throw;
             }
         }
 
@@ -235,10 +236,10 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 }
                 backingConnection.Commit();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 RollbackTransaction();
-                ex.ToString();
+                throw;
             }
         }
 
@@ -300,6 +301,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             catch (Exception)
             {
                 RollbackTransaction();
+                throw;
             }
         }
 
@@ -378,10 +380,10 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 cancellationToken.ThrowIfCancellationRequested();
                 backingConnection.Commit(); 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 RollbackTransaction();
-                ex.ToString();
+                throw;
             }
         }
         /// <summary>
@@ -451,6 +453,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             catch (Exception)
             {
                 RollbackTransaction();
+                throw;
             }
 
         }

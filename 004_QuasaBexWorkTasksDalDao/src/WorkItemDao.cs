@@ -45,6 +45,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -57,6 +58,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -70,13 +72,14 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 List<WorkItemData> encryptedWorkItems = newEntities.Select(workItem => workItem.CloneAndEncrypt(this.cryptographyProvider)).ToList();
 
                 // Stored items are replaced as a whole: rows not in newEntities are gone after
-                // this call.
+                // this call, also when the insert then fails and its error reaches the caller.
                 await DeleteAllAsync(cancellationToken);
 
                 await base.InsertAsync(encryptedWorkItems, cancellationToken);
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -96,6 +99,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

@@ -60,6 +60,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 
@@ -84,6 +85,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 
 			return results;
@@ -108,6 +110,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 

@@ -365,7 +365,17 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         public async void SubmitForm(string instanceXml)
         {
             this.CancellationTokenSource = new CancellationTokenSource();
-            await this.SubmitFormAsync(instanceXml, this.CancellationTokenSource.Token);
+            try
+            {
+                await this.SubmitFormAsync(instanceXml, this.CancellationTokenSource.Token);
+            }
+            catch (Exception ex)
+            {
+                // Storing the submission in the outbox failed.
+                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.log.LogError(ex, "Error while submitting form");
+            }
+
             this.ShowLoader = false;
         }
 

@@ -649,17 +649,26 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         [BindableMember(BindingType.Action)]
         public async void DeleteAllOutboxItems()
         {
-            var toDelete = await formSubmissionDao.GetAllAsyncForOutbox(CancellationToken.None);
-            // Outbox submissions are removed by id, while the other three stores are emptied
-            // completely, whatever state their rows are in.
-            if (toDelete != null && toDelete.Any())
+            try
             {
-                await formSubmissionDao.DeleteByIdAsync(toDelete.Select(item => item.Id), CancellationToken.None);
-            }
+                var toDelete = await formSubmissionDao.GetAllAsyncForOutbox(CancellationToken.None);
+                // Outbox submissions are removed by id, while the other three stores are emptied
+                // completely, whatever state their rows are in.
+                if (toDelete != null && toDelete.Any())
+                {
+                    await formSubmissionDao.DeleteByIdAsync(toDelete.Select(item => item.Id), CancellationToken.None);
+                }
 
-            await workItemSubmissionDao.DeleteAllAsync(CancellationToken.None);
-            await formInvokeWorkflowDao.DeleteAllAsync(CancellationToken.None);
-            await formAttachmentDao.DeleteAllAsync(CancellationToken.None);
+                await workItemSubmissionDao.DeleteAllAsync(CancellationToken.None);
+                await formInvokeWorkflowDao.DeleteAllAsync(CancellationToken.None);
+                await formAttachmentDao.DeleteAllAsync(CancellationToken.None);
+            }
+            catch (Exception)
+            {
+                // A failed read or delete is shown with the general error code instead of being
+                // rethrown from the async void caller.
+                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+            }
 
             // Runs only after all four deletes finish, so the loader stays visible for the whole
             // clear.
@@ -675,13 +684,20 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         [BindableMember(BindingType.Action)]
         public async void DeleteAllSentItems()
         {
-            var toDelete = await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Submitted, CancellationToken.None);
-            // Only submissions with Submitted status are removed; a null or empty result skips the
-            // delete call.
-            if (toDelete != null && toDelete.Any())
+            try
             {
-                var toDelteId = toDelete.Select(item => item.Id).ToList();
-                await this.formSubmissionDao.DeleteByIdAsync(toDelteId, CancellationToken.None);
+                var toDelete = await this.formSubmissionDao.GetAllAsyncWithSubmissionStatus(SubmissionStatus.Submitted, CancellationToken.None);
+                // Only submissions with Submitted status are removed; a null or empty result skips the
+                // delete call.
+                if (toDelete != null && toDelete.Any())
+                {
+                    var toDelteId = toDelete.Select(item => item.Id).ToList();
+                    await this.formSubmissionDao.DeleteByIdAsync(toDelteId, CancellationToken.None);
+                }
+            }
+            catch (Exception)
+            {
+                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
             }
         }
 
