@@ -159,6 +159,9 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal((true, first.Timestamp), (stored[0].IsFlagged, stored[0].Timestamp));
             Assert.False(stored[1].IsFlagged);
             await workItemDao.DeleteByIdAsync(second.Id, None);
+            // A lookup or delete that fails reports it, rather than "not found" or done.
+            await Assert.ThrowsAsync<OperationCanceledException>(() => workItemDao.GetByIdAsync(first.Id, new CancellationToken(true)));
+            await Assert.ThrowsAsync<OperationCanceledException>(() => workItemDao.DeleteAllAsync(new CancellationToken(true)));
             Assert.Equal(first.Id, (await workItemDao.GetByIdAsync(first.Id, None)).Id);
             Assert.Null(await workItemDao.GetByIdAsync(second.Id, None));
 

@@ -9,8 +9,8 @@ using System.Linq;
 namespace QuasaBex.WorkTasks.Dal.Dao
 {
     /// <summary>
-    /// Attachment store. A failed update reaches the caller; the other methods swallow failures,
-    /// so callers get no error and read methods return an empty list.
+    /// Attachment store. A failed update or delete reaches the caller; the read methods swallow
+    /// failures and return an empty list.
     /// </summary>
     public class FormAttachmentDao : GenericDao<FormAttachmentData>
     {
@@ -52,7 +52,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                        .ExecuteNonQueryAsync(
                                   $"DELETE FROM {TableName} WHERE IsSubmitted = {(isSubmitted ? 1 : 0)}", cancellationToken);
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
 
         /// <summary>Clears all of the inbox attachment values.</summary>
@@ -66,7 +66,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                        .ExecuteNonQueryAsync(
                                  $"DELETE FROM {TableName} WHERE IsInbox = 1", cancellationToken);
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
 
         /// <summary>Returns all available values from the data store.</summary>

@@ -68,7 +68,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
-                //ignored
+                throw;
             }
         }
 
@@ -99,13 +99,14 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 foreach (FormLookupData formLookupData in existingFormLookupData)
                 {
                     formLookupData.EncryptData(cryptographyProvider);
-                    // A row that fails to save stops the remaining rows.
+                    // A row that fails to save stops the remaining rows, and the error reaches
+                    // the caller.
                     await UpdateAsync(formLookupData, cancellationToken);
                 }
             }
             catch (Exception)
             {
-                //ignored
+                throw;
             }
         }
     }

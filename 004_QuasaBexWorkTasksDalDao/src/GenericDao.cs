@@ -79,6 +79,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -147,6 +148,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -195,13 +197,13 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 List<T> results = await backingConnection.ExecuteResultSetAsync<T>(idQuery, parameters, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
                 T result = results.FirstOrDefault();
+                // Not found yields default(T); a failure reaches the caller.
                 return result != null ? PreInitialize(result) : default(T);
             }
             catch (Exception)
             {
+                throw;
             }
-            // Not found and any failure both yield default(T).
-            return default(T);
         }
         /// <summary>
         /// Async Insert.
@@ -331,6 +333,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
