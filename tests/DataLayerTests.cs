@@ -264,6 +264,10 @@ namespace QuasaBex.WorkTasks.Tests
 
             // A batch that fails partway reports it; the rows it wrote are rolled back.
             await Assert.ThrowsAsync<OperationCanceledException>(() => formDao.InsertAsync(new[] { new FillFormData { Title = "Inspection", Version = "3" } }, new CancellationToken(true)));
+            var twice = new FillFormData { Id = Guid.NewGuid(), Title = "Inspection", Version = "4" };
+            await Assert.ThrowsAnyAsync<Exception>(() => formDao.InsertAsync(new[] { twice, twice }, None));
+            // A failing count rolls back the transaction it began.
+            Assert.Equal(0, await this.provider.GetDatabaseConnection().RecordCountAsync("WT_Missing", string.Empty, None));
             await formDao.InsertAsync(form, None);
             await formDao.InsertAsync(form, None);
             await formDao.InsertAsync(new FillFormData { Id = Guid.NewGuid(), Title = "Inspection", Version = "2" }, None);

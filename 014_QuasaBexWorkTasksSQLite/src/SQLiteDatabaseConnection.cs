@@ -317,6 +317,7 @@ namespace QuasaBex.WorkTasks.SQLite
         public async Task<long> RecordCountAsync(string tableName, string whereClause, IDatabaseParameter[] parameters, CancellationToken cancellationToken)
         {
             SQLiteCommand command = null;
+            bool isAlreadyInTransaction = true;
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -337,7 +338,7 @@ namespace QuasaBex.WorkTasks.SQLite
                 string sql = string.Format(globalization.CultureInfo.InvariantCulture, "SELECT COUNT(1) AS COUNT FROM {0} {1}", tableName, updatedWhereClause);
                 // The count runs in a transaction of its own unless the caller already holds one,
                 // which it then shares.
-                bool isAlreadyInTransaction = this.underlyingConnection.IsInTransaction;
+                isAlreadyInTransaction = this.underlyingConnection.IsInTransaction;
                 if (!isAlreadyInTransaction)
                 {
                     this.underlyingConnection.BeginTransaction();
@@ -362,7 +363,14 @@ namespace QuasaBex.WorkTasks.SQLite
             }
             catch (SQLiteException queryException)
             {
+                // A transaction begun here is rolled back, as in ExecuteNonQueryAsync.
+                this.RollbackIfBegunHere(isAlreadyInTransaction);
                 this.logger.LogError(queryException, "Error while executing record count query.");
+            }
+            catch (OperationCanceledException)
+            {
+                this.RollbackIfBegunHere(isAlreadyInTransaction);
+                throw;
             }
             // On a SQLite error a count of 0 is returned after logging, the same value as an empty
             // table.
@@ -434,15 +442,14 @@ namespace QuasaBex.WorkTasks.SQLite
         {
             try
             {
-                // Only SQLiteException is logged and turned into a 0 row count; other errors
-                // propagate.
+                // A SQLiteException is logged and rethrown; other errors propagate unlogged.
                 return await command.ExecuteNonQueryAsync(cancellationToken);
             }
             catch (SQLiteException sqlException)
             {
                 this.logger.LogError(sqlException, "Error while executing non query without params.");
+                throw;
             }
-            return 0;
         }
 
         /// <summary>

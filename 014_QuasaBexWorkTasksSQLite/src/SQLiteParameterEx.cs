@@ -21,6 +21,7 @@ namespace QuasaBex.WorkTasks.SQLite
         public SQLiteParameterEx(string parameterName, DbType type)
             : this(parameterName, null)
         {
+            this.DbType = type;
         }
 
         /// <summary>
@@ -82,8 +83,8 @@ namespace QuasaBex.WorkTasks.SQLite
         /// <value>The database type.</value>
         public DbType DbType
         {
-            // There is no setter and no constructor assigns it, so DbType always holds its default
-            // value.
+            // There is no setter; the type constructor assigns it, the value constructor leaves the
+            // default value.
             get;
         }
     }
