@@ -57,6 +57,38 @@ namespace QuasaBex.WorkTasks.Tests
 
                 parent.Complete(null);
                 Assert.True(finished);
+
+                // A resumed history keeps a context holding colons and the callback key of a state
+                // saved before it opened a child.
+                var types = new List<Type> { typeof(ParentViewModel), typeof(ChildViewModel), typeof(CheckpointViewModel) };
+                persistence = new MemoryPersistence();
+                navigator = new RecordingNavigator();
+                new StateManager(persistence, types, factory).Start(navigator, "PARENT");
+                ((SmallViewModel)navigator.Current).Open("CHILD");
+                ((SmallViewModel)navigator.Current).Open("PARENT", "10:30");
+                var resumed = new RecordingNavigator();
+                new StateManager(persistence, types, factory).Start(resumed, "PARENT");
+                Assert.Equal("10:30", ((SmallViewModel)resumed.Current).Context);
+                ((SmallViewModel)resumed.Current).Complete("picked");
+                Assert.Equal("OnChildDone:picked", ((SmallViewModel)resumed.Current).ChildResult);
+
+                // The saved history ends with the checkpoint itself.
+                persistence = new MemoryPersistence();
+                navigator = new RecordingNavigator();
+                new StateManager(persistence, types, factory).Start(navigator, "CHECKPOINT");
+                ((SmallViewModel)navigator.Current).Open("CHILD");
+                resumed = new RecordingNavigator();
+                new StateManager(persistence, types, factory).Start(resumed, "PARENT");
+                Assert.Equal(new[] { "CHECKPOINT" }, resumed.States);
+
+                // Choosing the root in the menu disposes the stacked root and the state it leaves.
+                navigator = new RecordingNavigator();
+                new StateManager(new MemoryPersistence(), new List<Type> { typeof(HubViewModel), typeof(PageViewModel), typeof(MenuViewModel) }, factory).Start(navigator, "HUB");
+                var hub = (SmallViewModel)navigator.Current;
+                hub.Open("PAGE");
+                var page = (SmallViewModel)navigator.Current;
+                page.Open("HUB", null, new MenuViewModel(null));
+                Assert.True(hub.Disposed && page.Disposed);
             }
         }
 
@@ -100,11 +132,19 @@ namespace QuasaBex.WorkTasks.Tests
 
             public string ChildResult { get; private set; }
 
-            public void Open(string state) => this.StateChanged?.Invoke(this, new StateChangeEventArgs(state, "OnChildDone", null));
+            public object Context { get; private set; }
+
+            public bool Disposed { get; private set; }
+
+            public void Open(string state, object context = null, object sender = null) => this.StateChanged?.Invoke(sender ?? this, new StateChangeEventArgs(state, "OnChildDone", context == null ? null : new StateContext(context)));
 
             public void Complete(object result) => this.StateCompleted?.Invoke(this, new StateCompleteEventArgs(result));
 
-            public void LoadContext(StateContext context, bool loadFromCache, ApplicationStateInfo appInfo) => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Loaded"));
+            public void LoadContext(StateContext context, bool loadFromCache, ApplicationStateInfo appInfo)
+            {
+                this.Context = context?.Context;
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Loaded"));
+            }
 
             public void Reload()
             {
@@ -112,9 +152,7 @@ namespace QuasaBex.WorkTasks.Tests
 
             public void ChildCompleted(string callbackKey, object result) => this.ChildResult = callbackKey + ":" + result;
 
-            public void Dispose()
-            {
-            }
+            public void Dispose() => this.Disposed = true;
         }
 
         [MapsToState("PARENT")]
@@ -125,6 +163,34 @@ namespace QuasaBex.WorkTasks.Tests
         [MapsToState("CHILD")]
         public sealed class ChildViewModel : SmallViewModel
         {
+        }
+
+        [MapsToState("CHECKPOINT", true)]
+        public sealed class CheckpointViewModel : SmallViewModel
+        {
+        }
+
+        [MapsToState("HUB", LocatorState.Root, 0)]
+        public sealed class HubViewModel : SmallViewModel
+        {
+        }
+
+        [MapsToState("PAGE", LocatorState.Primary, 1)]
+        public sealed class PageViewModel : SmallViewModel
+        {
+        }
+
+        public sealed class MenuViewModel : SmallViewModel, ILocatorViewModel
+        {
+            public MenuViewModel(IEnumerable<string> locatorStates)
+            {
+            }
+
+            public IState CurrentState { get; set; }
+
+            public void AddLocator(string stateName, int locatorOrderIndex)
+            {
+            }
         }
     }
 }

@@ -13,8 +13,8 @@ namespace QuasaBex.WorkTasks.Framework
         private const string EnumType = "2";
         private const string BoolType = "3";
         /// <summary>
-        /// The text after the first separator is taken as the value, so a string holding this
-        /// character fails to deserialize.
+        /// The text after the first separator is taken as the value, so a string may hold this
+        /// character.
         /// </summary>
         private const string Separator = ":";
 
@@ -65,8 +65,7 @@ namespace QuasaBex.WorkTasks.Framework
             {
                 return;
             }
-            var serializedToken = serializedContext.Split(new[] { Separator }, StringSplitOptions.None);
-            // A value containing the separator splits into more than two tokens and is dropped.
+            var serializedToken = serializedContext.Split(new[] { Separator }, 2, StringSplitOptions.None);
             if (serializedToken.Length != 2)
             {
                 return;

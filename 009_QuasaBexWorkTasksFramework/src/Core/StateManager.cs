@@ -278,7 +278,7 @@ namespace QuasaBex.WorkTasks.Framework.Core
 
         /// <summary>
         /// Pushes the current state unless the menu triggered the change and the stack was reset to
-        /// the root.
+        /// the root; then the current state is disposed with its view model.
         /// </summary>
         private void TransitionToState(string stateToTransition, StateContext additionalParameter, bool triggeredByLocator)
         {
@@ -294,6 +294,13 @@ namespace QuasaBex.WorkTasks.Framework.Core
                 if (!triggeredByLocator || !this.ResetStateCacheForLocator(state.Id))
                 {
                     this.cachedStates.Push(this.CurrentState);
+                }
+                else
+                {
+                    var oldState = this.CurrentState;
+                    this.ClearCurrentState();
+                    oldState.ViewModel.Dispose();
+                    oldState.Dispose();
                 }
             }
 
@@ -316,8 +323,8 @@ namespace QuasaBex.WorkTasks.Framework.Core
 
         /// <summary>
         /// For a non-Secondary menu state, when the stack holds any menu state, unwinds it to the
-        /// Root; choosing Root itself also drops that Root entry so it becomes current without a
-        /// duplicate.
+        /// Root; choosing Root itself also drops and disposes that Root entry so it becomes current
+        /// without a duplicate.
         /// </summary>
         private bool ResetStateCacheForLocator(string state)
         {
@@ -329,7 +336,9 @@ namespace QuasaBex.WorkTasks.Framework.Core
                 this.ResetCachedStateToRoot();
                 if (this.locatorStateMap[state].LocatorState == LocatorState.Root)
                 {
-                    this.cachedStates.Pop();
+                    var stateInstance = this.cachedStates.Pop();
+                    stateInstance.ViewModel.Dispose();
+                    stateInstance.Dispose();
                 }
 
                 return true;
@@ -522,17 +531,20 @@ namespace QuasaBex.WorkTasks.Framework.Core
                     break;
                 }
 
-                containsCheckpoint = this.checkpointStates.Contains(cachedState[index].Id);
                 if (caches == null || caches.Length <= index)
                 {
                     break;
                 }
 
+                // An entry saved without an identifier has nowhere to keep a callback key set
+                // later, so such a state is saved anew below.
                 var cacheToken = caches[index].Split(new[] { ':' }, StringSplitOptions.None);
-                if (cachedState[index].Id != cacheToken[0])
+                if (cachedState[index].Id != cacheToken[0] || (string.IsNullOrWhiteSpace(cacheToken[1]) && !string.IsNullOrWhiteSpace(((State)cachedState[index]).CallbackKey)))
                 {
                     break;
                 }
+
+                containsCheckpoint = this.checkpointStates.Contains(cachedState[index].Id);
 
                 // If State.Id matches the saved cache entry and the state has any context or callback
                 if (!string.IsNullOrWhiteSpace(cacheToken[1]) || !string.IsNullOrWhiteSpace(((State)cachedState[index]).CallbackKey))
