@@ -27,6 +27,8 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.NotEqual("Work item 42", cipher);
             Assert.Equal("Work item 42", new CryptographyProvider(persistence).DecryptData(cipher));
             Assert.Equal("secret", provider.DecryptKey("code", provider.EncryptKey("code", "secret")));
+            persistence.SetValue("WorkTasks_ProductVersion", "7.1");
+            Assert.Equal("alice", provider.DecryptSecuredValue(provider.EncryptSecuredValue("alice")));
 
             // Another farm key cannot read what the first one wrote.
             provider.WriteEncryptedFarmKey(provider.EncryptKey(string.Empty, "farm-key-2"));

@@ -122,7 +122,7 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
             if (!decryptedData.Contains("@$@"))
             {
                 var data = Encoding.UTF32.GetBytes(decryptedData);
-                decryptedData = Encoding.ASCII.GetString(data, 0, data.Length);
+                decryptedData = Encoding.UTF32.GetString(data, 0, data.Length);
             }
 
             return decryptedData;
