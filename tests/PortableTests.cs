@@ -6,6 +6,7 @@ using QuasaBex.WorkTasks.DependencyInjection;
 using QuasaBex.WorkTasks.Framework;
 using QuasaBex.WorkTasks.Framework.Core;
 using QuasaBex.WorkTasks.Framework.Interfaces;
+using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Localization;
 using QuasaBex.WorkTasks.SecurityProvider.Droid;
 using Xunit;
@@ -91,6 +92,16 @@ namespace QuasaBex.WorkTasks.Tests
                 var page = (SmallViewModel)navigator.Current;
                 page.Open("HUB", null, new MenuViewModel(null));
                 Assert.True(hub.Disposed && page.Disposed);
+            }
+        }
+
+        [Fact]
+        public void DependencyInjectionFactoryResolvesByTypeWhatItRegistered()
+        {
+            using (var factory = new DependencyInjectionFactory())
+            {
+                factory.Register<IPersistenceProvider, MemoryPersistence>(true);
+                Assert.Same(factory.Resolve<IPersistenceProvider>(), factory.Resolve(typeof(IPersistenceProvider)));
             }
         }
 

@@ -141,10 +141,9 @@ namespace QuasaBex.WorkTasks.DependencyInjection
             // A null type returns null instead of throwing, so callers must check the result.
             if (typeToResolve != null)
             {
-                // The lookup uses the name returned by typeToResolve.ToString(), usually the full
-                // type name such as "QuasaBex.WorkTasks.Foo", so only a registration made under that
-                // name is selected. The Register methods in this class register without a name.
-                objResolved = Container.Resolve(typeToResolve, typeToResolve.ToString());
+                // The lookup selects the registration made without a name, as the Register
+                // methods in this class make it.
+                objResolved = Container.Resolve(typeToResolve);
             }
 
             return objResolved;
@@ -167,9 +166,9 @@ namespace QuasaBex.WorkTasks.DependencyInjection
 
             if (typeToResolve != null)
             {
-                // The name lookup works as in Resolve(Type). In addition, the single override
+                // The lookup works as in Resolve(Type). In addition, the single override
                 // supplies value to the constructor parameter whose name equals key.
-                objResolved = Container.Resolve(typeToResolve, typeToResolve.ToString(), new ParameterOverride(key, value));
+                objResolved = Container.Resolve(typeToResolve, new ParameterOverride(key, value));
             }
             return objResolved;
         }
