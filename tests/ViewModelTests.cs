@@ -290,6 +290,13 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.Equal(ExpenseClaimForm, form.FormDetail.Id);
             form.Done();
             Assert.Equal("Leave request", (await this.OpenFormAsync()).FormDetail.Title);
+
+            // The queues' priority change shows the usual error for a priority that is no number.
+            (await this.screens.At<DashboardFormViewModel>("DASHBOARDFORM")).ShowQueue();
+            var queue = await this.screens.At<QueueViewModel>("QUEUE");
+            queue.ChangePriorityLevel(string.Empty);
+            await Until(() => queue.ErrorMessage != null);
+            Assert.Equal(Utility.GetErrorMessageForCode(100), queue.ErrorMessage);
         }
 
         [Fact]
@@ -341,6 +348,7 @@ namespace QuasaBex.WorkTasks.Tests
             inbox.Initialize();
             inbox.ShowFormDetailView(ExpenseClaimItem.ToString());
             var form = await this.OpenFormAsync();
+            Assert.False(form.IsiOS);
 
             // The page asks for the attachment (from the server: offline attachments are off), then opens data:attachment.
             form.ViewAttachment("{\"FileName\":\"quote-Q-2024-118.txt\"}");

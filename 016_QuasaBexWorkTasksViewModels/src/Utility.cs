@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using QuasaBex.WorkTasks.Localization;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using Newtonsoft.Json;
 
 namespace QuasaBex.WorkTasks.ViewModels
 {
@@ -43,19 +44,18 @@ namespace QuasaBex.WorkTasks.ViewModels
                         {
                             localizedString = localizedString.Replace("\"", "\'");
                         }
-                        // Dictionary.Add throws on a repeated key, so a label list such as "A, A"
-                        // fails. Entries left empty by a trailing or doubled comma become an empty
-                        // key and are kept.
-                        labelsCollection.Add(stringValue, localizedString);
+                        // A repeated label, as in "A, A", is kept once. Entries left empty by a
+                        // trailing or doubled comma become an empty key and are kept.
+                        labelsCollection[stringValue] = localizedString;
                     }
 
                 }
 
                 // The value sits in a one element array, so String.Join returns it as it is. Keys
-                // and values are not JSON escaped apart from the earlier quote swap, so a
-                // backslash or control character in a label carries straight into the output.
+                // and values are written as JSON strings, so a backslash or control character in
+                // a label is escaped.
                 var kwjList = from keyValuePair in labelsCollection
-                              select String.Format(CultureInfo.CurrentCulture, "\"{0}\":\"{1}\"", keyValuePair.Key, String.Join(",", new string[] {  keyValuePair.Value }));
+                              select String.Format(CultureInfo.CurrentCulture, "{0}:{1}", JsonConvert.ToString(keyValuePair.Key), JsonConvert.ToString(String.Join(",", new string[] {  keyValuePair.Value })));
 
                 return "{" + String.Join(",", kwjList) + "}";
             }
@@ -107,8 +107,6 @@ namespace QuasaBex.WorkTasks.ViewModels
                         .Replace("\r", @"\r")
                         .Replace("\f", @"\f")
                         .Replace("\t", @"\t")
-                        .Replace(@"\u", @"\\u")
-                        .Replace(@"\/", @"\\/")
                         .Replace("\"", @"\""")
                         .Replace("'", @"\'");
         }
@@ -138,8 +136,6 @@ namespace QuasaBex.WorkTasks.ViewModels
                         .Replace("\r", @"\\r")
                         .Replace("\f", @"\\f")
                         .Replace("\t", @"\\t")
-                        .Replace(@"\u", @"\\\\u")
-                        .Replace(@"\/", @"\\\\/")
                         .Replace("\"", @"\\""")
                         .Replace("'", @"\'");
         }

@@ -179,8 +179,8 @@ namespace QuasaBex.WorkTasks.ViewModels
         {
             get 
             {
-                securityService.IsiOS = true;
-                return true;
+                securityService.IsiOS = OperatingSystem.IsIOS();
+                return OperatingSystem.IsIOS();
             }
         }
 

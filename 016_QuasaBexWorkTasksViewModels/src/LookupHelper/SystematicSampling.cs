@@ -18,6 +18,12 @@ namespace QuasaBex.WorkTasks.ViewModels.LookupHelper
             List<T> sampleFormLookUpList = new List<T>();
             int countOfFullArray = fullArray.Count;
 
+            // An empty list has nothing to pick, so its sample is empty.
+            if (countOfFullArray == 0)
+            {
+                return sampleFormLookUpList;
+            }
+
             // Step between picks. For example, with 5000 items the step is 5, so indexes 0, 5, ...
             // 4995 are picked. The last item is then appended.
             float prototypeMinimumGroup = countOfFullArray / 1000f;

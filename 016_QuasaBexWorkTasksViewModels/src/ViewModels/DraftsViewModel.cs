@@ -171,8 +171,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             this.log.LogInformation("Getting draft item list from database");
             try
             {
-                // This is async void, so any failure is swallowed by the empty catch below and the
-                // list simply stays as it was.
+                // This is async void, so a failure shows the error for code 100 and the list stays
+                // as it was.
                 this.draftForms = await this.GetAllFormSubmissionDataAsync();
                 if (this.draftForms != null)
                 {
@@ -181,8 +181,10 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                     this.OnPropertyChanged("DraftForms");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.log.LogError(ex, "Error while getting draft item list from database");
             }
 
             this.log.LogInformation("{0} draft item fetched from database", this.draftForms == null ? 0 : this.draftForms.Count());
@@ -273,10 +275,10 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         /// </summary>
         private async Task DeleteDraftsByIdAsync()
         {
-            // The count drops by the number selected before the delete runs; with 5 drafts and 2
-            // selected it shows 3 even if the delete then fails.
-            this.DraftCount -= this.selectedItems.Count;
+            // The count drops by the number selected once the delete has run; with 5 drafts and 2
+            // selected it shows 3, and a failed delete leaves it at 5.
             await this.formSubmissionDao.DeleteByIdAsync(this.selectedItems, CancellationToken.None);
+            this.DraftCount -= this.selectedItems.Count;
         }
 
         /// <summary>

@@ -227,9 +227,9 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 // Resets to -1 so the monitoring loop does an initial load even if an earlier run
                 // left the count at 0.
                 this.pendingItemCount = -1;
-                // The monitor runs as a background task; the await returns once the loop ends, so
-                // the loader is hidden only after the outbox has emptied or an error stopped
-                // polling.
+                // The monitor runs as a background task; StartNew hands back the loop's own task
+                // at the loop's first wait (the store's reads finish at once, so after the first
+                // load), so the loader is hidden while polling goes on.
                 await Task.Factory.StartNew(() => this.StartMonitoringDatabase());
             }
             catch (Exception)

@@ -262,9 +262,9 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         public async void ChangePriorityLevel(string priority)
         {
             CancellationTokenSource = new CancellationTokenSource();
-            // The priority arrives as text from the view and must be a whole number; int.Parse
-            // throws here, outside the method's error handling, for anything else.
-            await ChangePriorityLevelAsync(SelectedWorkItemId, int.Parse(priority));
+            // The priority arrives as text from the view and must be a whole number; anything else
+            // is parsed inside the method's error handling and shows the error for code 100.
+            await ChangePriorityLevelAsync(SelectedWorkItemId, priority);
         }
         #endregion
 
@@ -485,7 +485,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
         }
 
-        async Task ChangePriorityLevelAsync(string workItemId, int priority)
+        async Task ChangePriorityLevelAsync(string workItemId, string priority)
         {
             try
             {
@@ -494,7 +494,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 var queueWorkItemData = GetWorkItem(workItemId);
 
                 var configurationData = securityService.UserSessionConfigurationData();
-                PickWorkItemMessage = await queueServiceProvider.ChangePriorityLevelAsync(configurationData, queueWorkItemData.WorkflowName, workItemId, priority, CancellationTokenSource.Token);
+                PickWorkItemMessage = await queueServiceProvider.ChangePriorityLevelAsync(configurationData, queueWorkItemData.WorkflowName, workItemId, int.Parse(priority), CancellationTokenSource.Token);
                 if (string.IsNullOrEmpty(PickWorkItemMessage))
                 {
                     log.LogInformation("Priority of queue item with Id '{0}' successfully changed to '{1}'", workItemId, priority);

@@ -185,13 +185,15 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                     OnPropertyChanged("SubmittedForms");
                 }
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                log.LogError(exception, "Error while getting sent item list from database");
             }
             // A missing list is logged as zero items.
             log.LogInformation("{0} sent item fetched from database", submittedForms == null ? 0 : submittedForms.Count());
             // The loader is hidden whether or not the fetch succeeded, because the exception above
-            // is swallowed.
+            // is caught.
             ShowLoader = false;
         }
 
