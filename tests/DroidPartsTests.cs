@@ -28,9 +28,18 @@ namespace QuasaBex.WorkTasks.Tests
 
         public void Dispose()
         {
-            if (Directory.Exists(this.folder))
+            // A disposed log provider's last rolling pass may still be making its folders, so a
+            // failed delete is tried again once that pass is over.
+            for (int attempt = 1; Directory.Exists(this.folder); attempt++)
             {
-                Directory.Delete(this.folder, true);
+                try
+                {
+                    Directory.Delete(this.folder, true);
+                }
+                catch (IOException) when (attempt < 5)
+                {
+                    Thread.Sleep(500);
+                }
             }
         }
 
