@@ -83,7 +83,7 @@ namespace QuasaBex.WorkTasks.Configuration.Droid
 
 				// Free bytes are blocks times block size, divided by 1024 to give kilobytes; for
 				// example, 1000 free blocks of 4096 bytes give 4000.
-				return (path.FreeBlocksLong * blockSize) / (long)1024;
+				return (path.FreeBlocksLong * blockSize) / 1024;
 			}
 		}
 

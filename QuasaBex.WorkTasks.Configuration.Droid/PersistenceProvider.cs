@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 using QuasaBex.WorkTasks.Framework.Configuration;
-using Interfaces = QuasaBex.WorkTasks.Interfaces.Configuration;
+using QuasaBex.WorkTasks.Interfaces.Configuration;
 
 namespace QuasaBex.WorkTasks.Configuration.Droid {
 
@@ -16,7 +16,7 @@ namespace QuasaBex.WorkTasks.Configuration.Droid {
     /// read and never expires.
     /// </summary>
     [ExcludeFromCodeCoverage]
-    public class PersistenceProvider : Interfaces.Configuration.IPersistenceProvider, IDisposable {
+    public class PersistenceProvider : IPersistenceProvider, IDisposable {
 
         #region Private Members
 
@@ -169,8 +169,7 @@ namespace QuasaBex.WorkTasks.Configuration.Droid {
                 // had entries.
                 if (sharedPreferences.All.Keys.Count>0) {
                     foreach (string str in sharedPreferences.All.Keys) {
-                        var value =  SecureStorage.SetAsync(str, sharedPreferences.GetString(str, null));
-                        value.GetAwaiter().GetResult();
+                        SecureStorage.SetAsync(str, sharedPreferences.GetString(str, null)).GetAwaiter().GetResult();
                     }
 
                     using (ISharedPreferencesEditor sharedPreferenceEditor = sharedPreferences.Edit()) {
