@@ -62,9 +62,9 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             {
                 // Every row is encrypted here regardless of the flag, and the list is built before
                 // the base insert, so an encryption failure inserts no rows.
-                List<FormLookupData> formLookupDataToUpdate = newEntities.Select(
+                List<FormLookupData> encryptedFormLookupData = newEntities.Select(
                         formLookupData => formLookupData.CloneAndEncrypt(cryptographyProvider)).ToList();
-                await base.InsertAsync(formLookupDataToUpdate, cancellationToken);
+                await base.InsertAsync(encryptedFormLookupData, cancellationToken);
             }
             catch (Exception)
             {

@@ -373,9 +373,9 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 await EnsureConnection(); // Ensure Connection happens before transaction!
                 backingConnection.BeginTransaction();
                 QueryObject updateQueryObject = GetUpdateQueryObject(existingEntity);
-                var obj = await backingConnection.ExecuteNonQueryAsync(updateQueryObject.Query, updateQueryObject.Parameters.ToArray(), cancellationToken);
+                var updated = await backingConnection.ExecuteNonQueryAsync(updateQueryObject.Query, updateQueryObject.Parameters.ToArray(), cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
-                if (int.Parse(obj.ToString()) <= 0)
+                if (updated <= 0)
                 {
                     QueryObject insertQueryObject = GetInsertQueryObject(existingEntity);
                     await backingConnection.ExecuteNonQueryAsync(insertQueryObject.Query, insertQueryObject.Parameters.ToArray(), cancellationToken);
@@ -406,7 +406,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 backingConnection.BeginTransactionWithReadCommitted();
 
                 using (IDatabaseCommand command = backingConnection.CreateCommand())
-                using (IDatabaseCommand command2 = backingConnection.CreateCommand())
+                using (IDatabaseCommand insertCommand = backingConnection.CreateCommand())
                 {
                     foreach (T existingEntity in existingEntities)
                     {
@@ -416,8 +416,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                             // lookup is kept for the whole batch. Later entities only rebind
                             // values, so every entity must map the same columns as the first one.
                             propertyInfoLookup = GetPropertyInfoLookup(existingEntity);
-                            var propList = propertyInfoLookup.Values.ToList();
-                            var updateQueryObject = GetUpdateQueryObject(existingEntity, propList);
+                            var updateQueryObject = GetUpdateQueryObject(existingEntity, propertyInfoLookup.Values.ToList());
                             ConstructCommand(command, updateQueryObject);
                             update = false;
                         }
@@ -438,14 +437,14 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                             if (firstTime)
                             {
                                 var insertQueryObject = GetInsertQueryObject(existingEntity, propertyInfoLookup.Values.ToList());
-                                ConstructCommand(command2, insertQueryObject);
+                                ConstructCommand(insertCommand, insertQueryObject);
                                 firstTime = false;
                             }
                             else
                             {
-                                UpdateCommandParameters(command2, existingEntity, propertyInfoLookup);
+                                UpdateCommandParameters(insertCommand, existingEntity, propertyInfoLookup);
                             }
-                            await command2.ExecuteNonQueryAsync(cancellationToken);
+                            await insertCommand.ExecuteNonQueryAsync(cancellationToken);
                         }
                         cancellationToken.ThrowIfCancellationRequested();
                     }
@@ -492,7 +491,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>Return list of entities.</returns>
         protected async Task<List<T>> ExecuteResultSetAsync(string sqlQueryText, CancellationToken cancellationToken)
         {
-            return await ExecuteResultSetAsync(sqlQueryText, (IDatabaseParameter[]) null, cancellationToken);
+            return await ExecuteResultSetAsync(sqlQueryText, null, cancellationToken);
         }
         /// <summary>
         /// Execute a query against the database.
@@ -523,7 +522,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>Returns number of rows affected.</returns>
         protected async Task<int> ExecuteNonQueryAsync(string sqlQueryText, CancellationToken cancellationToken)
         {
-            return await ExecuteNonQueryAsync(sqlQueryText, (IDatabaseParameter[]) null, cancellationToken);
+            return await ExecuteNonQueryAsync(sqlQueryText, null, cancellationToken);
         }
 
         /// <summary>
@@ -552,7 +551,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>Returns data object.</returns>
         protected async Task<T> ExecuteScalarAsync(string sqlQueryText, CancellationToken cancellationToken)
         {
-            return await ExecuteScalarAsync(sqlQueryText, (IDatabaseParameter[]) null, cancellationToken);
+            return await ExecuteScalarAsync(sqlQueryText, null, cancellationToken);
         }
         /// <summary>
         /// Execute against dataase and return scaler value as data object.
@@ -596,14 +595,14 @@ namespace QuasaBex.WorkTasks.Dal.Dao
         /// <returns>Returns a QueryObject with the IN query and corresponding parameter list.</returns>
         protected QueryObject CreateQueryObjectForCollection(String columnName, IEnumerable<Guid> values)
         {
-            QueryObject insertQueryObject = new QueryObject();
+            QueryObject queryObject = new QueryObject();
             StringBuilder parameters = new StringBuilder();
 
             if (values == null || values.Count() == 0)
             {
                 // Null or no ids gives an empty query and no parameters, which the caller has to
                 // check before building an IN clause.
-                insertQueryObject.Query = string.Empty;
+                queryObject.Query = string.Empty;
             }
             else
             {
@@ -613,12 +612,12 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                     // such as "@Id" plus 32 hex digits, with three matching parameters. The caller
                     // places it inside an IN list.
                     IDatabaseParameter param = this.CreateParameter(columnName, DbType.String, value.ToString("B"), true);
-                    insertQueryObject.Parameters.Add(param);
+                    queryObject.Parameters.Add(param);
                     parameters.Append(String.Format(CultureInfo.InvariantCulture, "{0},", param.ParameterName));
                 }
-                insertQueryObject.Query = parameters.ToString().TrimEnd(',');
+                queryObject.Query = parameters.ToString().TrimEnd(',');
             }
-            return insertQueryObject;
+            return queryObject;
         }
 
         /// <summary>
@@ -869,7 +868,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
                 // column names, so trimming the prefix gives the key. This only works for commands
                 // whose parameters were created without the unique suffix. The primary key
                 // parameter is named after IdFieldName, which is also its key in the lookup.
-                var info = propertyInfoLookup[key.TrimStart('@')];
+                var info = propertyInfoLookup[key.TrimStart(ParameterPrefix)];
                 // The value is stored in the collection itself: the string indexer returns a copy.
                 command.Parameters.RawParameters[key] = ConvertToDatabaseType(info.Key.GetValue(entity), info.Value.ColumnDbType, info.Key.PropertyType);
             }
