@@ -109,10 +109,10 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
                 {
                     // Names sort by their yyyyMMdd date part within each prefix, so the oldest
                     // daily logs are deleted first; sync and daily files are counted together.
-                    var dirs = new DirectoryInfo(this.LogStorageLocation).GetFiles().OrderBy(x => x.Name);
-                    var logFilesCount = dirs.Count();
+                    var logFiles = new DirectoryInfo(this.LogStorageLocation).GetFiles().OrderBy(x => x.Name);
+                    var logFilesCount = logFiles.Count();
 
-                    foreach (var d in dirs)
+                    foreach (var logFile in logFiles)
                     {
                         // A maximum of zero or less deletes every file in the folder.
                         if (logFilesCount <= maximumNumberOfLogs)
@@ -120,7 +120,7 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
                             break;
                         }
 
-                        d.Delete();
+                        logFile.Delete();
                         logFilesCount--;
                     }
 
@@ -221,7 +221,7 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
             {
                 filenameArray = dir.GetFiles().OrderBy(x => x.Name).Select(x => x.Name).ToArray();
                 // Total size is in bytes and counts every file in the folder, including sync logs.
-                totalSize = (decimal)dir.GetFiles().Sum(x => x.Length);
+                totalSize = dir.GetFiles().Sum(x => x.Length);
             }
 
             return Tuple.Create(filenameArray, totalSize);
@@ -234,7 +234,7 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
         /// <returns>The path to the logs for both local and external storage media.</returns>
         private static Tuple<string, string> GetLogStoragePaths()
         {
-            var publicPath = string.Empty;
+            var internalPath = string.Empty;
 
             var logPath = string.Empty;
 
@@ -266,10 +266,10 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
 
             using (var file = Application.Context.GetDir("logs", FileCreationMode.Private))
             {
-                publicPath = file.AbsolutePath;
+                internalPath = file.AbsolutePath;
             }
 
-            return Tuple.Create(publicPath, logPath);
+            return Tuple.Create(internalPath, logPath);
         }
 		
         private decimal GetMaximumLogsSpace(string path)
@@ -278,7 +278,7 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
             {
                 // Share of the whole volume, not of free space, e.g. 10 percent of a
                 // 32,000,000,000 byte volume is 3,200,000,000 bytes.
-                return Math.Round((decimal)file.TotalSpace * ((decimal)this.MaximumLogsSpacePercent / 100));
+                return Math.Round(file.TotalSpace * ((decimal)this.MaximumLogsSpacePercent / 100));
             }
         }
 
@@ -427,7 +427,7 @@ namespace QuasaBex.WorkTasks.Diagnostics.Droid
         {
             // A file over half the space budget triggers a switch, e.g. above 1,600,000,000 bytes
             // for a 3,200,000,000 byte budget.
-            if (!string.IsNullOrWhiteSpace(AndroidLog.CurrentFileName) && File.Exists(AndroidLog.CurrentFileName) && (decimal)new FileInfo(AndroidLog.CurrentFileName).Length > Math.Round(maximumSpaceForLog / 2))
+            if (!string.IsNullOrWhiteSpace(AndroidLog.CurrentFileName) && File.Exists(AndroidLog.CurrentFileName) && new FileInfo(AndroidLog.CurrentFileName).Length > Math.Round(maximumSpaceForLog / 2))
             {
                 var timeStamp = System.DateTime.Now;
                 // The name carries the time, so a same-day rollover starts a new file.
