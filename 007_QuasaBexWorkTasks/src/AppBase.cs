@@ -188,39 +188,39 @@ namespace QuasaBex.WorkTasks.Portable
         /// </summary>
         private StateManager RegisterAll(DependencyInjectionFactory factory, string appName, CancellationToken cancellationToken)
         {
-            // 1. Settings: one persistence provider for all, with older preferences moved into it.
+            // Settings: one persistence provider for all, with older preferences moved into it.
             factory.Register<IPersistenceProvider, PersistenceProvider>(true);
             IPersistenceProvider persistenceProvider = factory.Resolve<IPersistenceProvider>();
             persistenceProvider.UpgradePreferences();
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 2. Cryptography: the farm key is read before anything decrypts.
+            // Cryptography: the farm key is read before anything decrypts.
             factory.Register<ICryptographyProvider, CryptographyProvider>(true);
             factory.Resolve<ICryptographyProvider>().ReadFarmKey();
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 3. Log provider, built once with the application name.
+            // Log provider, built once with the application name.
             factory.Register<ILogProvider, AndroidLogProvider>(true);
             factory.Resolve<ILogProvider>("appName", appName ?? string.Empty);
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 4-7. Device and application information, memory cache, geolocation.
+            // Device and application information, memory cache, geolocation.
             factory.Register<IDeviceInfoProvider, DeviceInfoProvider>(true);
             factory.Register<IAppInfoProvider, AppInfoProvider>(true);
             factory.Register<ICacheProvider, CacheProvider>(true);
             factory.Register<IGeolocation, Geolocation>(true);
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 8. One database connection, over the device's database file.
+            // One database connection, over the device's database file.
             factory.Register<IConnectionProvider, SQLiteConnectionProvider>(true);
             factory.Resolve<IConnectionProvider>("dataSource", factory.Resolve<IDeviceInfoProvider>().DatabasePath);
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 9-10. DAO factory and database manager.
+            // DAO factory and database manager.
             factory.Register<IDaoFactory, DaoFactory>(true);
             factory.Register<IDatabaseManager, DatabaseManager>(true);
 
-            // 11. Server communication.
+            // Server communication.
             factory.Register<IUserServiceProvider, UserServiceProvider>(true);
             factory.Register<IWorkItemServiceProvider, WorkItemServiceProvider>(true);
             factory.Register<IQueueServiceProvider, QueueServiceProvider>(true);
@@ -231,25 +231,25 @@ namespace QuasaBex.WorkTasks.Portable
             factory.Register<IServiceBusTokenHandler, SharedAccessSignatureServiceBusTokenHandler>(true);
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 12. Security service.
+            // Security service.
             factory.Register<ISecurityService, SecurityService>(true);
 
-            // 13. Work item and fill form sync handlers.
+            // Work item and fill form sync handlers.
             factory.Register<IWorkItemSyncHandler, WorkItemSyncHandler>(false);
             factory.Register<IFillFormSyncHandler, FillFormSyncHandler>(false);
 
-            // 14. Queue sync handler.
+            // Queue sync handler.
             factory.Register<IQueueSyncHandler, QueueSyncHandler>(false);
 
-            // 15. Outbox sync handler (never disposed: its Dispose disposes the security service).
+            // Outbox sync handler (never disposed: its Dispose disposes the security service).
             factory.Register<IOutboxSyncHandler, OutboxSyncHandler>(false);
 
-            // 16. RFID reader and QR code scanner.
+            // RFID reader and QR code scanner.
             factory.Register<IRFIDReader, RFIDReader>(true);
             factory.Register<IQRCodeScanner, QRCodeScanner>(true);
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 17. View models, one per state (the state manager disposes them).
+            // View models, one per state (the state manager disposes them).
             var viewModelTypes = new List<Type>();
             AppBase.RegisterViewModel<EulaViewModel>(factory, viewModelTypes);
             AppBase.RegisterViewModel<MainViewModel>(factory, viewModelTypes);
@@ -266,7 +266,7 @@ namespace QuasaBex.WorkTasks.Portable
             AppBase.RegisterViewModel<HelpViewModel>(factory, viewModelTypes);
             AppBase.RegisterViewModel<SettingsViewModel>(factory, viewModelTypes);
 
-            // 18. State manager over the view models; its end is the application's end.
+            // State manager over the view models; its end is the application's end.
             var stateManager = new StateManager(persistenceProvider, viewModelTypes, factory);
             stateManager.Finish += this.OnStateManagerFinish;
             return stateManager;
@@ -279,11 +279,11 @@ namespace QuasaBex.WorkTasks.Portable
         {
             ISecurityService securityService = factory.Resolve<ISecurityService>();
 
-            // 19. Database created or upgraded.
+            // Database created or upgraded.
             await securityService.CreateOrUpgradeDatabaseAsync().ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
 
-            // 20. Connectivity check timer.
+            // Connectivity check timer.
             securityService.InitializeConnectivityCheckTimer();
         }
 

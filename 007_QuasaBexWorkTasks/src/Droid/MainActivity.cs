@@ -683,24 +683,21 @@ namespace QuasaBex.WorkTasks.Droid
 
                                     // A message with several records raises several TagFound
                                     // events, in record order.
-                                    RFIDResponseEventArgs eventArgs = new RFIDResponseEventArgs(RFIDResponseEventType.TagFound, text);
-                                    this.OnResponseReceived(this, eventArgs);
+                                    this.OnResponseReceived(this, new RFIDResponseEventArgs(RFIDResponseEventType.TagFound, text));
                                 }
                             }
                         }
                     }
                     else
                     {
-                        RFIDResponseEventArgs eventArgs = new RFIDResponseEventArgs(RFIDResponseEventType.TagFound);
-                        this.OnResponseReceived(this, eventArgs);
+                        this.OnResponseReceived(this, new RFIDResponseEventArgs(RFIDResponseEventType.TagFound));
                     }
                 }
                 else
                 {
                     // Intents that are not NDEF discoveries, such as a relaunch of this SingleTask
                     // activity, still raise TagFound.
-                    RFIDResponseEventArgs eventArgs = new RFIDResponseEventArgs(RFIDResponseEventType.TagFound, string.Empty);
-                    this.OnResponseReceived(this, eventArgs);
+                    this.OnResponseReceived(this, new RFIDResponseEventArgs(RFIDResponseEventType.TagFound, string.Empty));
                 }
             }
         }
@@ -714,8 +711,6 @@ namespace QuasaBex.WorkTasks.Droid
         /// <returns>The Returns the value of the string.</returns>
         private string ByteArrayToString(byte[] byteArray, int startIndex, int length)
         {
-            string returnString = string.Empty;
-
             // Check If Byte Array Is Not Null and the range lies within it. For example, a 3-byte
             // payload whose status byte claims a 5-byte language code gives a length of -3.
             if (byteArray == null || length < 0)
@@ -723,9 +718,7 @@ namespace QuasaBex.WorkTasks.Droid
                 return string.Empty;
             }
 
-            returnString = Encoding.UTF8.GetString(byteArray, startIndex, length);
-
-            return returnString;
+            return Encoding.UTF8.GetString(byteArray, startIndex, length);
         }
 
         /// <summary>
@@ -805,12 +798,12 @@ namespace QuasaBex.WorkTasks.Droid
 
             if (applicationCacheDirectory.IsDirectory)
             {
-                string[] chacheDirectory = applicationCacheDirectory.List();
+                string[] cacheEntries = applicationCacheDirectory.List();
                 // Only top-level entries are deleted. Java.IO.File.Delete doesn't remove a
                 // subdirectory that still has content.
-                for (var i = 0; i < chacheDirectory.Length; i++)
+                for (var i = 0; i < cacheEntries.Length; i++)
                 {
-                    new Java.IO.File(applicationCacheDirectory, chacheDirectory[i]).Delete();
+                    new Java.IO.File(applicationCacheDirectory, cacheEntries[i]).Delete();
                 }
             }
 
@@ -821,10 +814,10 @@ namespace QuasaBex.WorkTasks.Droid
             // directory.
             if (qrCodeImageFolder.IsDirectory)
             {
-                string[] imageFolder = qrCodeImageFolder.List();
-                for (var i = 0; i < imageFolder.Length; i++)
+                string[] imageFiles = qrCodeImageFolder.List();
+                for (var i = 0; i < imageFiles.Length; i++)
                 {
-                    new Java.IO.File(qrCodeImageFolder, imageFolder[i]).Delete();
+                    new Java.IO.File(qrCodeImageFolder, imageFiles[i]).Delete();
                 }
             }
         }
