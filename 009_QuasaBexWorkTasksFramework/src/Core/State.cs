@@ -63,7 +63,7 @@ namespace QuasaBex.WorkTasks.Framework.Core
 			// a null result passes null.
 			if (ViewModel != null && CallbackKey != null)
 			{
-				var childResult = null as object;
+				object childResult = null;
 
 				if (result != null)
 				{
