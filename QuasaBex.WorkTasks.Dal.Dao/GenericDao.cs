@@ -810,7 +810,7 @@ namespace QuasaBex.WorkTasks.Dal.Dao
             {
                 if (parameter.DbType == DbType.String)
                 {
-                    queryWithValues = queryWithValues.Replace(parameter.ParameterName, string.Format(CultureInfo.InvariantCulture, "'{0}'", GenericData.ParseSqlParameter(Convert.ToString(parameter.Value, CultureInfo.InvariantCulture))));
+                    queryWithValues = queryWithValues.Replace(parameter.ParameterName, string.Format(CultureInfo.InvariantCulture, "'{0}'", GenericData.EscapeSqlParameter(Convert.ToString(parameter.Value, CultureInfo.InvariantCulture))));
                 }
                 else
                 {

@@ -220,7 +220,7 @@ namespace QuasaBex.WorkTasks.Tests
         /// </summary>
         public ConfigurationData Configuration(string userName, string password)
         {
-            var repositories = new RepositoryServiceProvider(this.Persistence).GetRepositoryListAsync(new ConfigurationData { ServerPath = this.Server.BaseUrl }).ToList();
+            var repositories = new RepositoryServiceProvider(this.Persistence).GetRepositoryList(new ConfigurationData { ServerPath = this.Server.BaseUrl }).ToList();
             return new ConfigurationData
             {
                 ServerPath = this.Server.BaseUrl,

@@ -45,7 +45,7 @@ namespace QuasaBex.WorkTasks.Tests
             Assert.False(await connectivity.GetConnectivityStatusToServer(this.Configuration(ServerFixture.ClosedPortUrl()), CancellationToken.None));
 
             var repositories = new RepositoryServiceProvider(this.persistence);
-            var repository = repositories.GetRepositoryListAsync(this.Configuration()).Single();
+            var repository = repositories.GetRepositoryList(this.Configuration()).Single();
             Assert.Equal(this.server.Repository, repository.InstanceName);
             Assert.Contains(repository.ProviderList, p => p.RedirectUrl.StartsWith(this.server.BaseUrl + "/identity/authorize?", StringComparison.Ordinal));
             Assert.Equal("7.2.0", this.persistence.GetValue("WorkTasks_ProductVersion"));

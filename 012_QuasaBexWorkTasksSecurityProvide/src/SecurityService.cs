@@ -1020,7 +1020,7 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
         /// Called when the app resumes: starts the auto log-off timer for the rest of the session
         /// time (at once when it has run out) and asks the listeners to check the connection.
         /// </summary>
-        public void IsResume()
+        public void Resume()
         {
             DateTime? logOffTime = this.AutoLogOffTime();
             if (this.IsUserSessionActive() && logOffTime.HasValue)

@@ -31,7 +31,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
         /// <summary>
         /// Retrieve repository list from server
         /// </summary>
-        public IEnumerable<RepositoryData> GetRepositoryListAsync(ConfigurationData configuration)
+        public IEnumerable<RepositoryData> GetRepositoryList(ConfigurationData configuration)
         {
             // Unlike the queue calls, a null configuration throws ArgumentNullException instead of
             // code 100.

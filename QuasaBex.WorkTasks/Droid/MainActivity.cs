@@ -456,7 +456,7 @@ namespace QuasaBex.WorkTasks.Droid
         protected override void OnResume()
         {
             base.OnResume();
-            App.Current.SecurityService.IsResume();
+            App.Current.SecurityService.Resume();
 
             this.RequestCameraAndStoragePermission();
             Xamarin.Essentials.Platform.OnResume();

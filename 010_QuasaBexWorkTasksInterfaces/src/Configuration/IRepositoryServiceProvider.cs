@@ -5,11 +5,10 @@ using System.Collections.Generic;
 namespace QuasaBex.WorkTasks.Interfaces.Configuration
 {
     /// <summary>
-    /// Despite the Async suffix, this returns a plain sequence rather than a task and takes no
-    /// cancellation token.
+    /// Returns a plain sequence rather than a task and takes no cancellation token.
     /// </summary>
     public interface IRepositoryServiceProvider : IDisposable
     {
-        IEnumerable<RepositoryData> GetRepositoryListAsync(ConfigurationData configuration);
+        IEnumerable<RepositoryData> GetRepositoryList(ConfigurationData configuration);
     }
 }

@@ -32,7 +32,7 @@ namespace QuasaBex.WorkTasks.Interfaces.DataObjects
         /// becomes O''Brien. Null or empty input yields an empty string, so an unset value is
         /// written as '' rather than NULL.
         /// </summary>
-        public static string ParseSqlParameter(string parameterValue)
+        public static string EscapeSqlParameter(string parameterValue)
         {
             if (string.IsNullOrEmpty(parameterValue))
             {

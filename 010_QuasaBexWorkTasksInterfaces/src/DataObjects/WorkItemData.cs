@@ -184,7 +184,7 @@ namespace QuasaBex.WorkTasks.Interfaces.DataObjects
         /// </summary>
         public string UpdateStatement
         {
-            // Values are quote-escaped by ParseSqlParameter, and null fields are written as empty
+            // Values are quote-escaped by EscapeSqlParameter, and null fields are written as empty
             // strings. They are taken as held at the time, so if this object is encrypted, the
             // encrypted text is what gets written.
             get
@@ -192,10 +192,10 @@ namespace QuasaBex.WorkTasks.Interfaces.DataObjects
                 var builder = new StringBuilder();
                 builder.Append("UPDATE ");
                 builder.Append(TableName);
-                builder.AppendFormat(CultureInfo.InvariantCulture, " SET {0} = '{1}',", "Subject", ParseSqlParameter(Subject));
-                builder.AppendFormat(CultureInfo.InvariantCulture, " {0} = '{1}',", "Body", ParseSqlParameter(Body));
-                builder.AppendFormat(CultureInfo.InvariantCulture, " {0} = '{1}',", "InstanceXml", ParseSqlParameter(InstanceXml));
-                builder.AppendFormat(CultureInfo.InvariantCulture, " {0} = '{1}'", "FormParameters", ParseSqlParameter(FormParameters));
+                builder.AppendFormat(CultureInfo.InvariantCulture, " SET {0} = '{1}',", "Subject", EscapeSqlParameter(Subject));
+                builder.AppendFormat(CultureInfo.InvariantCulture, " {0} = '{1}',", "Body", EscapeSqlParameter(Body));
+                builder.AppendFormat(CultureInfo.InvariantCulture, " {0} = '{1}',", "InstanceXml", EscapeSqlParameter(InstanceXml));
+                builder.AppendFormat(CultureInfo.InvariantCulture, " {0} = '{1}'", "FormParameters", EscapeSqlParameter(FormParameters));
                 builder.AppendFormat(CultureInfo.InvariantCulture, " WHERE {0} = '{1}'", "Id", Id.ToString("B"));
 
                 return builder.ToString();

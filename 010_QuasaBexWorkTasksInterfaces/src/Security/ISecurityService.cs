@@ -173,9 +173,9 @@ namespace QuasaBex.WorkTasks.Interfaces.Security
         void InitializeAutoLogOffTimer(TimeSpan dueTime);
 
         /// <summary>
-        /// Despite its name, this returns nothing; it is called when the app resumes.
+        /// Called when the app resumes.
         /// </summary>
-        void IsResume();
+        void Resume();
 
         bool IsSaveAsDraftEnabled();
 

@@ -437,7 +437,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 this.log.LogInformation("Getting the repository list from the server");
                 ConfigurationData configuration = new ConfigurationData { ServerPath = this.ServerPath };
-                this.repositoryList = await Task.Run(() => this.repositoryServiceProvider.GetRepositoryListAsync(configuration));
+                this.repositoryList = await Task.Run(() => this.repositoryServiceProvider.GetRepositoryList(configuration));
                 this.OnPropertyChanged("Repositories");
                 if (!this.repositoryList.Any(item => item.InstanceName == this.selectedRepository))
                 {
