@@ -206,8 +206,8 @@ namespace QuasaBex.WorkTasks.SecurityProvider.Droid
         public string GenerateRandomNumber()
         {
             var randomBytes = new byte[20];
-            var randomNumber = RandomNumberGenerator.Create();
-            randomNumber.GetBytes(randomBytes);
+            var randomNumberGenerator = RandomNumberGenerator.Create();
+            randomNumberGenerator.GetBytes(randomBytes);
 
             return Convert.ToBase64String(randomBytes);
         }
