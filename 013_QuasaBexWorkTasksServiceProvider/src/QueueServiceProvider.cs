@@ -9,6 +9,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Extensions;
 using QuasaBex.WorkTasks.ServiceProvider.Communication;
 using QuasaBex.WorkTasks.ServiceProvider.Resources;
@@ -56,18 +57,18 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             // A missing configuration is reported as code 100 before any request is made.
             if (configuration == null)
             {
-                throw new WorkTasksException(100);
+                throw new WorkTasksException(ServiceProviderErrorConstants.UnknownError);
             }
 
             try
             {
                 WebApiHeaders headers = WebApiCommunication.CreateWebApiHeaders(this.cryptographyProvider, configuration);
 
-                var uriBuilder = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue", configuration));
+                var uri = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue", configuration));
                 // The timeout is read from the persisted "WorkTasks_Timeout" value on every call
                 // and falls back to 60 through ToIntOrDefault. A changed setting therefore applies
                 // to the next request.
-                var response = await WebApiCommunication.ExecuteGet(uriBuilder, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
+                var response = await WebApiCommunication.ExecuteGet(uri, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -76,7 +77,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                     {
                         // An empty success body counts as a failure (code 130), not as an empty
                         // queue.
-                        throw new WorkTasksException(130, response);
+                        throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                     }
 
                     // A body of literal null deserializes to null, so reading StatusCode below
@@ -85,7 +86,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                     var queueResource = JsonConvert.DeserializeObject<QueueResource>(responseValue);
                     // Any application status other than 118 yields an empty list rather than an
                     // exception, unlike the work-item calls below.
-                    if (queueResource.StatusCode != 118)
+                    if (queueResource.StatusCode != ServiceProviderErrorConstants.RequestSuccess)
                     {
                         return new List<QueueData>();
                     }
@@ -127,7 +128,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             {
                 // Anything else becomes code 130 carrying only the original message. This includes
                 // a malformed URI, a network failure or unparseable JSON.
-                throw new WorkTasksException(130, ex.Message);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, ex.Message);
             }
         }
 
@@ -141,7 +142,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             // no description is thrown as that status code.
             if (configuration == null)
             {
-                throw new WorkTasksException(100);
+                throw new WorkTasksException(ServiceProviderErrorConstants.UnknownError);
             }
 
             try
@@ -151,29 +152,29 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 // workflow and workItemId are inserted unescaped, so they must be path-safe. A '/'
                 // or '?' in either changes the route, and a null value removes its placeholder,
                 // leaving an empty path segment.
-                var uriBuilder = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/pick",
+                var uri = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/pick",
                     configuration).Replace("{workflow}", workflow).Replace("{workitemid}", workItemId));
 
-                var response = await WebApiCommunication.ExecutePatch(uriBuilder, headers, cancellationToken, this.persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
+                var response = await WebApiCommunication.ExecutePatch(uri, headers, cancellationToken, this.persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
 
                 if (response.IsSuccessStatusCode)
                 {
                     string responseValue = await WebApiCommunication.GetResponseBody(response);
                     if (string.IsNullOrEmpty(responseValue))
                     {
-                        throw new WorkTasksException(130, response);
+                        throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                     }
 
                     // Even a successful action answers with an AppErrorResource; only its
                     // StatusCode and ErrorDescription are used.
                     var errorResponse = JsonConvert.DeserializeObject<AppErrorResource>(responseValue);
 
-                    if (errorResponse.StatusCode != 118)
+                    if (errorResponse.StatusCode != ServiceProviderErrorConstants.RequestSuccess)
                     {
-                        string str = errorResponse.ErrorDescription;
-                        if (!string.IsNullOrEmpty(str))
+                        string errorDescription = errorResponse.ErrorDescription;
+                        if (!string.IsNullOrEmpty(errorDescription))
                         {
-                            return str;
+                            return errorDescription;
                         }
                         else
                         {
@@ -193,7 +194,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                         }
                     }
 
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -203,7 +204,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 {
                     // Unlike the queue listing, any other non-success status here is thrown as 130
                     // with the response attached.
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
 
                 // Reached when the server reports status 118.
@@ -219,7 +220,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             }
             catch (Exception ex)
             {
-                throw new WorkTasksException(130, ex.Message);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, ex.Message);
             }
         }
 
@@ -232,33 +233,33 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             // same return contract applies.
             if (configuration == null)
             {
-                throw new WorkTasksException(100);
+                throw new WorkTasksException(ServiceProviderErrorConstants.UnknownError);
             }
 
             try
             {
                 WebApiHeaders headers = WebApiCommunication.CreateWebApiHeaders(this.cryptographyProvider, configuration);
 
-                var uriBuilder = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/recall",
+                var uri = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/recall",
                     configuration).Replace("{workflow}", workflow).Replace("{workitemid}", workItemId));
 
-                var response = await WebApiCommunication.ExecutePatch(uriBuilder, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
+                var response = await WebApiCommunication.ExecutePatch(uri, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
 
                 if (response.IsSuccessStatusCode)
                 {
                     string responseValue = await WebApiCommunication.GetResponseBody(response);
                     if (string.IsNullOrEmpty(responseValue))
                     {
-                        throw new WorkTasksException(130, response);
+                        throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                     }
 
                     var errorResponse = JsonConvert.DeserializeObject<AppErrorResource>(responseValue);
-                    if (errorResponse.StatusCode != 118)
+                    if (errorResponse.StatusCode != ServiceProviderErrorConstants.RequestSuccess)
                     {
-                        string str = errorResponse.ErrorDescription;
-                        if (!string.IsNullOrEmpty(str))
+                        string errorDescription = errorResponse.ErrorDescription;
+                        if (!string.IsNullOrEmpty(errorDescription))
                         {
-                            return str;
+                            return errorDescription;
                         }
                         else
                         {
@@ -278,7 +279,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                         }
                     }
 
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -286,7 +287,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 }
                 else
                 {
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
 
                 return string.Empty;
@@ -301,7 +302,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             }
             catch (Exception ex)
             {
-                throw new WorkTasksException(130, ex.Message);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, ex.Message);
             }
         }
 
@@ -314,33 +315,33 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             // route.
             if (configuration == null)
             {
-                throw new WorkTasksException(100);
+                throw new WorkTasksException(ServiceProviderErrorConstants.UnknownError);
             }
 
             try
             {
                 WebApiHeaders headers = WebApiCommunication.CreateWebApiHeaders(this.cryptographyProvider, configuration);
 
-                var uriBuilder = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/putbackinsamequeue",
+                var uri = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/putbackinsamequeue",
                     configuration).Replace("{workflow}", workflow).Replace("{workitemid}", workItemId));
 
-                var response = await WebApiCommunication.ExecutePatch(uriBuilder, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
+                var response = await WebApiCommunication.ExecutePatch(uri, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
 
                 if (response.IsSuccessStatusCode)
                 {
                     string responseValue = await WebApiCommunication.GetResponseBody(response);
                     if (string.IsNullOrEmpty(responseValue))
                     {
-                        throw new WorkTasksException(130, response);
+                        throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                     }
 
                     var errorResponse = JsonConvert.DeserializeObject<AppErrorResource>(responseValue);
-                    if (errorResponse.StatusCode != 118)
+                    if (errorResponse.StatusCode != ServiceProviderErrorConstants.RequestSuccess)
                     {
-                        string str = errorResponse.ErrorDescription;
-                        if (!string.IsNullOrEmpty(str))
+                        string errorDescription = errorResponse.ErrorDescription;
+                        if (!string.IsNullOrEmpty(errorDescription))
                         {
-                            return str;
+                            return errorDescription;
                         }
                         else
                         {
@@ -360,7 +361,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                         }
                     }
 
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -368,7 +369,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 }
                 else
                 {
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
 
                 return string.Empty;
@@ -383,7 +384,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             }
             catch (Exception ex)
             {
-                throw new WorkTasksException(130, ex.Message);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, ex.Message);
             }
         }
 
@@ -396,33 +397,33 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             // be path-safe too.
             if (configuration == null)
             {
-                throw new WorkTasksException(100);
+                throw new WorkTasksException(ServiceProviderErrorConstants.UnknownError);
             }
 
             try
             {
                 WebApiHeaders headers = WebApiCommunication.CreateWebApiHeaders(this.cryptographyProvider, configuration);
 
-                var uriBuilder = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/{queueid}/movetodifferentqueue",
+                var uri = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/{queueid}/movetodifferentqueue",
                     configuration).Replace("{workflow}", workflow).Replace("{workitemid}", workItemId).Replace("{queueid}", queueId));
 
-                var response = await WebApiCommunication.ExecutePatch(uriBuilder, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
+                var response = await WebApiCommunication.ExecutePatch(uri, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
 
                 if (response.IsSuccessStatusCode)
                 {
                     string responseValue = await WebApiCommunication.GetResponseBody(response);
                     if (string.IsNullOrEmpty(responseValue))
                     {
-                        throw new WorkTasksException(130, response);
+                        throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                     }
 
                     var errorResponse = JsonConvert.DeserializeObject<AppErrorResource>(responseValue);
-                    if (errorResponse.StatusCode != 118)
+                    if (errorResponse.StatusCode != ServiceProviderErrorConstants.RequestSuccess)
                     {
-                        string str = errorResponse.ErrorDescription;
-                        if (!string.IsNullOrEmpty(str))
+                        string errorDescription = errorResponse.ErrorDescription;
+                        if (!string.IsNullOrEmpty(errorDescription))
                         {
-                            return str;
+                            return errorDescription;
                         }
                         else
                         {
@@ -442,7 +443,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                         }
                     }
 
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -450,7 +451,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 }
                 else
                 {
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
 
                 return string.Empty;
@@ -465,7 +466,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             }
             catch (Exception ex)
             {
-                throw new WorkTasksException(130, ex.Message);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, ex.Message);
             }
         }
 
@@ -478,33 +479,33 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             // other route values.
             if (configuration == null)
             {
-                throw new WorkTasksException(100);
+                throw new WorkTasksException(ServiceProviderErrorConstants.UnknownError);
             }
 
             try
             {
                 WebApiHeaders headers = WebApiCommunication.CreateWebApiHeaders(this.cryptographyProvider, configuration);
 
-                var uriBuilder = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/{virtualactorid}/allocate",
+                var uri = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/{virtualactorid}/allocate",
                     configuration).Replace("{workflow}", workflow).Replace("{workitemid}", workItemId).Replace("{virtualactorid}", virtualActorId));
 
-                var response = await WebApiCommunication.ExecutePatch(uriBuilder, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
+                var response = await WebApiCommunication.ExecutePatch(uri, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
 
                 if (response.IsSuccessStatusCode)
                 {
                     string responseValue = await WebApiCommunication.GetResponseBody(response);
                     if (string.IsNullOrEmpty(responseValue))
                     {
-                        throw new WorkTasksException(130, response);
+                        throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                     }
 
                     var errorResponse = JsonConvert.DeserializeObject<AppErrorResource>(responseValue);
-                    if (errorResponse.StatusCode != 118)
+                    if (errorResponse.StatusCode != ServiceProviderErrorConstants.RequestSuccess)
                     {
-                        string str = errorResponse.ErrorDescription;
-                        if (!string.IsNullOrEmpty(str))
+                        string errorDescription = errorResponse.ErrorDescription;
+                        if (!string.IsNullOrEmpty(errorDescription))
                         {
-                            return str;
+                            return errorDescription;
                         }
                         else
                         {
@@ -524,7 +525,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                         }
                     }
 
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -532,7 +533,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 }
                 else
                 {
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
 
                 return string.Empty;
@@ -547,7 +548,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             }
             catch (Exception ex)
             {
-                throw new WorkTasksException(130, ex.Message);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, ex.Message);
             }
         }
 
@@ -559,7 +560,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             // Same handling as PickWorkItemAsync.
             if (configuration == null)
             {
-                throw new WorkTasksException(100);
+                throw new WorkTasksException(ServiceProviderErrorConstants.UnknownError);
             }
 
             try
@@ -569,26 +570,26 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 // The priority travels as its decimal text in the route, so 3 becomes
                 // ".../3/changepriority". No range check is made here, so -3 goes out as
                 // ".../-3/changepriority".
-                var uriBuilder = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/{priority}/changepriority",
+                var uri = new Uri(WebApiCommunication.BuildUrl("/{entityname}/api/mobile/queue/{workflow}/{workitemid}/{priority}/changepriority",
                     configuration).Replace("{workflow}", workflow).Replace("{workitemid}", workItemId).Replace("{priority}", priority.ToString()));
 
-                var response = await WebApiCommunication.ExecutePatch(uriBuilder, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
+                var response = await WebApiCommunication.ExecutePatch(uri, headers, cancellationToken, persistenceProvider.GetValue("WorkTasks_Timeout").ToIntOrDefault(60));
 
                 if (response.IsSuccessStatusCode)
                 {
                     string responseValue = await WebApiCommunication.GetResponseBody(response);
                     if (string.IsNullOrEmpty(responseValue))
                     {
-                        throw new WorkTasksException(130, response);
+                        throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                     }
 
                     var errorResponse = JsonConvert.DeserializeObject<AppErrorResource>(responseValue);
-                    if (errorResponse.StatusCode != 118)
+                    if (errorResponse.StatusCode != ServiceProviderErrorConstants.RequestSuccess)
                     {
-                        string str = errorResponse.ErrorDescription;
-                        if (!string.IsNullOrEmpty(str))
+                        string errorDescription = errorResponse.ErrorDescription;
+                        if (!string.IsNullOrEmpty(errorDescription))
                         {
-                            return str;
+                            return errorDescription;
                         }
                         else
                         {
@@ -608,7 +609,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                         }
                     }
 
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
@@ -616,7 +617,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 }
                 else
                 {
-                    throw new WorkTasksException(130, response);
+                    throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                 }
 
                 return string.Empty;
@@ -631,7 +632,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             }
             catch (Exception ex)
             {
-                throw new WorkTasksException(130, ex.Message);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, ex.Message);
             }
         }
 

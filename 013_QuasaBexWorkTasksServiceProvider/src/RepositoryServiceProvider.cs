@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.ServiceProvider.Communication;
 using QuasaBex.WorkTasks.ServiceProvider.Resources;
 
@@ -52,11 +53,11 @@ namespace QuasaBex.WorkTasks.ServiceProvider
 
                     if (string.IsNullOrEmpty(responseValue))
                     {
-                        throw new WorkTasksException(130, response);
+                        throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
                     }
 
                     var repositoryResource = JsonConvert.DeserializeObject<RepositoryResource>(responseValue);
-                    if (repositoryResource.StatusCode != 118)
+                    if (repositoryResource.StatusCode != ServiceProviderErrorConstants.RequestSuccess)
                     {
                         throw new WorkTasksException(repositoryResource.StatusCode);
                     }
@@ -78,7 +79,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                 }
 
                 // Any non-success status throws 130 here.
-                throw new WorkTasksException(130, response);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, response);
             }
             catch (WorkTasksException)
             {
@@ -86,7 +87,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             }
             catch (Exception ex)
             {
-                throw new WorkTasksException(130, ex.Message);
+                throw new WorkTasksException(ServiceProviderErrorConstants.ServerConnectionFailed, ex.Message);
             }
         }
 

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Extensions;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.ServiceProvider.Communication;
@@ -103,9 +104,9 @@ namespace QuasaBex.WorkTasks.ServiceProvider
                         FarmId = responseResource.FarmId,
                         SessionToken = responseResource.SessionToken,
                         DeviceSubscriptionId = responseResource.DeviceSubscriptionId,
-                        HasFillFormRights = ((int)responseResource.UserRights & 2) is not 0,
-                        HasWorkItemRights = ((int)responseResource.UserRights & 4) is not 0,
-                        HasQueueRights = ((int)responseResource.UserRights & 8) is not 0,
+                        HasFillFormRights = ((int)responseResource.UserRights & (int)UserRightCodes.FillForms) is not 0,
+                        HasWorkItemRights = ((int)responseResource.UserRights & (int)UserRightCodes.WorkItems) is not 0,
+                        HasQueueRights = ((int)responseResource.UserRights & (int)UserRightCodes.Queue) is not 0,
                         BadgeCount = responseResource.BadgeCount,
                         ServiceBusMetadata = responseResource.ServiceBusMetadata,
                         RefreshTokenMetadata = responseResource.RefreshTokenMetadata,
@@ -220,7 +221,7 @@ namespace QuasaBex.WorkTasks.ServiceProvider
             // try, so it is not wrapped.
             if (Convert.ToBoolean(persistenceProvider.GetValue("WorkTasks_IsConnectedToServer"), CultureInfo.InvariantCulture) is false)
             {
-                throw new WorkTasksException(0);
+                throw new WorkTasksException(ServiceProviderErrorConstants.NoInternetConnectivity);
             }
 
             if (configuration == null)
