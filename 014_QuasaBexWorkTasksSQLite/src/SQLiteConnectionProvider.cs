@@ -242,17 +242,17 @@ namespace QuasaBex.WorkTasks.SQLite
 
         private string ReadPassword()
         {
-            string path = this.persistenceProvider.GetValue("WorkTasks_SqlState");
+            string password = this.persistenceProvider.GetValue("WorkTasks_SqlState");
             // A new key is made when none is stored or when this default is an empty string; each
             // new key re-encrypts the current file.
-            if ((this.persistenceProvider.GetAppDefaultValue("WorkTasks_IosAppActive") == string.Empty) || string.IsNullOrEmpty(path))
+            if ((this.persistenceProvider.GetAppDefaultValue("WorkTasks_IosAppActive") == string.Empty) || string.IsNullOrEmpty(password))
             {
-                path = this.cryptographyProvider.GenerateRandomNumber();
-                this.persistenceProvider.SetValue("WorkTasks_SqlState", path);
-                this.EncryptDatabase(path);
+                password = this.cryptographyProvider.GenerateRandomNumber();
+                this.persistenceProvider.SetValue("WorkTasks_SqlState", password);
+                this.EncryptDatabase(password);
             }
 
-            return path;
+            return password;
         }
 
         private void ClearPassword()

@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using globalization = System.Globalization;
+using System.Globalization;
 using QuasaBex.WorkTasks.Interfaces;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.SQLite;
 using SQLite;
@@ -301,7 +302,7 @@ namespace QuasaBex.WorkTasks.SQLite
                 {
                     // A corrupt database is reported with a specific WorkTasksException code;
                     // other SQLite results are swallowed.
-                    throw new WorkTasksException(136);
+                    throw new WorkTasksException(SQLiteErrorConstants.UnableToOpenConnection);
                 }
             }
         }
@@ -335,7 +336,7 @@ namespace QuasaBex.WorkTasks.SQLite
                 // Table name and clause are placed into the SQL text as given; only the parameters
                 // are bound. For example, table Task and clause "Done = 0" give "SELECT COUNT(1)
                 // AS COUNT FROM Task  WHERE Done = 0".
-                string sql = string.Format(globalization.CultureInfo.InvariantCulture, "SELECT COUNT(1) AS COUNT FROM {0} {1}", tableName, updatedWhereClause);
+                string sql = string.Format(CultureInfo.InvariantCulture, "SELECT COUNT(1) AS COUNT FROM {0} {1}", tableName, updatedWhereClause);
                 // The count runs in a transaction of its own unless the caller already holds one,
                 // which it then shares.
                 isAlreadyInTransaction = this.underlyingConnection.IsInTransaction;
