@@ -109,14 +109,14 @@ namespace QuasaBex.WorkTasks.SyncHandler
 
             // The server is queried before any local data is deleted, so a failed or cancelled
             // request leaves the stored queues and work items in place.
-            IEnumerable<QueueData> service = await this.queueServiceProvider.GetQueueItemsAsync(configurationData, cancellationToken);
+            IEnumerable<QueueData> queues = await this.queueServiceProvider.GetQueueItemsAsync(configurationData, cancellationToken);
 
             // Queue work items are cleared even when the server returns null or no queues, so the
             // local work item table then ends empty.
             await this.DeleteQueueWorkItemsInDatabase(cancellationToken);
-            if (null != service && service.Any())
+            if (null != queues && queues.Any())
             {
-                foreach (var data in service)
+                foreach (var data in queues)
                 {
                     foreach (var workItem in data.WorkItemDataList ?? Enumerable.Empty<QueueWorkItemData>())
                     {
@@ -132,10 +132,10 @@ namespace QuasaBex.WorkTasks.SyncHandler
             }
             // Runs for null or empty results too, which clears the queue table and the cache
             // entry.
-            await this.UpdateQueueItemsInDatabaseAndCache(service, cancellationToken);
+            await this.UpdateQueueItemsInDatabaseAndCache(queues, cancellationToken);
 
             // The same sequence that was stored and cached is returned, null included.
-            return service;
+            return queues;
         }
 
         /// <summary>

@@ -265,8 +265,7 @@ namespace QuasaBex.WorkTasks.SyncHandler
             List<FormAttachmentData> attachments = result == null || result.WorkItemAttachmentDataList == null ? new List<FormAttachmentData>() : result.WorkItemAttachmentDataList.ToList();
 
             // Stored attachments the inbox still has are kept; the others are removed.
-            var formAttachmentDao = (FormAttachmentDao)this.formAttachmentDao;
-            IList<FormAttachmentData> storedAttachments = await formAttachmentDao.GetAllAsyncForInbox(cancellationToken);
+            IList<FormAttachmentData> storedAttachments = await ((FormAttachmentDao)this.formAttachmentDao).GetAllAsyncForInbox(cancellationToken);
             List<Guid> keptIds = storedAttachments.Where(stored => !string.IsNullOrEmpty(stored.FileData) && attachments.Any(attachment => attachment.Id == stored.Id)).Select(stored => stored.Id).ToList();
             List<Guid> removedIds = storedAttachments.Select(stored => stored.Id).Except(keptIds).ToList();
             if (removedIds.Any())
