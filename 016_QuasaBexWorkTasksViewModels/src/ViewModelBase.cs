@@ -11,6 +11,7 @@ using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.Sync;
@@ -1149,13 +1150,13 @@ namespace QuasaBex.WorkTasks.ViewModels
                 // TaskCanceledException without such a request sets error code 144.
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception exception)
             {
                 // Any other failure sets the generic error code 100.
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(exception, "Error while logging off user");
             }
         }

@@ -8,6 +8,7 @@ using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.Sync;
@@ -357,7 +358,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             catch (Exception ex)
             {
                 this.ShowLoader = false;
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while starting demo mode");
             }
         }
@@ -392,12 +393,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while clearing settings");
             }
 
@@ -454,7 +455,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while getting the repository list");
             }
 
@@ -510,13 +511,13 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 this.Password = null;
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception ex)
             {
                 this.Password = null;
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while registering the device");
             }
 

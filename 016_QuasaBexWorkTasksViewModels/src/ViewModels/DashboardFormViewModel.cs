@@ -11,6 +11,7 @@ using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Forms;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
@@ -339,7 +340,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 await this.LoadFormAsync();
                 if (this.form == null)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(140);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(FormsErrorConstants.FormUnavailable);
                 }
                 else
                 {
@@ -350,7 +351,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while opening the form");
             }
 
@@ -372,7 +373,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             catch (Exception ex)
             {
                 // Storing the submission in the outbox failed.
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while submitting form");
             }
 
@@ -408,7 +409,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while saving the draft");
             }
 
@@ -438,8 +439,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (WorkTasksException exception)
             {
-                this.IsAttachmentUploaded = exception.ErrorCode == 0;
-                if (exception.ErrorCode == 0)
+                this.IsAttachmentUploaded = exception.ErrorCode == ServiceProviderErrorConstants.NoInternetConnectivity;
+                if (exception.ErrorCode == ServiceProviderErrorConstants.NoInternetConnectivity)
                 {
                     formAttachmentData.IsSubmitted = false;
                     await this.formAttachmentDao.InsertAsync(formAttachmentData, CancellationToken.None);
@@ -453,7 +454,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             catch (Exception ex)
             {
                 this.IsAttachmentUploaded = false;
-                this.ErrorMessage = Utility.GetErrorMessageForCode(ex is TaskCanceledException ? 144 : 100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ex is TaskCanceledException ? ServiceProviderErrorConstants.ConnectionTimedOut : ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while uploading an attachment");
             }
 
@@ -525,7 +526,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (WorkTasksException exception)
             {
-                if (exception.ErrorCode == 0)
+                if (exception.ErrorCode == ServiceProviderErrorConstants.NoInternetConnectivity)
                 {
                     formInvokeWorkflowData.UpdatedDateTime = DateTime.UtcNow;
                     await this.formInvokeWorkflowDao.InsertAsync(formInvokeWorkflowData, CancellationToken.None);
@@ -539,7 +540,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(ex is TaskCanceledException ? 144 : 100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ex is TaskCanceledException ? ServiceProviderErrorConstants.ConnectionTimedOut : ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while invoking the workflow");
             }
 
@@ -560,7 +561,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while scanning a QR code");
             }
         }
@@ -578,7 +579,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while reading an RFID tag");
             }
         }
@@ -628,7 +629,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
             if (!this.IsConnected)
             {
-                throw new WorkTasksException(0);
+                throw new WorkTasksException(ServiceProviderErrorConstants.NoInternetConnectivity);
             }
 
             return true;
@@ -764,7 +765,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         {
             if (this.form == null)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(140);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(FormsErrorConstants.FormUnavailable);
                 return;
             }
 
@@ -805,7 +806,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (WorkTasksException exception)
             {
-                if (exception.ErrorCode != 0)
+                if (exception.ErrorCode != ServiceProviderErrorConstants.NoInternetConnectivity)
                 {
                     this.ErrorMessage = Utility.GetErrorMessageForCode(exception.ErrorCode);
                     this.log.LogError("Error while submitting form '{0}'", this.ErrorMessage);
@@ -825,14 +826,14 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
 
                 return;
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while submitting form");
                 return;
             }

@@ -8,6 +8,7 @@ using QuasaBex.WorkTasks.Framework;
 using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.SQLite;
@@ -183,7 +184,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while getting draft item list from database");
             }
 
@@ -242,7 +243,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 // On failure the selection is kept, so a retry deletes the same items; the loader
                 // is left as it was.
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while deleting draft items");
             }
         }

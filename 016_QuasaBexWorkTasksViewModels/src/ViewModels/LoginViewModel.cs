@@ -5,6 +5,7 @@ using QuasaBex.WorkTasks.Framework;
 using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 
@@ -215,13 +216,13 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 // Code 144 is shown only when the call timed out, not when the user cancelled.
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception ex)
             {
                 this.Password = null;
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while authenticating user credentials");
             }            
         }

@@ -7,6 +7,7 @@ using QuasaBex.WorkTasks.Dal.Dao;
 using QuasaBex.WorkTasks.Framework;
 using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.SQLite;
@@ -301,7 +302,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 // Any failure during delete or refresh shows the generic error for code 100 and
                 // leaves ShowLoader unchanged.
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 log.LogError(e, "Error while deleting outbox items");
             }
         }

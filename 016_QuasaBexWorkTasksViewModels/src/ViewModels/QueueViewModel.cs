@@ -8,6 +8,7 @@ using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.Configuration;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.Sync;
@@ -320,12 +321,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 // and shows no message; any other cancellation is reported as code 144.
                 if (!CancellationTokenSource.IsCancellationRequested)
                 {
-                    ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception error)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
 
                 log.LogError(error, "Error while picking work item with Id '{0}'", workItemId);
 
@@ -372,12 +373,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
                 if (!CancellationTokenSource.IsCancellationRequested)
                 {
-                    ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception error)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
 
                 log.LogError(error, "Error while recalling work item with Id '{0}'", workItemId);
 
@@ -422,12 +423,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
                 if (!CancellationTokenSource.IsCancellationRequested)
                 {
-                    ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception error)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
 
                 log.LogError(error, "Error while moving work item with Id '{0}'", workItemId);
 
@@ -472,12 +473,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
                 if (!CancellationTokenSource.IsCancellationRequested)
                 {
-                    ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception error)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
 
                 log.LogError(error, "Error while allocating queue item with Id '{0}'", workItemId);
 
@@ -522,12 +523,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
                 if (!CancellationTokenSource.IsCancellationRequested)
                 {
-                    ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception error)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
 
                 log.LogError(error, "Error while changing priority of queue item with Id '{0}'", workItemId);
 
@@ -608,12 +609,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 // user cancel stays silent.
                 if (!CancellationTokenSource.IsCancellationRequested)
                 {
-                    ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception error)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 log.LogError(error, "Error while fetching queue items");
             }
         }

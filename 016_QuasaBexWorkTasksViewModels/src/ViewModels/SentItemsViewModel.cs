@@ -9,6 +9,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
     using QuasaBex.WorkTasks.Framework;
     using QuasaBex.WorkTasks.Framework.Interfaces;
     using QuasaBex.WorkTasks.Interfaces.DataObjects;
+    using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
     using QuasaBex.WorkTasks.Interfaces.Log;
     using QuasaBex.WorkTasks.Interfaces.Security;
     using QuasaBex.WorkTasks.Interfaces.SQLite;
@@ -187,7 +188,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception exception)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 log.LogError(exception, "Error while getting sent item list from database");
             }
             // A missing list is logged as zero items.
@@ -248,7 +249,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception exception)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(100);
+                ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 log.LogError(exception, "Error while deleting sent items");
             }
         }

@@ -13,6 +13,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
     using QuasaBex.WorkTasks.Interfaces;
     using QuasaBex.WorkTasks.Interfaces.Configuration;
     using QuasaBex.WorkTasks.Interfaces.DataObjects;
+    using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
     using QuasaBex.WorkTasks.Interfaces.Log;
     using QuasaBex.WorkTasks.Interfaces.Security;
     using QuasaBex.WorkTasks.Interfaces.SQLite;
@@ -667,7 +668,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 // A failed read or delete is shown with the general error code instead of being
                 // rethrown from the async void caller.
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
             }
 
             // Runs only after all four deletes finish, so the loader stays visible for the whole
@@ -697,7 +698,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (Exception)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
             }
         }
 
@@ -791,14 +792,14 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 // with its own error code.
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception)
             {
                 // Any other failure is shown with a general error code instead of being rethrown
                 // from the async void caller.
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
             }
         }
     }

@@ -4,6 +4,7 @@ using QuasaBex.WorkTasks.Framework;
 using QuasaBex.WorkTasks.Framework.Interfaces;
 using QuasaBex.WorkTasks.Interfaces;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Interfaces.Log;
 using QuasaBex.WorkTasks.Interfaces.Security;
 using QuasaBex.WorkTasks.Interfaces.Sync;
@@ -226,13 +227,13 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                     }
                     else
                     {
-                        ErrorMessage = Utility.GetErrorMessageForCode(144);
+                        ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                         log.LogError("Error while syncing '{0}'", ErrorMessage);
                     }
                 }
                 catch (Exception ex)
                 {
-                    ErrorMessage = Utility.GetErrorMessageForCode(100);
+                    ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                     log.LogError(ex, "Error while syncing, Error Message : {0}", ex.Message);
                 }
 

@@ -12,6 +12,7 @@ using QuasaBex.WorkTasks.Interfaces.SQLite;
 using QuasaBex.WorkTasks.Interfaces.Sync;
 using QuasaBex.WorkTasks.Dal.Dao;
 using QuasaBex.WorkTasks.Interfaces.DataObjects;
+using QuasaBex.WorkTasks.Interfaces.ErrorConstants;
 using QuasaBex.WorkTasks.Localization;
 using QuasaBex.WorkTasks.ViewModels.ViewModelItems;
 using System.Threading;
@@ -528,7 +529,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             // shown instead of navigating.
             if (id == Guid.Empty)
             {
-                ErrorMessage = Utility.GetErrorMessageForCode(140);
+                ErrorMessage = Utility.GetErrorMessageForCode(FormsErrorConstants.FormUnavailable);
             }
             else
             {
@@ -756,14 +757,14 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 // shown as error 144. A cancel the user asked for stays silent.
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception ex)
             {
                 if (!isReceivedFromNotification)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                     this.log.LogError(ex, "Error while fetching work items");
                 }
                 this.log.LogError(ex, "LoadWorkItemsAsync method, Error Message : " + ex.Message);
@@ -825,12 +826,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 if (!this.CancellationTokenSource.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while updating flag for work item with Id '{0}'", new object[] { workItemId });
             }
         }
@@ -900,7 +901,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                         // it into a queued outbox submission instead of an error.
                         if (!this.IsConnected)
                         {
-                            throw new WorkTasksException(0);
+                            throw new WorkTasksException(ServiceProviderErrorConstants.NoInternetConnectivity);
                         }
                         ConfigurationData configurationData = securityService.UserSessionConfigurationData();
 
@@ -950,7 +951,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 else
                 {
                     // Code 133 is shown when the id matched no loaded item.
-                    this.ActOnWorkItemMessage = Utility.GetErrorMessageForCode(133);
+                    this.ActOnWorkItemMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.CannotActOnWorkItem);
                     this.WorkItemComments = string.Empty;
 
                     this.OnPropertyChanged("ActOnWorkItemMessage");
@@ -959,7 +960,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             }
             catch (WorkTasksException workTasksException)
             {
-                if (workTasksException.ErrorCode == 0)
+                if (workTasksException.ErrorCode == ServiceProviderErrorConstants.NoInternetConnectivity)
                 {
                     // The outbox count is raised before the insert. Raising WorkItems afterwards
                     // hides the queued item, because the getters filter out pending submissions.
@@ -972,7 +973,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                     this.OnPropertyChanged("WorkItemComments");
                     this.OnPropertyChanged("WorkItems");
                 }
-                else if(workTasksException.ErrorCode == 133)
+                else if(workTasksException.ErrorCode == ServiceProviderErrorConstants.CannotActOnWorkItem)
                 {
                     this.ActOnWorkItemMessage = Utility.GetErrorMessageForCode(workTasksException.ErrorCode);
                     this.WorkItemComments = string.Empty;
@@ -992,14 +993,14 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
 
                 this.ShowLoader = false;
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while submitting work item with Id '{0}'", new object[] { workItemId });
 
                 this.ShowLoader = false;
@@ -1051,12 +1052,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while fetching work items");
                 this.log.LogError(ex, "SearchWorkItemsAsync method, Error Message : " + ex.Message);
             }
@@ -1126,12 +1127,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while fetching work items");
                 this.log.LogError(ex, "LoadOlderWorkItemsAsync method, Error Message : " + ex.Message);
             }
@@ -1197,12 +1198,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 ShowLoader = false;
                 if (!CancellationTokenSource.IsCancellationRequested)
                 {
-                    this.ErrorMessage = Utility.GetErrorMessageForCode(144);
+                    this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.ConnectionTimedOut);
                 }
             }
             catch (Exception ex)
             {
-                this.ErrorMessage = Utility.GetErrorMessageForCode(100);
+                this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
                 this.log.LogError(ex, "Error while putting the work item with Id '{0}' back in same queue", new object[] { workItemId });
 
                 ShowLoader = false;
