@@ -54,10 +54,10 @@ namespace QuasaBex.WorkTasks.ViewModels
                 // The value sits in a one element array, so String.Join returns it as it is. Keys
                 // and values are written as JSON strings, so a backslash or control character in
                 // a label is escaped.
-                var kwjList = from keyValuePair in labelsCollection
+                var jsonMembers = from keyValuePair in labelsCollection
                               select String.Format(CultureInfo.CurrentCulture, "{0}:{1}", JsonConvert.ToString(keyValuePair.Key), JsonConvert.ToString(String.Join(",", new string[] {  keyValuePair.Value })));
 
-                return "{" + String.Join(",", kwjList) + "}";
+                return "{" + String.Join(",", jsonMembers) + "}";
             }
 
             // Null or empty input gives an empty JSON array, while any other input gives an

@@ -26,13 +26,13 @@ namespace QuasaBex.WorkTasks.ViewModels.LookupHelper
 
             // Step between picks. For example, with 5000 items the step is 5, so indexes 0, 5, ...
             // 4995 are picked. The last item is then appended.
-            float prototypeMinimumGroup = countOfFullArray / 1000f;
+            float step = countOfFullArray / 1000f;
 
             // Always takes exactly 1000 picks, so short lists repeat entries. For example, 10
             // items give a step of 0.01 and each item appears about 100 times.
             for (int index = 0; index < 1000; index++)
             {
-                sampleFormLookUpList.Add(fullArray[(int)(prototypeMinimumGroup * index)]);
+                sampleFormLookUpList.Add(fullArray[(int)(step * index)]);
             }
 
             // The final element is added explicitly, because the loop's largest index stays below

@@ -692,8 +692,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 // delete call.
                 if (toDelete != null && toDelete.Any())
                 {
-                    var toDelteId = toDelete.Select(item => item.Id).ToList();
-                    await this.formSubmissionDao.DeleteByIdAsync(toDelteId, CancellationToken.None);
+                    await this.formSubmissionDao.DeleteByIdAsync(toDelete.Select(item => item.Id).ToList(), CancellationToken.None);
                 }
             }
             catch (Exception)

@@ -133,7 +133,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             // MemoryThresholdLevel in the same unit.
             var availableMemory = Math.Floor(securityService.TotalAvailableMemory() / 1024f);
             var memoryThreshold = securityService.MemoryThresholdLevel();
-            var availableBattery = securityService.BatteryThresholdLevel();
+            var batteryThreshold = securityService.BatteryThresholdLevel();
             var currentBatteryLevel = CrossBattery.Current.RemainingChargePercent;
             var currentBatteryStatus = CrossBattery.Current.Status;
             // The combined battery-and-memory warning has to be tested first, because each
@@ -142,7 +142,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             // device that is charging.
             if (currentBatteryStatus != BatteryStatus.Charging
                 && currentBatteryLevel > 0
-                && currentBatteryLevel < availableBattery
+                && currentBatteryLevel < batteryThreshold
                 && availableMemory < memoryThreshold)
             {
                 OnPropertyChanged("SyncBatteryAndMemoryPopup");
@@ -150,7 +150,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             else
             if (currentBatteryStatus != BatteryStatus.Charging
                 && currentBatteryLevel > 0
-                && currentBatteryLevel < availableBattery)
+                && currentBatteryLevel < batteryThreshold)
             {
                 OnPropertyChanged("SyncBatteryPopup");
             }
@@ -208,10 +208,10 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                     log.LogSyncTime("Total Sync Time - " + totalTime.Elapsed.ToString(@"mm\:ss\.ff"));
                     log.LogSyncTime("-----------------------------------------");
                 }
-                catch (WorkTasksException webEx)
+                catch (WorkTasksException workTasksException)
                 {
-                    ErrorMessage = Utility.GetErrorMessageForCode(webEx.ErrorCode);
-                    log.LogError(webEx, "Error Message : {0}", webEx.Message);
+                    ErrorMessage = Utility.GetErrorMessageForCode(workTasksException.ErrorCode);
+                    log.LogError(workTasksException, "Error Message : {0}", workTasksException.Message);
                 }
                 catch (TaskCanceledException)
                 {

@@ -293,8 +293,8 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             {
                 // Any non-empty stored value maps to "-Priority", whatever the text was. Only the
                 // presence of the key matters, and setting an empty or null value removes it.
-                string isSortAscending = persistenceProvider.GetValue("WorkTasks_WorkItemSortOrder");
-                if (!string.IsNullOrEmpty(isSortAscending))
+                string storedSortOrder = persistenceProvider.GetValue("WorkTasks_WorkItemSortOrder");
+                if (!string.IsNullOrEmpty(storedSortOrder))
                 {
                     return "-Priority";
                 }
@@ -524,10 +524,9 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             // then throw a NullReferenceException.
             WorkItemData selectedWorkItem = GetWorkItem(workItemId);
 
-            var id = selectedWorkItem.InvokeFormId;
             // An empty InvokeFormId means the item has no linked form to open, so error 140 is
             // shown instead of navigating.
-            if (id == Guid.Empty)
+            if (selectedWorkItem.InvokeFormId == Guid.Empty)
             {
                 ErrorMessage = Utility.GetErrorMessageForCode(FormsErrorConstants.FormUnavailable);
             }
@@ -639,7 +638,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
         private void LoadWorkItemFromCache()
         {
-            this.log.LogInformation("Getting work item list from cache", new object[] { });
+            this.log.LogInformation("Getting work item list from cache");
             IEnumerable<WorkItemData> cachedWorkItemCollection = this.cacheProvider.Get<string, IEnumerable<WorkItemData>>("WorkTasksCache_WorkItems");
 
             if (cachedWorkItemCollection != null)
@@ -648,9 +647,9 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 this.OnPropertyChanged("WorkItems");
 
                 // Once every work item is being synced, there is nothing older to page in.
-                string v = persistenceProvider.GetValue("WorkTasks_SyncAllWorkItems");
+                string syncAllWorkItems = persistenceProvider.GetValue("WorkTasks_SyncAllWorkItems");
                 bool validValue;
-                if (!string.IsNullOrEmpty(v) && bool.TryParse(v, out validValue) && validValue)
+                if (!string.IsNullOrEmpty(syncAllWorkItems) && bool.TryParse(syncAllWorkItems, out validValue) && validValue)
                 {
                     this.LoadMoreWorkItemsEnabled = false;
                 }
@@ -674,7 +673,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 this.OnPropertyChanged("LoadMoreWorkItemsEnabled");
             }
 
-            this.log.LogInformation("{0} work item fetched from cache", new object[] { cachedWorkItemCollection == null ? 0 : cachedWorkItemCollection.Count() });
+            this.log.LogInformation("{0} work item fetched from cache", cachedWorkItemCollection == null ? 0 : cachedWorkItemCollection.Count());
         }
 
         private async Task LoadWorkItemsAsync(CancellationToken cancellationToken, bool isReceivedFromNotification)
@@ -746,7 +745,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 if (!isReceivedFromNotification)
                 {
                     this.ErrorMessage = Utility.GetErrorMessageForCode(workTasksException.ErrorCode);
-                    this.log.LogError("Error while fetching work items '{0}'", new object[] { this.ErrorMessage });
+                    this.log.LogError("Error while fetching work items '{0}'", this.ErrorMessage);
                 }
 
                 this.log.LogError(workTasksException, "LoadWorkItemsAsync method, Error Message : " + workTasksException.Message);
@@ -785,7 +784,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         {
             try
             {
-                this.log.LogInformation("Updating flag for work item with Id '{0}'", new object[] { workItemId });
+                this.log.LogInformation("Updating flag for work item with Id '{0}'", workItemId);
 
                 // selectedWorkItem can be null for an unknown id. The resulting exception lands in
                 // the generic catch as error 100.
@@ -804,7 +803,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
 
                 if (this.UpdateFlagSuccess)
                 {
-                    this.log.LogInformation("Flag for work item with Id '{0}' updated successfully", new object[] { workItemId });
+                    this.log.LogInformation("Flag for work item with Id '{0}' updated successfully", workItemId);
 
                     // The local flag is toggled only after the server confirms. The store row is
                     // then updated and the cache is rebuilt from the store.
@@ -820,7 +819,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             catch (WorkTasksException workTasksException)
             {
                 this.ErrorMessage = Utility.GetErrorMessageForCode(workTasksException.ErrorCode);
-                this.log.LogError("Error while updating flag for work item with Id '{0}' '{1}'", new object[] { workItemId, this.ErrorMessage });
+                this.log.LogError("Error while updating flag for work item with Id '{0}' '{1}'", workItemId, this.ErrorMessage);
             }
             catch (TaskCanceledException)
             {
@@ -832,7 +831,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             catch (Exception ex)
             {
                 this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
-                this.log.LogError(ex, "Error while updating flag for work item with Id '{0}'", new object[] { workItemId });
+                this.log.LogError(ex, "Error while updating flag for work item with Id '{0}'", workItemId);
             }
         }
 
@@ -864,7 +863,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         /// <param name="cancellationToken">The cancellation token.</param>
         private async Task ActOnWorkItemAsync(string workItemId, CancellationToken cancellationToken)
         {
-            this.log.LogInformation("Submitting work item with Id '{0}'", new object[] { workItemId });
+            this.log.LogInformation("Submitting work item with Id '{0}'", workItemId);
 
             WorkItemData selectedWorkItem = GetWorkItem(workItemId);
 
@@ -984,7 +983,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 else
                 {
                     this.ErrorMessage = Utility.GetErrorMessageForCode(workTasksException.ErrorCode);
-                    this.log.LogError("Error while submitting work item with Id '{0}' '{1}'", new object[] { workItemId, this.ErrorMessage });
+                    this.log.LogError("Error while submitting work item with Id '{0}' '{1}'", workItemId, this.ErrorMessage);
 
                     this.ShowLoader = false;
                 }
@@ -1001,7 +1000,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             catch (Exception ex)
             {
                 this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
-                this.log.LogError(ex, "Error while submitting work item with Id '{0}'", new object[] { workItemId });
+                this.log.LogError(ex, "Error while submitting work item with Id '{0}'", workItemId);
 
                 this.ShowLoader = false;
             }
@@ -1032,20 +1031,20 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             try
             {
                 ConfigurationData configurationData = securityService.UserSessionConfigurationData();
-                this.log.LogInformation("Getting work item list from server {0} matching search key '{1}'", new object[] { configurationData.ServerPath, searchText });
+                this.log.LogInformation("Getting work item list from server {0} matching search key '{1}'", configurationData.ServerPath, searchText);
                 var searchedWorkItemCollection = await this.workItemServiceProvider.SearchWorkItemsAsync(configurationData, searchText, cancellationToken);
                 // Search results get the same queue-rights merge as the main list. Only their
                 // "Invoke Form" items are cached, for the dashboard form to find.
                 this.searchedWorkItems = this.UpdateWorkItemCollectionWithQueueRightsAndActions(searchedWorkItemCollection);
                 this.UpdateSearchedWorkItemCacheForInvokeForm(searchedWorkItemCollection);
 
-                this.log.LogInformation("{0} work items fetched from server matching search key '{1}'", new object[] { (this.searchedWorkItems == null ? 0 : this.searchedWorkItems.Count()), searchText });
+                this.log.LogInformation("{0} work items fetched from server matching search key '{1}'", (this.searchedWorkItems == null ? 0 : this.searchedWorkItems.Count()), searchText);
                 this.OnPropertyChanged("SearchedWorkItems");
             }
             catch (WorkTasksException workTasksException)
             {
                 this.ErrorMessage = Utility.GetErrorMessageForCode(workTasksException.ErrorCode);
-                this.log.LogError("Error while fetching work items '{0}'", new object[] { this.ErrorMessage });
+                this.log.LogError("Error while fetching work items '{0}'", this.ErrorMessage);
                 this.log.LogError(workTasksException, "SearchWorkItemsAsync method, Error Message : " + workTasksException.Message);
             }
             catch (TaskCanceledException)
@@ -1068,12 +1067,12 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             try
             {
                 ConfigurationData configurationData = securityService.UserSessionConfigurationData();
-                this.log.LogInformation("Getting work item list from server {0}", new object[] { configurationData.ServerPath });
+                this.log.LogInformation("Getting work item list from server {0}", configurationData.ServerPath);
                 // Paging continues from the Timestamp of the last item in the list. An empty list
                 // makes Last() throw, which is reported as error 100.
                 var olderWorkItemCollection = await this.workItemServiceProvider.GetOlderWorkItemsAsync(configurationData, this.workItems.Last().Timestamp, cancellationToken);
 
-                this.log.LogInformation("{0} work items fetched from server", new object[] { olderWorkItemCollection == null ? 0 : olderWorkItemCollection.Count() });
+                this.log.LogInformation("{0} work items fetched from server", olderWorkItemCollection == null ? 0 : olderWorkItemCollection.Count());
                 if (olderWorkItemCollection != null && olderWorkItemCollection.Any())
                 {
                     IEnumerable<WorkItemData> invokeFormWorkItemCollection = olderWorkItemCollection.Where(x => x.Timestamp > this.securityService.LastSyncTime);
@@ -1120,7 +1119,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             catch (WorkTasksException workTasksException)
             {
                 this.ErrorMessage = Utility.GetErrorMessageForCode(workTasksException.ErrorCode);
-                this.log.LogError("Error while fetching work items '{0}'", new object[] { this.ErrorMessage });
+                this.log.LogError("Error while fetching work items '{0}'", this.ErrorMessage);
                 this.log.LogError(workTasksException, "LoadOlderWorkItemsAsync method, Error Message : " + workTasksException.Message);
             }
             catch (TaskCanceledException)
@@ -1147,8 +1146,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 cacheProvider.Remove<string>("WorkTasksCache_WorkItemsSearched");
                 if (workItemCollection != null && workItemCollection.Any())
                 {
-                    IEnumerable<WorkItemData> workItems = workItemCollection.Where(x => x.ActivityName == "Invoke Form");
-                    cacheProvider.Add<string, IEnumerable<WorkItemData>>("WorkTasksCache_WorkItemsSearched", workItems);
+                    cacheProvider.Add<string, IEnumerable<WorkItemData>>("WorkTasksCache_WorkItemsSearched", workItemCollection.Where(x => x.ActivityName == "Invoke Form"));
                 }
             }
             catch
@@ -1164,7 +1162,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
         {
             try
             {
-                this.log.LogInformation("Putting the work item with Id '{0}' back in same queue", new object[] { workItemId });
+                this.log.LogInformation("Putting the work item with Id '{0}' back in same queue", workItemId);
 
                 WorkItemData selectedWorkItem = GetWorkItem(workItemId);
 
@@ -1177,19 +1175,19 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
                 // replaces it. A non-empty reply is the server's error, shown as is.
                 if (string.IsNullOrEmpty(this.PutBackWorkItemInSameQueueMessage))
                 {
-                    this.log.LogInformation("Work item with Id '{0}' was put back in same queue successfully", new object[] { workItemId });
+                    this.log.LogInformation("Work item with Id '{0}' was put back in same queue successfully", workItemId);
                     this.PutBackWorkItemInSameQueueMessage = Localization.LocalizationManager.GetLocalizedString("Queue_PutBackInSameQueue_SuccessMessage");
                 }
                 else
                 {
-                    this.log.LogError("Error while putting the work item with Id '{0}' back in same queue. Error: '{1}'", new object[] { workItemId, this.PutBackWorkItemInSameQueueMessage });
+                    this.log.LogError("Error while putting the work item with Id '{0}' back in same queue. Error: '{1}'", workItemId, this.PutBackWorkItemInSameQueueMessage);
                 }
                 OnPropertyChanged("PutBackWorkItemInSameQueueMessage");
             }
             catch (WorkTasksException workTasksException)
             {
                 this.ErrorMessage = Utility.GetErrorMessageForCode(workTasksException.ErrorCode);
-                this.log.LogError("Error while putting the work item with Id '{0}' back in same queue. Error: '{1}'", new object[] { workItemId, this.ErrorMessage });
+                this.log.LogError("Error while putting the work item with Id '{0}' back in same queue. Error: '{1}'", workItemId, this.ErrorMessage);
 
                 ShowLoader = false;
             }
@@ -1204,7 +1202,7 @@ namespace QuasaBex.WorkTasks.ViewModels.ViewModels
             catch (Exception ex)
             {
                 this.ErrorMessage = Utility.GetErrorMessageForCode(ServiceProviderErrorConstants.UnknownError);
-                this.log.LogError(ex, "Error while putting the work item with Id '{0}' back in same queue", new object[] { workItemId });
+                this.log.LogError(ex, "Error while putting the work item with Id '{0}' back in same queue", workItemId);
 
                 ShowLoader = false;
             }
